@@ -1,0 +1,25 @@
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using IXDABEX.DriverAI.Core.Abstractions;
+using IXDABEX.DriverAI.Core.Capabilities;
+using IXDABEX.DriverAI.Core.Configuration;
+using IXDABEX.DriverAI.Core.Diagnostics;
+using IXDABEX.DriverAI.Core.Events;
+using IXDABEX.DriverAI.Core.Hardware;
+using IXDABEX.DriverAI.Core.Scoring;
+using IXDABEX.DriverAI.Core.Security;
+using IXDABEX.DriverAI.Core.Services;
+using IXDABEX.DriverAI.Diagnostics.Analysis;
+using IXDABEX.DriverAI.Hardware;
+using IXDABEX.DriverAI.Security;
+
+namespace IXDABEX.DriverAI.Diagnostics.Analysis;
+
+/// <summary>
+/// Topics a diagnosis can target. General comes first, so it is the enum's default value.
+/// </summary>
+public enum DiagnosticTopic
+{
+    General, Audio, Microphone, WiFi, Ethernet, Bluetooth, Usb, Graphics,
+    BlueScreen, Storage, Battery, Sleep, Services, DriverConflicts, WindowsUpdate
+}

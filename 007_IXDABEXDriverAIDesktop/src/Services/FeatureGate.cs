@@ -1,0 +1,115 @@
+using IXDABEX.DriverAI.Licensing;
+
+namespace IXDABEX.DriverAI.Desktop.Services;
+
+/// <summary>Puerta de funciones del escritorio: qué necesita cada zona y si la licencia local lo cubre.</summary>
+public sealed class FeatureGate
+{
+    /// <summary>
+    /// The licence is read from AppState on each access and never stored here, so a change in state
+    /// applies at the next check.
+    /// </summary>
+    private readonly AppState _state;
+
+    public FeatureGate(AppState state) => _state = state;
+
+    /// <summary>Función que exige cada zona. null = pública para todos.</summary>
+    public static Feature? RequiredFor(Route r) => r switch
+    {
+        Route.AiOptimization => Feature.AiPredictive,    // IA avanzada analiza resultados: solo planes de pago
+        Route.Gaming => Feature.GamingMode,
+        Route.Automation => Feature.AiSmartUpdate,
+        Route.Diagnostics => Feature.PreventiveMaintenance,
+        Route.Repair => Feature.PreventiveMaintenance,   // reparación: app completa, no FREE
+        Route.Offline => Feature.OfflinePack,
+        Route.DownloadCenter => Feature.OfflinePack,       // descarga verificada, no FREE
+        Route.Security => Feature.PreventiveMaintenance,
+        Route.Technician => Feature.TechnicianView,
+        Route.MyDevices => Feature.MultiDevice,
+        _ => null,
+    };
+
+    /// <summary>Licencia que manda la app. Sin paquete local y sin licencia firmada: FREE.</summary>
+    public LicenseStatus License => _state.License
+        ?? new LicenseStatus(LicenseState.None, Plans.Get(PlanCode.Free), null, "Sin licencia: plan IXDABEX DRIVER FREE.");
+
+    /// <summary>
+    /// Paid means an Active state on a non-Free plan. An active FREE licence, or a paid plan that
+    /// is not Active, is not paid.
+    /// </summary>
+    public bool IsPaid => License.State == LicenseState.Active && License.Plan.Code != PlanCode.Free;
+
+    /// <summary>
+    /// When AppState has no licence, a new FREE status is built on each read, so unlicensed users
+    /// get exactly the FREE plan's features. Route checks go through here, and routes sharing a
+    /// feature unlock together. For example, PreventiveMaintenance opens Diagnostics, Repair and
+    /// Security at once. A route with no required feature always opens.
+    /// </summary>
+    public bool Has(Feature f) => License.Has(f);
+
+    /// <summary>¿Puede abrirse la zona sin más? Las funciones no registradas son públicas.</summary>
+    public bool CanOpen(Route r) => RequiredFor(r) is not { } f || Has(f);
+
+    /// <summary>Insignia de la zona: el plan más barato que la cubre.</summary>
+    public static string BadgeFor(Feature f) => Plans.CheapestWith(f).Name.Replace("IXDABEX DRIVER ", "", StringComparison.Ordinal);
+
+    /// <summary>Beneficios a mostrar en el cuadro de upgrade de una función.</summary>
+    public static IReadOnlyList<string> Benefits(Feature f) => f switch
+    {
+        Feature.OneClickUpdate => new[]
+        {
+            "Lleva el estado de tus drivers al 100 % (IXDABEX DRIVER FREE arregla hasta el 70 %)",
+            "Análisis e instalaciones a máxima velocidad (IXDABEX DRIVER FREE trabaja en modo estándar)",
+            "Instala todos los drivers que quieras, sin el límite de 3 al día de IXDABEX DRIVER FREE",
+            "Actualiza todos los drivers recomendados con un solo clic",
+            "Respaldo previo automático de cada controlador",
+            "Cola de instalación con verificación de cada dispositivo",
+        },
+        Feature.AiSmartUpdate => new[]
+        {
+            "Actualización inteligente con IA: la IA prioriza qué instalar y cuándo",
+            "Autopilot con análisis programados y ventana de mantenimiento",
+            "Actualización silenciosa en segundo plano (con tu consentimiento)",
+        },
+        Feature.PreventiveMaintenance => new[]
+        {
+            "Diagnóstico IA de audio, Wi-Fi, Bluetooth, USB, gráficos, discos y pantallas azules",
+            "Lectura de eventos de Windows y volcados de memoria (minidumps)",
+            "Arreglar errores de dispositivos y limpiar dispositivos fantasma con un clic",
+            "Reparación profunda de red y de archivos de Windows",
+            "Centro de reparación con 65 reparaciones seguras",
+            "Firmas de drivers: auditoría de drivers sin firma",
+        },
+        Feature.AiPredictive => new[]
+        {
+            "IA predictiva: detecta regresiones tras cambios de drivers",
+            "Correlación de errores repetitivos",
+            "Asistente IA completo con 500 mensajes al mes en la nube",
+        },
+        Feature.GamingMode => new[]
+        {
+            "Drivers de gráficos NVIDIA, AMD e Intel al día para jugar",
+            "Modo Gaming reversible desde el panel de control",
+            "Comprueba qué driver de gráficos te da problemas en juegos",
+        },
+        Feature.OfflinePack => new[]
+        {
+            "Prepara paquetes de drivers verificados para equipos sin Internet",
+            "Inventario exportable por USB",
+            "Validación SHA-256 de cada paquete",
+        },
+        Feature.History => new[] { "Exporta informes del estado de tus drivers y dispositivos" },
+        Feature.TechnicianView => new[]
+        {
+            "Datos técnicos completos de cada dispositivo",
+            "Herramientas PnPUtil y exportación CSV",
+            "Hasta 25 equipos (plan IXDABEX DRIVER TECHNICIAN)",
+        },
+        Feature.MultiDevice => new[]
+        {
+            "Gestiona varios equipos desde tu cuenta IXDABEX",
+            "IXDABEX DRIVER FAMILY: hasta 5 equipos · IXDABEX DRIVER TECHNICIAN: hasta 25",
+        },
+        _ => new[] { Plans.DisplayName(f) },
+    };
+}
