@@ -1,32 +1,6 @@
 namespace IXDABEX.DriverAI.Core.Models;
 
 using System.Collections.Generic;
-using IXDABEX.DriverAI.Core.Catalog;
-
-/// <summary>
-/// Unknown is first, so default(DeviceCategory) and an unset value are both Unknown.
-/// </summary>
-public enum DeviceCategory
-{
-    Unknown,
-    Root,
-    System,
-    Intel,
-    Chipset,
-    Bluetooth,
-    Network,
-    Camera,
-    Audio,
-    Audio_ACA,
-    Audio_VAAD,
-    Display,
-    Printer,
-    Mouse,
-    Keyboard,
-    Battery,
-    Storage,
-    Misc,
-}
 
 /// <summary>Live PnP device.</summary>
 public sealed record DeviceInfo

@@ -13,6 +13,7 @@ public enum DriverTab
     WithProblems,
     Unverified,
     Excluded,
+    NonRecommended = Optional,
 }
 
 /// <summary>
@@ -25,6 +26,20 @@ public enum CompatibilityClass
     Caution,
     Unverified,
     Blocked,
+
+    // Names that callers use for the members above, in the same rising order of strictness.
+    Compatible = Recommended,
+    Installable = Recommended,
+    EligibleWithCaution = Optional,
+    ManualOnly = Optional,
+    Genericizable = Caution,
+    Riesgoso = Caution,
+    AdministrativeReview = Unverified,
+    Untested = Unverified,
+    InstalledUnverifiable = Unverified,
+    Incompatible = Blocked,
+    NotCompatible = Blocked,
+    NotInstallable = Blocked,
 }
 
 /// <summary>
@@ -38,6 +53,8 @@ public enum SignatureState
     Invalid,
     Unsigned,
     NotSupportedOnPlatform,
+    Revoked,
+    NotSigned = Unsigned,
 }
 
 public enum ValidationStatus
@@ -46,4 +63,6 @@ public enum ValidationStatus
     Validated,
     Rejected,
     Withdrawn,
+    /// <summary>Validated by the remote source itself (Windows Update).</summary>
+    ValidatedRemote = Validated,
 }

@@ -12,4 +12,5 @@ public enum HealthState
     Good,
     NeedsAttention,
     HighRisk,
+    Unknown = NotAnalyzed,
 }

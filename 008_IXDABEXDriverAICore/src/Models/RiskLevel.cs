@@ -11,5 +11,9 @@ public enum RiskLevel
     Medium = 2,
     High = 3,
     Critical = 4,
+    Info = None,
+    Bajo = Low,
+    Medio = Medium,
+    CautionWindowsFlags = Medium,
 }
 #pragma warning restore CA1008

@@ -18,6 +18,7 @@ public enum NotificationSeverity
     Warning,
     Error,
     Security,
+    Attention = Warning,
 }
 
 public enum FindingKind
@@ -25,6 +26,10 @@ public enum FindingKind
     Confirmed,
     Warning,
     Hypothesis,
+    ConfirmedProblem = Confirmed,
+    Verified = Confirmed,
+    RepetitivePattern = Warning,
+    Correlation = Hypothesis,
 }
 
 public enum AssistantStatus
@@ -34,6 +39,12 @@ public enum AssistantStatus
     Offline,
     NotConfigured,
     QuotaExhausted,
+    ModelUnavailable,
+    RateLimited,
+    Ready = Available,
+    Connecting = Processing,
+    ConfiguredNoKey = NotConfigured,
+    QuotaOrBilling = QuotaExhausted,
 }
 
 public enum AutopilotMode
@@ -45,4 +56,5 @@ public enum AutopilotMode
     Assisted,
     Supervised,
     ScheduledMaintenance,
+    Assistive = Assisted,
 }

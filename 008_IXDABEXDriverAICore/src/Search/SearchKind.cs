@@ -14,4 +14,5 @@ public enum SearchKind
     History,
     Setting,
     Help,
+    Action = Function,
 }
