@@ -139,7 +139,7 @@ public sealed class ScanCoordinator
                     result.Outcome == ScanOutcome.Completed ? NotificationSeverity.Success : NotificationSeverity.Warning,
                     "Análisis completado",
                     $"{result.Items.Count} dispositivos · {result.OutdatedCount} actualizaciones · {result.Items.Count(i => i.Device.IsMissingDriver)} drivers ausentes · {result.ProblemCount} con problemas. {result.CatalogStatus}",
-                    module: "DriverUpdater");
+                    route: "DriverUpdater");
 
                 PostHealthNotifications(result);
             }
@@ -193,6 +193,6 @@ public sealed class ScanCoordinator
         var advice = PcHealthAdvisor.Analyze(result).Where(a => a.Level >= AdviceLevel.NeedsAttention).Take(6);
         foreach (var a in advice)
             _state.Notifications.Post(a.Level == AdviceLevel.Critical ? NotificationSeverity.Error : NotificationSeverity.Warning,
-                a.Title, a.Detail + " " + a.Action + ".", module: "DriverUpdater");
+                a.Title, a.Detail + " " + a.Action + ".", route: "DriverUpdater");
     }
 }

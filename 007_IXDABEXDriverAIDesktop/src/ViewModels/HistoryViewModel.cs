@@ -31,7 +31,7 @@ public sealed class HistoryViewModel : PageViewModel
             Scans.Add($"{s.StartedAt.LocalDateTime:g} · {s.Outcome} · {s.Devices} dispositivos · {s.Outdated} candidatos · {s.Problems} con problemas");
         foreach (var a in await _audit.ReadRecentAsync(200)) Audit.Add(a);
         foreach (var j in _jobs.List(50))
-            Jobs.Add($"{j.StartedAt.LocalDateTime:g} · {j.Phase} · {j.Package}{(j.Version is null ? "" : " · " + j.Version)}");
+            Jobs.Add($"{j.StartedAt.LocalDateTime:g} · {j.Phase} · {j.Package}");
         // The placeholder is only added for scans. Audit and jobs stay empty when there is nothing
         // to show.
         if (Scans.Count == 0) Scans.Add("Sin escaneos registrados.");

@@ -16,7 +16,7 @@ public interface IDriverCatalog
     Task<IReadOnlyList<DriverCandidate>> ResolveAsync(
         IReadOnlyCollection<string> hardwareIds,
         SystemProfile system,
-        CancellationToken ct);
+        CancellationToken ct = default);
 
     /// <summary>Resuelve candidatos para una lista de dispositivos. Por defecto
     /// reúne sus hardware IDs y compatible IDs sin duplicados y delega en

@@ -140,18 +140,19 @@ public sealed class InstallJobRepository
     /// <summary>
     /// SQLite treats a negative LIMIT as no limit. A max of 0 returns an empty list.
     /// </summary>
-    public IReadOnlyList<(string Id, string Device, string State, DateTimeOffset Updated, string? Error)> List(int max)
+    public IReadOnlyList<(string Id, string? Package, string Device, string Phase, DateTimeOffset StartedAt, DateTimeOffset Finished, string? Error)> List(int max)
     {
         using var c = _db.Open();
         using var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT Id, DeviceInstanceId, State, UpdatedAt, Error FROM InstallJobs ORDER BY UpdatedAt DESC LIMIT $m";
+        cmd.CommandText = "SELECT Id, PackageId, DeviceInstanceId, State, CreatedAt, UpdatedAt, Error FROM InstallJobs ORDER BY UpdatedAt DESC LIMIT $m";
         cmd.Parameters.AddWithValue("$m", max);
         using var r = cmd.ExecuteReader();
-        var list = new List<(string, string, string, DateTimeOffset, string?)>();
+        var list = new List<(string, string?, string, string, DateTimeOffset, DateTimeOffset, string?)>();
         while (r.Read())
-            list.Add((r.GetString(0), r.GetString(1), r.GetString(2),
-                DateTimeOffset.Parse(r.GetString(3), CultureInfo.InvariantCulture),
-                r.IsDBNull(4) ? null : r.GetString(4)));
+            list.Add((r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1), r.GetString(2), r.GetString(3),
+                DateTimeOffset.Parse(r.GetString(4), CultureInfo.InvariantCulture),
+                DateTimeOffset.Parse(r.GetString(5), CultureInfo.InvariantCulture),
+                r.IsDBNull(6) ? null : r.GetString(6)));
         return list;
     }
 }

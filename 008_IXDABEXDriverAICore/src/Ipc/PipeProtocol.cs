@@ -127,7 +127,7 @@ public sealed class IxdabexServiceClient
     }
 
     /// <summary>Comprueba si el servicio está operativo (ping).</summary>
-    public async Task<bool> IsAvailableAsync(CancellationToken ct)
+    public async Task<bool> IsAvailableAsync(CancellationToken ct = default)
     {
         // A short timeout keeps the probe quick. "ping" must be in ServiceCommands.All, otherwise
         // this always returns false.
