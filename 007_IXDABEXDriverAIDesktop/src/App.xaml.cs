@@ -128,8 +128,8 @@ public partial class App : Application
         var nav = _services.GetRequiredService<NavigationService>();
         int pi = Array.IndexOf(e.Args, "--page");
         // The route name is parsed case-insensitively. A missing or unknown --page value falls
-        // back to Route.Driver.
-        nav.Navigate(pi >= 0 && pi + 1 < e.Args.Length && Enum.TryParse<Route>(e.Args[pi + 1], true, out var route) ? route : Route.Driver);
+        // back to Route.DriverUpdater.
+        nav.Navigate(pi >= 0 && pi + 1 < e.Args.Length && Enum.TryParse<Route>(e.Args[pi + 1], true, out var route) ? route : Route.DriverUpdater);
 
         if (selfTest)
         {

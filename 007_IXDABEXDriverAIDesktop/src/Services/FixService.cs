@@ -4,7 +4,6 @@ using System.Linq;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using IXDABEX.DriverAI.Core.Models;
-using IXDABEX.DriverAI.Desktop.Model;
 using IXDABEX.DriverAI.Gaming;
 using IXDABEX.DriverAI.Hardware;
 using IXDABEX.DriverAI.Licensing;

@@ -1,7 +1,6 @@
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using IXDABEX.DriverAI.Core.Enums;
 using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.Desktop.Services;
 using IXDABEX.DriverAI.Hardware;
@@ -70,7 +69,7 @@ public sealed partial class DriverRow : ObservableObject
     /// result, which differs from "Ninguno detectado".
     /// </summary>
     public string Risks => Item.Compatibility is { } r
-        ? string.Join("; ", r.Checks.Where(c => c.Outcome >= CompatibilityOutcome.Warn).Select(c => c.Name)) is { Length: > 0 } risks
+        ? string.Join("; ", r.Checks.Where(c => c.Outcome >= CompatibilityClass.Caution).Select(c => c.Name)) is { Length: > 0 } risks
             ? risks : "Ninguno detectado"
         : "—";
     public string Reboot => Item.BestCandidate is { } c ? (c.RebootRequired ? "Sí" : "No") : "—";

@@ -10,7 +10,7 @@ namespace IXDABEX.DriverAI.Desktop.ViewModels;
 /// </summary>
 public sealed partial class IxdabexApp(
     string slug, string name, string tagline, string category, string priceLabel,
-    string image, string url, string? download, string? sha256) : ObservableObject
+    string image, string url, string? download, string? sha256 = null) : ObservableObject
 {
     /// <summary>
     /// Catalog fields are fixed at construction. Only the install state further down changes and
@@ -50,5 +50,5 @@ public sealed partial class IxdabexApp(
     /// </summary>
     [ObservableProperty] private bool _isWorking;
     [ObservableProperty] private double _progress;
-    [ObservableProperty] private string _status;
+    [ObservableProperty] private string? _status;
 }

@@ -53,7 +53,7 @@ public sealed partial class MoreAppsViewModel : PageViewModel
             "Antivirus y limpieza para Windows: protección inteligente para tu mundo digital.",
             "Seguridad", "Gratis · Pro desde 15 USD",
             BundledLogos["spyson"],
-            "https://spyson.jalvitix.com/", Download: "https://spyson.jalvitix.com/descargar"),
+            "https://spyson.jalvitix.com/", download: "https://spyson.jalvitix.com/descargar"),
     ];
 
     public override async void OnNavigatedTo(object parameter)
@@ -139,11 +139,11 @@ public sealed partial class MoreAppsViewModel : PageViewModel
             // verified.
             var sha = S("sha256");
             list.Add(new IxdabexApp(slug,
-                Name: System.Linq.Enumerable.FirstOrDefault(new[] { S("name"), S("title") }, s => s.Length > 0) ?? "",
-                Desc: Regex.Replace(S("tagline"), @"\*\*|__", ""), // markdown flags, not display text
-                Category: S("category"), Price: S("priceLabel"), Logo: art, Url: page.ToString(),
-                Download: download,
-                Sha256: Regex.IsMatch(sha, "^[0-9a-fA-F]{64}$") ? sha : null));
+                name: System.Linq.Enumerable.FirstOrDefault(new[] { S("name"), S("title") }, s => s.Length > 0) ?? "",
+                tagline: Regex.Replace(S("tagline"), @"\*\*|__", ""), // markdown flags, not display text
+                category: S("category"), priceLabel: S("priceLabel"), image: art, url: page.ToString(),
+                download: download,
+                sha256: Regex.IsMatch(sha, "^[0-9a-fA-F]{64}$") ? sha : null));
         }
         return list;
     }
@@ -164,7 +164,7 @@ public sealed partial class MoreAppsViewModel : PageViewModel
                 "Windows comprobará el instalador antes de abrirlo (SmartScreen).",
                 "Tú decides en el instalador: puedes cancelarlo en cualquier momento.",
             ],
-            IXDABEX.DriverAI.Core.Models.RiskLevel.CautionWindowsFlags, autoFixOnConfirm: false)) return;
+            IXDABEX.DriverAI.Core.Models.RiskLevel.CautionWindowsFlags, requiresAdmin: false)) return;
 
         a.IsWorking = true;
         a.Progress = 0;

@@ -10,7 +10,7 @@ public sealed record ApprovalRequest(
     string Description,
     RiskLevel Risk,
     IReadOnlyList<string> Effects,
-    bool RequiresAdmin);
+    bool RequiresAdmin = false);
 
 public interface IUserApprovalGate
 {
