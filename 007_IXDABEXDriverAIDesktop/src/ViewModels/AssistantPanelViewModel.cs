@@ -102,7 +102,10 @@ public sealed partial class AssistantPanelViewModel : ObservableObject
 
     [ObservableProperty] [NotifyCanExecuteChangedFor(nameof(SendCommand))]
     private string _input = "";
-    [ObservableProperty] private bool _isProcessing;
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SendCommand), nameof(CancelCommand))]
+    [NotifyPropertyChangedFor(nameof(StatusText), nameof(StatusBrush))]
+    private bool _isProcessing;
 
     public string StatusText => IsProcessing ? "Procesando"
         : _state.AssistantStatus switch

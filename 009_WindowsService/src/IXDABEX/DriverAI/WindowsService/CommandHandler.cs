@@ -74,7 +74,7 @@ public sealed class CommandHandler : IRepairHostActions
                     var id = await _queue.EnqueueAsync("backup.all", actor, async t =>
                     {
                         var res = await _backups.BackupAllAsync(t);
-                        return res.Message;
+                        return res.detail;
                     }, ct);
                     return Ok(req, "Respaldo en cola.", JsonValue.Create(id.ToString()));
                 }
@@ -89,12 +89,12 @@ public sealed class CommandHandler : IRepairHostActions
                 {
                     var id = p["backupId"]?.GetValue<string>();
                     if (!InputValidation.IsIdentifier(id)) return Fail(req, "Identificador de respaldo no válido.");
-                    var opId = await _queue.EnqueueAsync("backup.restore", actor, async t =>
+                    var restoreOpId = await _queue.EnqueueAsync("backup.restore", actor, async t =>
                     {
                         var r = await _backups.RestoreAsync(id, t);
                         return r.Message;
                     }, ct);
-                    return Ok(req, "Restauración en cola.", JsonValue.Create(opId.ToString()));
+                    return Ok(req, "Restauración en cola.", JsonValue.Create(restoreOpId.ToString()));
                 }
                 case "device.restart":
                 {
@@ -120,7 +120,7 @@ public sealed class CommandHandler : IRepairHostActions
                 case "diagnostics.minidumps":
                 {
                     var snap = EventLogCollector.ListMinidumps();
-                    return Ok(req, "Minivolcados", JsonSerializer.SerializeToNode(snap.Select(m => new { m.Name, m.Created, m.Size }), Json.Options));
+                    return Ok(req, "Minivolcados", JsonSerializer.SerializeToNode(snap.Select(m => new { m.Name, m.Created, m.Length }), Json.Options));
                 }
                 case "repair.run":
                 {
@@ -133,12 +133,12 @@ public sealed class CommandHandler : IRepairHostActions
                     var err = RepairExecutor.Validate(proc, prm);
                     if (err is not null) return Fail(req, err);
                     var executor = new RepairExecutor(_runner, _audit, this);
-                    var opId = await _queue.EnqueueAsync("repair." + proc.Id, actor, async t =>
+                    var repairOpId = await _queue.EnqueueAsync("repair." + proc.Id, actor, async t =>
                     {
                         var result = await executor.ExecuteAsync(proc, prm, actor, t);
                         return JsonSerializer.Serialize(result, Json.Options);
                     }, ct);
-                    return Ok(req, "Reparación en cola.", JsonValue.Create(opId.ToString()));
+                    return Ok(req, "Reparación en cola.", JsonValue.Create(repairOpId.ToString()));
                 }
                 case "driver.install":
                     return await InstallAsync(req, p, actor, ct);
@@ -214,20 +214,20 @@ public sealed class CommandHandler : IRepairHostActions
     }
 
     // ---- IRepairHostActions ----
-    public Task<(bool ok, string message)> CreateRestorePointAsync(string description, CancellationToken ct)
+    public Task<(bool ok, string msg)> CreateRestorePointAsync(string description, CancellationToken ct)
     {
         var r = _restorePoints.Create(description);
         return Task.FromResult((r.Success || r.Code == "not_available", r.Message));
     }
-    public async Task<(bool ok, string message)> RestoreBackupAsync(string backupId, CancellationToken ct)
+    public async Task<(bool ok, string msg)> RestoreBackupAsync(string backupId, CancellationToken ct)
     {
         var r = await _backups.RestoreAsync(backupId, ct);
         return (r.Success, r.Message);
     }
-    public async Task<(bool ok, string message)> BackupAllAsync(CancellationToken ct)
+    public async Task<(bool ok, string msg)> BackupAllAsync(CancellationToken ct)
     {
         var r = await _backups.BackupAllAsync(ct);
-        return (r.Success, r.Message);
+        return (r.ok, r.detail);
     }
 
     private static string Clean(string s, int max) => new(s.Where(c => !char.IsControl(c)).Take(max).ToArray());
