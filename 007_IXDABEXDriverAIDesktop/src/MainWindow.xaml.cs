@@ -59,7 +59,7 @@ public partial class MainWindow : Window
             SearchBox.SelectAll();
             e.Handled = true;
         }
-        else if (e.Key == Key.BrowserBack || (e.Key == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt))
+        else if (e.Key == Key.BrowserBack || ((e.Key == Key.System ? e.SystemKey : e.Key) == Key.Left && Keyboard.Modifiers == ModifierKeys.Alt))
         {
             _vm.Navigation.GoBack();
             e.Handled = true;
