@@ -39,4 +39,5 @@ public enum LicenseState
     OfflineGraceExceeded,
     InvalidSignature,
     WrongDevice,
+    None = Free,
 }
