@@ -231,4 +231,15 @@ public sealed class LicensingTests : IDisposable
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
             => Task.FromResult(respond(request));
     }
+
+    [Fact]
+    public void Desktop_feature_names_follow_the_plans()
+    {
+        var free = new LicenseStatus(LicenseState.None, Plans.Get(PlanCode.Free), null, "");
+        var pro = new LicenseStatus(LicenseState.Active, Plans.Get(PlanCode.Pro), null, "");
+        Assert.False(free.Has(Feature.PreventiveMaintenance));
+        Assert.True(pro.Has(Feature.PreventiveMaintenance));
+        Assert.False(pro.Has(Feature.TechnicianView));
+        Assert.Equal("PRO", Plans.CheapestWith(Feature.GamingMode).Name.Replace("IXDABEX DRIVER ", ""));
+    }
 }

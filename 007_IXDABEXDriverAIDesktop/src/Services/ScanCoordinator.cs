@@ -175,7 +175,7 @@ public sealed class ScanCoordinator
             // ExtrasKnown keeps its previous value. Other exceptions reach the caller, so in
             // RunAsync they skip the rest of the update.
             var (games, ghosts) = await Task.Run(() =>
-                (GameComponents.Detect(), GhostDevices.List(includeNonPresent: false)));
+                (GameComponents.Detect(), GhostDevices.List(includeProtected: false)));
             _state.GameComponents = games;
             _state.GhostDevices = ghosts;
             _state.ExtrasKnown = true;
