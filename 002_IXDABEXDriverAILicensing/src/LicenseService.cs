@@ -282,7 +282,7 @@ public sealed class LicenseService
     /// <summary>¿El texto parece un código de licencia?</summary>
     public static bool LooksLikeToken(string s) => s.TrimStart().StartsWith("ixdabex1.", StringComparison.Ordinal);
 
-    public async Task<bool> DeactivateAsync(CancellationToken ct)
+    public async Task<bool> DeactivateAsync(CancellationToken ct = default)
     {
         var (token, _) = LoadStored();
         // With nothing stored, deactivation counts as done.

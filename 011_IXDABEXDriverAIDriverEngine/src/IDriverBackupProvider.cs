@@ -9,7 +9,7 @@ namespace IXDABEX.DriverAI.DriverEngine;
 public interface IDriverBackupProvider
 {
     /// <summary>Exporta el paquete del driver del dispositivo. Devuelve (ok, id del backup, mensaje).</summary>
-    Task<(bool Ok, string BackupId, string Message)> BackupDeviceDriverAsync(DeviceInfo device, CancellationToken ct);
+    Task<(bool ok, string? backupId, string detail)> BackupDeviceDriverAsync(DeviceInfo device, CancellationToken ct);
 
     /// <summary>Restaura un backup.</summary>
     Task<OperationResult> RestoreAsync(string backupId, CancellationToken ct);

@@ -77,6 +77,17 @@ public sealed class PnpUtil
         return _runner.RunAsync("pnputil.exe", [enabled ? "/enable-device" : "/disable-device", instanceId], TimeSpan.FromMinutes(2), ct);
     }
 
+    /// <summary>Removes a device node, e.g. a non-present ghost device.</summary>
+    public Task<ProcessResult> RemoveDeviceAsync(string instanceId, CancellationToken ct)
+    {
+        if (!InputValidation.IsDeviceInstanceId(instanceId))
+        {
+            throw new ArgumentException("Device Instance ID no válido.", nameof(instanceId));
+        }
+
+        return _runner.RunAsync("pnputil.exe", ["/remove-device", instanceId], TimeSpan.FromMinutes(2), ct);
+    }
+
     public Task<ProcessResult> ScanDevicesAsync(CancellationToken ct) =>
         _runner.RunAsync("pnputil.exe", ["/scan-devices"], TimeSpan.FromMinutes(5), ct);
 

@@ -21,6 +21,8 @@ public sealed partial class WindowsUpdateDriverCatalog : IDriverCatalog
     private readonly TimeSpan _timeout;
     private string _status = "Windows Update: pendiente de consultar";
 
+    public const string SourceName = WindowsUpdateInfo.SourceName;
+
     public WindowsUpdateDriverCatalog(Func<bool>? enabled = null, TimeSpan? timeout = null)
     {
         _enabled = enabled ?? (() => true);

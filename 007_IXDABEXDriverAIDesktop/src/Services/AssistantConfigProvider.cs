@@ -43,7 +43,7 @@ public sealed class AssistantConfigProvider
                     out var directUri)
                 && directUri.Scheme == Uri.UriSchemeHttps)
             {
-                endpoint = new AiEndpoint(directUri, key, settings.AiModel, viaBackend: false);
+                endpoint = new AiEndpoint(directUri, key, settings.AiModel, ViaIxdabexGateway: false);
             }
         }
         else
@@ -60,7 +60,7 @@ public sealed class AssistantConfigProvider
                     backendUri,
                     _secrets.Get(BackendTokenName),
                     settings.AiModel,
-                    viaBackend: true);
+                    ViaIxdabexGateway: true);
             }
         }
 

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IXDABEX.DriverAI.Core.Abstractions;
 using IXDABEX.DriverAI.Core.Models;
+using IXDABEX.DriverAI.DriverEngine;
 using IXDABEX.DriverAI.Gaming;
 
 namespace IXDABEX.DriverAI.Desktop.ViewModels;
@@ -15,7 +16,7 @@ public sealed partial class GamingViewModel : PageViewModel
     private readonly IHardwareInventory _inventory;
     private PerformanceSummary? _before;
 
-    public ObservableCollection<DependencyStatus> Dependencies { get; } = [];
+    public ObservableCollection<GameComponent> Dependencies { get; } = [];
     public ObservableCollection<string> Gpus { get; } = [];
     public ObservableCollection<string> Hypotheses { get; } = [];
     [ObservableProperty] private string _measurement = "Sin medición";
@@ -35,7 +36,7 @@ public sealed partial class GamingViewModel : PageViewModel
     private async Task Load()
     {
         Dependencies.Clear();
-        foreach (var d in GamingDependencyChecker.Check()) Dependencies.Add(d);
+        foreach (var d in GameComponents.Detect()) Dependencies.Add(d);
         Gpus.Clear();
         if (_inventory.IsSupported)
             foreach (var g in (await _inventory.GetComponentsAsync()).Where(c => c.Category == DeviceCategory.GraphicsCard))
