@@ -8,7 +8,7 @@ public interface INeuralDataSource
 {
     Task<IReadOnlyList<DeviceInfo>> GetDevicesAsync(CancellationToken ct);
     ScanResult LastScan { get; }
-    Task<IReadOnlyList<SystemEvent>> GetEventsAsync(TimeSpan window, int max, CancellationToken ct);
+    Task<IReadOnlyList<SystemEvent>> GetEventsAsync(TimeSpan window, int max, CancellationToken ct = default);
     Task<IReadOnlyList<string>> GetHistoryAsync(int max, CancellationToken ct);
     Task<DiagnosticContext> BuildDiagnosticContextAsync(DiagnosticTopic topic, CancellationToken ct);
     /// <summary>

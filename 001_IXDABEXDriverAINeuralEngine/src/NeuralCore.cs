@@ -1,10 +1,8 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
-using IXDABEX.DriverAI.Core.Contracts;
 using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.Core.Text;
 using IXDABEX.DriverAI.Hardware;
-using IXDABEX.DriverAI.Hardware.Options;
 
 namespace IXDABEX.DriverAI.NeuralEngine;
 

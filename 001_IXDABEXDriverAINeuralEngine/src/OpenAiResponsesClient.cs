@@ -120,7 +120,7 @@ public sealed class OpenAiResponsesClient
     }
 
     /// <summary>Lista los modelos del catálogo del proveedor (GET a la URL indicada).</summary>
-    public async Task<IReadOnlyList<string>> ListModelsAsync(Uri modelsUrl, string bearer, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> ListModelsAsync(Uri modelsUrl, string bearer, CancellationToken ct = default)
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, modelsUrl);
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);

@@ -11,7 +11,7 @@ public static class OfflineBundle
     /// No sobrescribe un paquete existente; valida cada paquete antes de añadirlo.
     public static async Task<string> CreateAsync(string inventoryId,
         IReadOnlyList<(DriverCandidate Candidate, string File)> packages,
-        string outputZip, CancellationToken ct)
+        string outputZip, CancellationToken ct = default)
     {
         if (File.Exists(outputZip)) throw new IOException("El archivo de destino ya existe; no se sobrescribe.");
         var entries = new List<BundleEntry>();
@@ -51,7 +51,7 @@ public static class OfflineBundle
     }
 
     public static async Task<(OfflineBundleManifest? Managed, string Dir, string? Error)> ValidateAsync(string zipPath,
-        string workDir, CancellationToken ct)
+        string workDir, CancellationToken ct = default)
     {
         var dest = Path.Combine(workDir, "bundle-" + Guid.NewGuid().ToString("N"));
         // Only InvalidDataException becomes a rejection message; other extraction failures reach

@@ -52,7 +52,7 @@ public sealed record OfflineInventory
     };
 
     /// <summary>Exports to JSON with adjacent SHA-256.</summary>
-    public async Task<string> ExportAsync(string path, CancellationToken ct)
+    public async Task<string> ExportAsync(string path, CancellationToken ct = default)
     {
         var json = System.Text.Json.JsonSerializer.Serialize(this,
             new System.Text.Json.JsonSerializerOptions(Json.Options) { WriteIndented = true });
@@ -67,7 +67,7 @@ public sealed record OfflineInventory
     /// <summary>Imports with SHA-256 and structural validation;
     /// invalid file → error, never silent defaults.</summary>
     public static async Task<(OfflineInventory? Inventory, string? Error)> ImportAsync(
-        string path, CancellationToken ct)
+        string path, CancellationToken ct = default)
     {
         var info = new FileInfo(path);
         if (!info.Exists) return (null, "Archivo no encontrado.");

@@ -44,7 +44,7 @@ public sealed record BackupManifest
         return Security.HashGuard.ComputeSha256(Encoding.UTF8.GetBytes(json));
     }
 
-    public static async Task<BackupManifest?> ReadAsync(string folder, CancellationToken ct)
+    public static async Task<BackupManifest?> ReadAsync(string folder, CancellationToken ct = default)
     {
         var path = Path.Combine(folder, FileName);
         const long maxManifestBytes = 10L * 1024 * 1024;
@@ -53,7 +53,7 @@ public sealed record BackupManifest
         return JsonSerializer.Deserialize<BackupManifest>(await File.ReadAllTextAsync(path, ct).ConfigureAwait(false), Json.Options);
     }
 
-    public async Task<(bool Valid, IReadOnlyList<string> Problems)> VerifyAsync(string folder, CancellationToken ct)
+    public async Task<(bool Valid, IReadOnlyList<string> Problems)> VerifyAsync(string folder, CancellationToken ct = default)
     {
         var problems = new List<string>();
         var root = Path.GetFullPath(folder) + Path.DirectorySeparatorChar;

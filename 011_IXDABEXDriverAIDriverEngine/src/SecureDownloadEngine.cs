@@ -60,7 +60,7 @@ public sealed class SecureDownloadEngine
             || (_options.AllowLoopbackHttpForTesting && url.Scheme == Uri.UriSchemeHttp && url.IsLoopback);
     }
 
-    public async Task<DownloadOutcome> DownloadAsync(DownloadRequest req, IProgress<DownloadProgress>? progress, CancellationToken ct)
+    public async Task<DownloadOutcome> DownloadAsync(DownloadRequest req, IProgress<DownloadProgress>? progress = null, CancellationToken ct = default)
     {
         if (!IsUrlAllowed(req.Url))
             return new DownloadOutcome(req.Id, false, null, "Solo se permiten descargas HTTPS.");

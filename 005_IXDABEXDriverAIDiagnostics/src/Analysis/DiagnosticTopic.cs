@@ -1,14 +1,6 @@
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using IXDABEX.DriverAI.Core.Abstractions;
-using IXDABEX.DriverAI.Core.Capabilities;
-using IXDABEX.DriverAI.Core.Configuration;
-using IXDABEX.DriverAI.Core.Diagnostics;
-using IXDABEX.DriverAI.Core.Events;
-using IXDABEX.DriverAI.Core.Hardware;
-using IXDABEX.DriverAI.Core.Scoring;
-using IXDABEX.DriverAI.Core.Security;
-using IXDABEX.DriverAI.Core.Services;
 using IXDABEX.DriverAI.Diagnostics.Analysis;
 using IXDABEX.DriverAI.Hardware;
 using IXDABEX.DriverAI.Security;
@@ -21,5 +13,7 @@ namespace IXDABEX.DriverAI.Diagnostics.Analysis;
 public enum DiagnosticTopic
 {
     General, Audio, Microphone, WiFi, Ethernet, Bluetooth, Usb, Graphics,
-    BlueScreen, Storage, Battery, Sleep, Services, DriverConflicts, WindowsUpdate
+    BlueScreen, Storage, Battery, Sleep, Services, DriverConflicts, WindowsUpdate, CpuInstability, Other,
+    Wifi = WiFi, Stability = BlueScreen, SystemCrash = BlueScreen, SuspendResume = Sleep,
+    ConfigurationAndErrors = General,
 }

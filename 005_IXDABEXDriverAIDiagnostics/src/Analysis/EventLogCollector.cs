@@ -61,12 +61,12 @@ public sealed class EventLogCollector
                 catch (EventLogException) { desc = ""; }
                 // Descriptions over 600 characters are cut to 600 plus an ellipsis.
                 result.Add(new SystemEvent(
-                    Timestamp: rec.TimeCreated ?? DateTime.MinValue,
+                    At: rec.TimeCreated ?? DateTime.MinValue,
                     Log: log,
                     Provider: rec.ProviderName ?? "",
                     EventId: rec.Id,
                     Level: rec.Level switch { 1 => "Crítico", 2 => "Error", 3 => "Advertencia", _ => "Información" },
-                    Description: desc.Length > 600 ? desc.Substring(0, 600) + "…" : desc));
+                    Message: desc.Length > 600 ? desc.Substring(0, 600) + "…" : desc));
             }
         }
         catch (EventLogException) { /* sin acceso o consulta inválida: se omite */ }

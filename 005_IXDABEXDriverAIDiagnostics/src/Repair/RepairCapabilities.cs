@@ -1,8 +1,4 @@
 using System.Runtime.Versioning;
-using IXDABEX.DriverAI.Core.Diagnostics;
-using IXDABEX.DriverAI.Core.Repair;
-using IXDABEX.DriverAI.Core.Security;
-using IXDABEX.DriverAI.Core.Services;
 using IXDABEX.DriverAI.Hardware;
 using IXDABEX.DriverAI.Security;
 
@@ -34,5 +30,6 @@ public enum RepairOpKind
 {
     RestartService, StartService, RestartDevice, DisableDevice, EnableDevice, ScanHardwareChanges,
     FlushDns, ReleaseRenewIp, ResetWinsock, ResetTcpIp, ClearPrintQueue, RunSfc, RunDismRestoreHealth,
-    SetPowerPlan, OpenSettings, RestoreDriverBackup, CreateRestorePoint, ResyncTime, BackupAllDrivers, GuidanceOnly
+    SetPowerPlan, OpenSettings, RestoreDriverBackup, CreateRestorePoint, ResyncTime, BackupAllDrivers, GuidanceOnly,
+    OpenSettingsUri = OpenSettings, OpenSettingsPage = OpenSettings, Informational = GuidanceOnly,
 }

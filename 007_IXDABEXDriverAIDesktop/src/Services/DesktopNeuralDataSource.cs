@@ -44,7 +44,7 @@ public sealed class DesktopNeuralDataSource : INeuralDataSource
     /// stops the work if it is cancelled before the task starts.
     /// </summary>
     public Task<IReadOnlyList<SystemEvent>> GetEventsAsync(TimeSpan window, int max, CancellationToken ct)
-        => Task.Run<IReadOnlyList<SystemEvent>>(() => _events.ReadRecent(window, max, null, minLevel: 3), ct);
+        => Task.Run<IReadOnlyList<SystemEvent>>(() => _events.ReadRecent(window, max, null, maxLevel: 3), ct);
 
     /// <summary>
     /// Each audit entry becomes one line of "date · action · target · result". The date is in local
@@ -75,7 +75,7 @@ public sealed class DesktopNeuralDataSource : INeuralDataSource
         var recent = await GetEventsAsync(window, 400, ct);
         // Para fallos del sistema se añaden eventos críticos de todo el registro.
         IReadOnlyList<SystemEvent> critical = topic == DiagnosticTopic.SystemCrash
-            ? _events.ReadRecent(window, 100, new[] { "BugCheck", "Microsoft-Windows-WER-SystemErrorReporting", "Microsoft-Windows-Kernel-Power" }, minLevel: 4)
+            ? _events.ReadRecent(window, 100, new[] { "BugCheck", "Microsoft-Windows-WER-SystemErrorReporting", "Microsoft-Windows-Kernel-Power" }, maxLevel: 4)
             : Array.Empty<SystemEvent>();
         // The count is reported only on Windows. Elsewhere it is null rather than zero.
         var minidumps = EventLogCollector.ListMinidumps();

@@ -32,7 +32,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
 
     private List<DriverRow> _all = new();
 
-    public IReadOnlyList<DriverTab> Tabs { get; } = Enum.GetValues<DriverTab>();
+    public IReadOnlyList<DriverTab> Tabs { get; } = Enum.GetValues<DriverTab>().Distinct().ToList();
     public ObservableCollection<DriverRow> Rows { get; } = new();
     [ObservableProperty] private string _filter = "";
 

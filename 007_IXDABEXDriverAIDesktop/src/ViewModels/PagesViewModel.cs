@@ -131,7 +131,7 @@ public sealed class AutomationViewModel : PageViewModel
     public AutomationViewModel(AppState state, SettingsService settings)
     {
         _state = state; _settings = settings;
-        Modes = Enum.GetValues<AutopilotMode>();
+        Modes = Enum.GetValues<AutopilotMode>().Distinct().ToArray();
     }
 
     public override string Title => "Automatización";
