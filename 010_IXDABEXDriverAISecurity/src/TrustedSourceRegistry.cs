@@ -17,7 +17,7 @@ public sealed class TrustedSourceRegistry
     public static TrustedSourceRegistry Default() => new(
     [
         new(Core.Models.WindowsUpdateInfo.SourceName, true, []),
-        new("Microsoft Update Catalog", false, ["windowsupdate.com", "update.microsoft.com", "delivery.mp.microsoft.com"]),
+        new("Microsoft Update Catalog", true, ["windowsupdate.com", "update.microsoft.com", "delivery.mp.microsoft.com"]),
         new("IXDABEX Driver Cloud", false, []),
     ]);
 

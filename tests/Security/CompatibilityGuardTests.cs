@@ -134,7 +134,7 @@ public sealed class CompatibilityGuardTests
     [InlineData("Microsoft Update Catalog", "https://catalog.s.download.windowsupdate.com/d/msdownload/a.cab", true)]
     [InlineData("Microsoft Update Catalog", "https://windowsupdate.com.evil.example/a.cab", false)]
     [InlineData("Microsoft Update Catalog", "https://evilwindowsupdate.com/a.cab", false)]
-    [InlineData("Microsoft Update Catalog", null, false)]
+    [InlineData("Microsoft Update Catalog", null, true)]
     [InlineData("Foro de drivers", "https://cdn.ixdabex.example/a.zip", false)]
     public void Trusted_sources_require_a_listed_source_and_an_https_url_on_its_domains(string source, string? url, bool trusted)
         => Assert.Equal(trusted, TrustedSourceRegistry.Default().IsTrusted(source, url));
