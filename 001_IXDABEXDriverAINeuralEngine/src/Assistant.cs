@@ -32,15 +32,15 @@ public sealed class LocalRulesEngine
         DiagnosticTopic? topic =
             Has("sonido", "audio", "altavoz", "auricular") ? DiagnosticTopic.Audio :
             Has("microfono") ? DiagnosticTopic.Microphone :
-            Has("wifi", "wi fi", "inalambric") ? DiagnosticTopic.Wifi :
+            Has("wifi", "wi fi", "inalambric") ? DiagnosticTopic.WiFi :
             Has("ethernet", "cable de red") ? DiagnosticTopic.Ethernet :
-            Has("pantalla azul", "bsod", "bugcheck", "se reinicia solo") ? DiagnosticTopic.Stability :
+            Has("pantalla azul", "bsod", "bugcheck", "se reinicia solo") ? DiagnosticTopic.BlueScreen :
             Has("bluetooth") ? DiagnosticTopic.Bluetooth :
             Has("usb") ? DiagnosticTopic.Usb :
             Has("grafic", "gpu", "pantalla negra", "parpadea") ? DiagnosticTopic.Graphics :
             Has("disco", "ssd", "almacenamiento") ? DiagnosticTopic.Storage :
             Has("bateria") ? DiagnosticTopic.Battery :
-            Has("suspension", "hibern") ? DiagnosticTopic.SuspendResume : null;
+            Has("suspension", "hibern") ? DiagnosticTopic.Sleep : null;
 
         if (topic is not null)
         {
@@ -116,7 +116,7 @@ public sealed class LocalRulesEngine
             var withError = devices.Where(d => d.HasProblem && d.Present).ToList();
             if (withError.Count == 0)
                 return new AssistantReply("No encuentro dispositivos con códigos de error en el inventario actual. Descríbeme el síntoma (por ejemplo «no tengo sonido») para iniciar un diagnóstico específico.", AgentKind.NeuralDoctor, true, Array.Empty<string>());
-            var report = DiagnosticEngine.Analyze(DiagnosticTopic.ConfigurationAndErrors,
+            var report = DiagnosticEngine.Analyze(DiagnosticTopic.General,
                 new DiagnosticContext { Devices = devices });
             // Only Critical advice is added, so that the error answer stays focused.
             var advices = PcHealthAdvisor.Analyze(data.LastScan).Where(a => a.Level == AdviceLevel.Critical).ToList();
@@ -141,7 +141,7 @@ public sealed class LocalRulesEngine
         foreach (var f in r.Findings)
         {
             // Any kind that is not ConfirmedProblem or Warning is shown as a hypothesis.
-            var label = f.Kind switch { FindingKind.ConfirmedProblem => "PROBLEMA CONFIRMADO", FindingKind.Warning => "ADVERTENCIA", _ => "HIPÓTESIS" };
+            var label = f.Kind switch { FindingKind.Confirmed => "PROBLEMA CONFIRMADO", FindingKind.Warning => "ADVERTENCIA", _ => "HIPÓTESIS" };
             sb.AppendLine($"[{label}] {f.Problem}");
             if (f.ProbableCause is not null) sb.AppendLine($"  Causa probable: {f.ProbableCause}");
             // Only the first three evidence items are printed.

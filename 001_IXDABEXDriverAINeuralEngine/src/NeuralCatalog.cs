@@ -10,7 +10,6 @@ public enum AdviceLevel
     Info,
     Warning,
     Critical,
-    NeedsAttention = Warning,
 }
 
 /// <summary>Agente activo de NeuralDriver AI.</summary>

@@ -39,7 +39,7 @@ public sealed class NeuralCore
 
     public AssistantStatus EvaluateConfiguredStatus() => _config().Endpoint == null
         ? AssistantStatus.NotConfigured
-        : AssistantStatus.Ready;
+        : AssistantStatus.Available;
 
     public async Task<AssistantReply> SendAsync(string userMessage, CancellationToken ct)
     {
@@ -50,11 +50,11 @@ public sealed class NeuralCore
         if (cfg.Endpoint is null || !cfg.CloudConsent)
         {
             // No configured, consented endpoint: deterministic local rules.
-            SetStatus(cfg.Endpoint is null ? AssistantStatus.NotConfigured : AssistantStatus.Ready);
+            SetStatus(cfg.Endpoint is null ? AssistantStatus.NotConfigured : AssistantStatus.Available);
             return await _local.AnswerAsync(userMessage, ct).ConfigureAwait(false);
         }
 
-        SetStatus(AssistantStatus.Connecting);
+        SetStatus(AssistantStatus.Processing);
 
         try
         {
@@ -95,7 +95,7 @@ public sealed class NeuralCore
             // Saved only on success, so a failed exchange leaves the earlier conversation link
             // unchanged.
             _previousResponseId = turn.ResponseId;
-            SetStatus(AssistantStatus.Ready);
+            SetStatus(AssistantStatus.Available);
             return new AssistantReply(turn.Text ?? "No se obtuvo respuesta del modelo.", agent.Kind, false,
                 Array.Empty<string>());
         }
@@ -103,14 +103,14 @@ public sealed class NeuralCore
         {
             // The exception's Connecting status becomes Ready, so a failed request never leaves
             // the indicator stuck at Connecting while the local answer is shown.
-            SetStatus(ex.Status == AssistantStatus.Connecting ? AssistantStatus.Ready : ex.Status);
+            SetStatus(ex.Status == AssistantStatus.Processing ? AssistantStatus.Available : ex.Status);
             var fallback = await _local.AnswerAsync(userMessage, ct).ConfigureAwait(false);
             return fallback with
             {
                 Text = $"({ex.Message} Respondo con el motor local.)\n\n{fallback.Text}",
             };
         }
-        catch (OperationCanceledException) { SetStatus(AssistantStatus.Ready); throw; }
+        catch (OperationCanceledException) { SetStatus(AssistantStatus.Available); throw; }
     }
 
     private void SetStatus(AssistantStatus s)

@@ -29,28 +29,6 @@ public enum Feature
     TechnicianTools = 1 << 10,
     MultiPc = 1 << 11,
     FullAi = 1 << 12,
-
-    // Names that the desktop uses for the features above.
-    AiPredictive = FullAi,
-    GamingMode = GamingAi,
-    GameMode = GamingAi,
-    AiSmartUpdate = SupervisedAutomation,
-    SmartAutomation = SupervisedAutomation,
-    AdvancedAutomation = SupervisedAutomation,
-    PreventiveMaintenance = AdvancedDiagnostics,
-    DeviceRepair = AdvancedDiagnostics,
-    AdvancedRepair = AdvancedDiagnostics,
-    DeepRepairs = AdvancedDiagnostics,
-    OfflinePack = OfflinePackages,
-    TechnicianView = TechnicianTools,
-    MultiDevice = MultiPc,
-    History = Reports,
-    ExportReports = Reports,
-    OneClickUpdate = MultiUpdate,
-    PremiumTuning = MultiUpdate,
-    DriversPro = MultiUpdate,
-    TurboSpeed = MultiUpdate,
-    HealthScoreFull = MultiUpdate,
 }
 
 public enum LicenseState
@@ -61,5 +39,4 @@ public enum LicenseState
     OfflineGraceExceeded,
     InvalidSignature,
     WrongDevice,
-    None = Free,
 }

@@ -121,7 +121,7 @@ public sealed class DriverBackupService : IDriverBackupProvider
             var sig = SignatureVerifier.Verify(cat);
             // Only NotSigned and Revoked block a restore. Every other signature state lets it
             // continue.
-            if (sig.State is SignatureState.NotSigned or SignatureState.Revoked)
+            if (sig.State is SignatureState.Unsigned or SignatureState.Revoked)
                 return OperationResult.Fail($"Firma no válida en {Path.GetFileName(cat)}: {sig.Detail}");
         }
 

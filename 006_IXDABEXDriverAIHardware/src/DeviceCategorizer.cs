@@ -21,10 +21,10 @@ public static class DeviceCategorizer
         // entirely.
         switch (className?.ToUpperInvariant())
         {
-            case "PROCESSOR": return DeviceCategory.CPU;
+            case "PROCESSOR": return DeviceCategory.Cpu;
             case "DISPLAY": return DeviceCategory.Gpu;
             case "COMPUTEACCELERATOR": return DeviceCategory.Npu;
-            case "MONITOR": return DeviceCategory.MonitorDevice;
+            case "MONITOR": return DeviceCategory.Monitor;
             case "MEDIA":
             case "AUDIOENDPOINT":
                 // Keywords are plain substring tests, so any name containing "array" counts as a
@@ -32,8 +32,8 @@ public static class DeviceCategorizer
                 return NameHas("micr", "mic ", "array") ? DeviceCategory.Microphone : DeviceCategory.Audio;
             case "NET":
                 // Order decides ties: a name matching both the Wi-Fi and the virtual keywords is
-                // Wifi. An adapter matching no keyword falls through to Ethernet.
-                if (NameHas("wi-fi", "wifi", "wireless", "802.11", "wlan")) return DeviceCategory.Wifi;
+                // WiFi. An adapter matching no keyword falls through to Ethernet.
+                if (NameHas("wi-fi", "wifi", "wireless", "802.11", "wlan")) return DeviceCategory.WiFi;
                 if (NameHas("bluetooth")) return DeviceCategory.Bluetooth;
                 if (NameHas("virtual", "hyper-v", "vpn", "tap-", "wan miniport", "loopback", "vmware", "virtualbox")) return DeviceCategory.VirtualAdapter;
                 return DeviceCategory.Ethernet;
@@ -47,10 +47,10 @@ public static class DeviceCategorizer
             case "CAMERA": return DeviceCategory.Camera;
             case "BATTERY": return DeviceCategory.Battery;
             case "MOUSE":
-                return NameHas("touchpad", "precision", "synaptics", "elan") ? DeviceCategory.Touchpad : DeviceCategory.HumanInterface;
+                return NameHas("touchpad", "precision", "synaptics", "elan") ? DeviceCategory.Touchpad : DeviceCategory.Hid;
             case "HIDCLASS":
             case "KEYBOARD":
-                return NameHas("touchpad", "touch pad", "precision") ? DeviceCategory.Touchpad : DeviceCategory.HumanInterface;
+                return NameHas("touchpad", "touch pad", "precision") ? DeviceCategory.Touchpad : DeviceCategory.Hid;
             case "DISKDRIVE":
                 // NVMe is tested before SSD, so a drive named "NVMe SSD" is Nvme. A drive matching
                 // neither is taken as Hdd.
@@ -59,11 +59,11 @@ public static class DeviceCategorizer
                 return DeviceCategory.Hdd;
             case "HDC": // IDE/ATAPI controller
             case "SCSIADAPTER": // storage controller
-                return NameHas("nvme") ? DeviceCategory.Nvme : DeviceCategory.StorageController;
-            case "FIRMWARE": return DeviceCategory.FirmwareBios;
+                return NameHas("nvme") ? DeviceCategory.Nvme : DeviceCategory.Storage;
+            case "FIRMWARE": return DeviceCategory.Firmware;
             case "SYSTEM": // core system devices (ACPI motherboard, chipset, buses...)
                 return NameHas("chipset", "smbus", "lpc", "pci express root", "host bridge", "management engine", "serial io")
-                    ? DeviceCategory.Chipset : DeviceCategory.SystemDevice;
+                    ? DeviceCategory.Chipset : DeviceCategory.System;
             case "SWDEVICE":
             case "SOFTWAREDEVICE":
                 return DeviceCategory.VirtualAdapter;
@@ -72,7 +72,7 @@ public static class DeviceCategorizer
         if (h.StartsWith("HDAUDIO", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.Audio;
         if (h.StartsWith("BTH", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.Bluetooth;
         if (h.StartsWith("USB", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.Usb;
-        if (h.StartsWith("HID", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.HumanInterface;
+        if (h.StartsWith("HID", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.Hid;
         // Root-enumerated and software-device IDs are reported as virtual adapters.
         if (h.StartsWith("ROOT", StringComparison.OrdinalIgnoreCase) || h.StartsWith("SWD", StringComparison.OrdinalIgnoreCase)) return DeviceCategory.VirtualAdapter;
         // A class that was given but not matched yields Other, even when it is empty. Only a null
@@ -85,33 +85,33 @@ public static class DeviceCategorizer
     /// </summary>
     public static string DisplayName(DeviceCategory c) => c switch
     {
-        DeviceCategory.CPU => "Procesador",
+        DeviceCategory.Cpu => "Procesador",
         DeviceCategory.Gpu => "Gráficos",
         DeviceCategory.Npu => "NPU",
         DeviceCategory.Motherboard => "Placa base",
         DeviceCategory.Chipset => "Chipset",
-        DeviceCategory.Ram => "Memoria RAM",
+        DeviceCategory.Memory => "Memoria RAM",
         DeviceCategory.Ssd => "SSD",
         DeviceCategory.Hdd => "HDD",
         DeviceCategory.Nvme => "NVMe",
-        DeviceCategory.StorageController => "Controladora de almacenamiento",
+        DeviceCategory.Storage => "Controladora de almacenamiento",
         DeviceCategory.Audio => "Audio",
-        DeviceCategory.Wifi => "Wi-Fi",
+        DeviceCategory.WiFi => "Wi-Fi",
         DeviceCategory.Ethernet => "Ethernet",
         DeviceCategory.Bluetooth => "Bluetooth",
         DeviceCategory.Usb => "USB",
         DeviceCategory.Thunderbolt => "Thunderbolt",
         DeviceCategory.Display => "Pantalla",
-        DeviceCategory.MonitorDevice => "Monitor",
+        DeviceCategory.Monitor => "Monitor",
         DeviceCategory.Printer => "Impresora",
         DeviceCategory.Camera => "Cámara",
         DeviceCategory.Microphone => "Micrófono",
         DeviceCategory.Battery => "Batería",
         DeviceCategory.Touchpad => "Touchpad",
-        DeviceCategory.HumanInterface => "Dispositivo HID",
+        DeviceCategory.Hid => "Dispositivo HID",
         DeviceCategory.VirtualAdapter => "Adaptador virtual",
-        DeviceCategory.SystemDevice => "Dispositivo del sistema",
-        DeviceCategory.FirmwareBios => "Firmware",
+        DeviceCategory.System => "Dispositivo del sistema",
+        DeviceCategory.Firmware => "Firmware",
         _ => "Otro",
     };
 }

@@ -88,7 +88,7 @@ public partial class App : Application
         {
             if (pe.PropertyName == nameof(AppState.License))
             {
-                SpeedProfile.Turbo = state.License?.Has(Feature.TurboSpeed) == true;
+                SpeedProfile.Turbo = state.License?.Has(Feature.MultiUpdate) == true;
                 scan.RecalculateHealth();
             }
         };

@@ -31,42 +31,42 @@ public sealed class CompatibilityGuard
         // Ranks below 1000 are hardware ID matches and 1000 or more are compatible ID matches (see
         // MatchRank). A catalog package matched only by a compatible ID is still rated compatible.
         if (rank == int.MaxValue)
-            Add("Hardware ID", CompatibilityClass.Incompatible, "Ningún Hardware ID ni Compatible ID del paquete coincide con el dispositivo.");
+            Add("Hardware ID", CompatibilityClass.Blocked, "Ningún Hardware ID ni Compatible ID del paquete coincide con el dispositivo.");
         else if (rank < 1000)
-            Add("Hardware ID", CompatibilityClass.Compatible, $"Coincidencia exacta de Hardware ID (rango {rank}).");
+            Add("Hardware ID", CompatibilityClass.Recommended, $"Coincidencia exacta de Hardware ID (rango {rank}).");
         else if (IsMicrosoftCatalog(c))
-            Add("Hardware ID", CompatibilityClass.Compatible,
+            Add("Hardware ID", CompatibilityClass.Recommended,
                 "Coincide el chip del dispositivo (fabricante y modelo). Al instalar, Windows comprueba el modelo exacto en el paquete y no instala nada si no corresponde.");
         else
-            Add("Compatible IDs", CompatibilityClass.Genericizable, "Solo coincide un Compatible ID (controlador genérico).");
+            Add("Compatible IDs", CompatibilityClass.Caution, "Solo coincide un Compatible ID (controlador genérico).");
 
         // Matching ignores case. A package with an empty architecture list is always incompatible.
         if (c.Architectures.Any(a => string.Equals(a, system.Architecture, StringComparison.OrdinalIgnoreCase)))
-            Add("Arquitectura", CompatibilityClass.Compatible, $"Compatible con {system.Architecture}.");
-        else Add("Arquitectura", CompatibilityClass.Incompatible, $"El paquete no admite {system.Architecture}.");
+            Add("Arquitectura", CompatibilityClass.Recommended, $"Compatible con {system.Architecture}.");
+        else Add("Arquitectura", CompatibilityClass.Blocked, $"El paquete no admite {system.Architecture}.");
 
         // Ventana de build: los límites mínimo y máximo solo se aplican si el paquete los declara.
         if (((c.MinOsBuild is not { } minB) || system.OsBuild >= minB) && ((c.MaxOsBuild is not { } maxB) || system.OsBuild <= maxB))
-            Add("Compilación de Windows", CompatibilityClass.Compatible, $"Compilación {system.OsBuild} dentro del rango admitido.");
-        else Add("Compilación de Windows", CompatibilityClass.Incompatible, $"Compilación {system.OsBuild} fuera del rango {c.MinOsBuild}-{c.MaxOsBuild}.");
+            Add("Compilación de Windows", CompatibilityClass.Recommended, $"Compilación {system.OsBuild} dentro del rango admitido.");
+        else Add("Compilación de Windows", CompatibilityClass.Blocked, $"Compilación {system.OsBuild} fuera del rango {c.MinOsBuild}-{c.MaxOsBuild}.");
 
         // A missing class on either side counts as unrestricted.
         if (c.DriverClass is null || device.ClassName is null || string.Equals(c.DriverClass, device.ClassName, StringComparison.OrdinalIgnoreCase))
-            Add("Clase de dispositivo", CompatibilityClass.Compatible, "La clase coincide o no está restringida.");
-        else Add("Clase de dispositivo", CompatibilityClass.Incompatible, $"Clase {c.DriverClass} distinta de {device.ClassName}.");
+            Add("Clase de dispositivo", CompatibilityClass.Recommended, "La clase coincide o no está restringida.");
+        else Add("Clase de dispositivo", CompatibilityClass.Blocked, $"Clase {c.DriverClass} distinta de {device.ClassName}.");
 
         if (_sources.IsTrusted(c.Source, c.DownloadUrl))
-            Add("Fuente autorizada", CompatibilityClass.Compatible, $"Fuente '{c.Source}' autorizada y URL HTTPS en dominio permitido.");
-        else Add("Fuente autorizada", CompatibilityClass.Incompatible, $"Fuente '{c.Source}' o URL no autorizada.");
+            Add("Fuente autorizada", CompatibilityClass.Recommended, $"Fuente '{c.Source}' autorizada y URL HTTPS en dominio permitido.");
+        else Add("Fuente autorizada", CompatibilityClass.Blocked, $"Fuente '{c.Source}' o URL no autorizada.");
 
         // Firma: un paquete firmado por Windows Hardware Compatibility Publisher (WHQL) es compatible;
         // otros firmantes se aceptan con reservas y la firma real se verifica antes de instalar.
         if (string.IsNullOrWhiteSpace(c.Signer))
-            Add("Firma digital", CompatibilityClass.Incompatible, "El paquete no declara firma digital.");
+            Add("Firma digital", CompatibilityClass.Blocked, "El paquete no declara firma digital.");
         else if (c.WhqlSigned || string.Equals(c.Signer, WhqlSigner, StringComparison.OrdinalIgnoreCase))
-            Add("Firma digital", CompatibilityClass.Compatible, "Firmado por Windows Hardware Compatibility Publisher (WHQL).");
+            Add("Firma digital", CompatibilityClass.Recommended, "Firmado por Windows Hardware Compatibility Publisher (WHQL).");
         else
-            Add("Firma digital", CompatibilityClass.Genericizable, $"Firmado por '{c.Signer}' (no WHQL). Se verificará la firma real antes de instalar.");
+            Add("Firma digital", CompatibilityClass.Caution, $"Firmado por '{c.Signer}' (no WHQL). Se verificará la firma real antes de instalar.");
 
         // Integridad: Windows Update y el Catálogo de Microsoft la verifican de forma nativa; el resto
         // necesita un hash SHA-256 publicado.
@@ -74,11 +74,11 @@ public sealed class CompatibilityGuard
         // A package that is neither from Windows Update nor from the catalog, and has no
         // well-formed 64-digit hash, goes to administrative review rather than being rejected.
         if (isWindowsUpdate)
-            Add("Integridad", CompatibilityClass.Compatible, "Windows Update descarga el paquete y verifica su integridad y firma antes de instalarlo.");
+            Add("Integridad", CompatibilityClass.Recommended, "Windows Update descarga el paquete y verifica su integridad y firma antes de instalarlo.");
         else if (IsMicrosoftCatalog(c))
-            Add("Integridad", CompatibilityClass.Compatible, "El paquete se descarga de los servidores de Microsoft y Windows (pnputil) verifica su firma WHQL antes de instalarlo.");
-        else if (HashGuard.IsValidSha256Hex(c.Sha256)) Add("Integridad", CompatibilityClass.Compatible, "Hash SHA-256 publicado; se verificará tras la descarga.");
-        else Add("Integridad", CompatibilityClass.AdministrativeReview, "Sin hash SHA-256 verificable.");
+            Add("Integridad", CompatibilityClass.Recommended, "El paquete se descarga de los servidores de Microsoft y Windows (pnputil) verifica su firma WHQL antes de instalarlo.");
+        else if (HashGuard.IsValidSha256Hex(c.Sha256)) Add("Integridad", CompatibilityClass.Recommended, "Hash SHA-256 publicado; se verificará tras la descarga.");
+        else Add("Integridad", CompatibilityClass.Unverified, "Sin hash SHA-256 verificable.");
 
         // Restricciones del paquete: OemOnly:<fabricante> exige que el fabricante del equipo lo contenga.
         // ManualOnly excluye el paquete de actualizaciones automáticas.
@@ -91,26 +91,26 @@ public sealed class CompatibilityGuard
                 // "OemOnly:Dell" accepts a manufacturer of "Dell Inc.".
                 var oem = r["OemOnly:".Length..];
                 if (system.SystemManufacturer is null || !system.SystemManufacturer.Contains(oem, StringComparison.OrdinalIgnoreCase))
-                    Add("Restricción OEM", CompatibilityClass.Incompatible, $"Paquete exclusivo de {oem}.");
-                else Add("Restricción OEM", CompatibilityClass.Compatible, $"Equipo {oem} confirmado.");
+                    Add("Restricción OEM", CompatibilityClass.Blocked, $"Paquete exclusivo de {oem}.");
+                else Add("Restricción OEM", CompatibilityClass.Recommended, $"Equipo {oem} confirmado.");
             }
         }
         // A device running an OEM driver is flagged only when the candidate does not come from
         // that same OEM.
         if (IsOemCustomized(device, system) && !IsFromOem(c, system))
-            Add("Protección OEM", CompatibilityClass.Genericizable,
+            Add("Protección OEM", CompatibilityClass.Caution,
                 "El controlador instalado es una versión personalizada del fabricante del equipo; no se sustituye automáticamente.");
 
         // Any one of these three conditions marks the result as manual-only.
-        bool manualOnly = device.Category == DeviceCategory.FirmwareLock
+        bool manualOnly = device.Category == DeviceCategory.Firmware
             || string.Equals(device.ClassName, "Firmware", StringComparison.OrdinalIgnoreCase)
             || c.Restrictions.Any(r => r.Equals("ManualOnly", StringComparison.OrdinalIgnoreCase));
         if (manualOnly)
-            Add("Firmware Lock", CompatibilityClass.Genericizable,
+            Add("Firmware Lock", CompatibilityClass.Caution,
                 "BIOS/firmware o paquete de instalación manual: excluido de actualizaciones automáticas.");
 
         if (c.Dependencies.Count > 0)
-            Add("Dependencias", CompatibilityClass.Genericizable, $"Requiere: {string.Join(", ", c.Dependencies)}.");
+            Add("Dependencias", CompatibilityClass.Caution, $"Requiere: {string.Join(", ", c.Dependencies)}.");
 
         foreach (var k in c.KnownIssues)
         {
@@ -118,10 +118,10 @@ public sealed class CompatibilityGuard
             if (k.AffectedHardwareIds.Count > 0 && !k.AffectedHardwareIds.Any(h => device.HardwareIds.Contains(h, StringComparer.OrdinalIgnoreCase)))
                 continue;
             // High severity rejects only when confirmed. An unconfirmed High issue falls to
-            // Genericizable, the same as Medium.
-            var cls = k.Severity >= ProblemSeverity.High && k.Confirmed ? CompatibilityClass.Incompatible
-                  : k.Severity >= ProblemSeverity.Medium ? CompatibilityClass.Genericizable
-                  : CompatibilityClass.EligibleWithCaution;
+            // Caution, the same as Medium.
+            var cls = k.Severity >= ProblemSeverity.High && k.Confirmed ? CompatibilityClass.Blocked
+                  : k.Severity >= ProblemSeverity.Medium ? CompatibilityClass.Caution
+                  : CompatibilityClass.Optional;
             Add("Problema conocido", cls, $"{k.Id}: {k.Title} ({(k.Confirmed ? "confirmado" : "no confirmado")}).");
         }
 
@@ -129,31 +129,31 @@ public sealed class CompatibilityGuard
         {
             case ValidationStatus.Validated:
                 if (isWindowsUpdate || IsMicrosoftCatalog(c))
-                    Add("Validación", CompatibilityClass.Compatible, "Driver WHQL distribuido por Microsoft para este equipo concreto.");
-                else Add("Validación IXDABEX", CompatibilityClass.Compatible, "Paquete validado en el catálogo.");
+                    Add("Validación", CompatibilityClass.Recommended, "Driver WHQL distribuido por Microsoft para este equipo concreto.");
+                else Add("Validación IXDABEX", CompatibilityClass.Recommended, "Paquete validado en el catálogo.");
                 break;
-            case ValidationStatus.Pending: Add("Validación IXDABEX", CompatibilityClass.AdministrativeReview, "Validación pendiente."); break;
+            case ValidationStatus.Pending: Add("Validación IXDABEX", CompatibilityClass.Unverified, "Validación pendiente."); break;
             // Any status other than Validated or Pending rejects the package.
-            default: Add("Validación IXDABEX", CompatibilityClass.Incompatible, $"Paquete {c.Validation}."); break;
+            default: Add("Validación IXDABEX", CompatibilityClass.Blocked, $"Paquete {c.Validation}."); break;
         }
 
         // Without a backup, Microsoft-sourced packages still rate Compatible here, because
         // recovery relies on a restore point and on Windows keeping the previous driver.
         if (IsMicrosoftLibrary(c) && !backupAvailable)
-            Add("Recuperación", CompatibilityClass.Compatible,
+            Add("Recuperación", CompatibilityClass.Recommended,
                 "Antes de instalar se crea un punto de restauración, y Windows guarda el driver anterior para poder revertirlo.");
         else
-            Add("Recuperación", backupAvailable ? CompatibilityClass.Compatible : CompatibilityClass.Genericizable,
+            Add("Recuperación", backupAvailable ? CompatibilityClass.Recommended : CompatibilityClass.Caution,
                 backupAvailable ? "Se puede respaldar el controlador actual antes de instalar." : "No se puede garantizar un respaldo previo.");
 
         // newer feeds the final verdict: when false, a clean result is capped at
-        // EligibleWithCaution.
+        // Optional.
         bool newer = false;
         if (DriverVersion.TryParse(c.Version, out var v))
         {
             // No installed driver, or an installed version that fails to parse, counts as newer.
-            if (DriverVersion.TryParse(device.Driver?.Version, out var cur)) { newer = v > cur; Add("Versión", newer ? CompatibilityClass.Compatible : CompatibilityClass.EligibleWithCaution, newer ? $"{v} es posterior a la instalada {cur}." : $"{v} no es posterior a la instalada {cur}."); }
-            else { newer = true; Add("Versión", CompatibilityClass.Compatible, "No hay controlador instalado o su versión es desconocida."); }
+            if (DriverVersion.TryParse(device.Driver?.Version, out var cur)) { newer = v > cur; Add("Versión", newer ? CompatibilityClass.Recommended : CompatibilityClass.Optional, newer ? $"{v} es posterior a la instalada {cur}." : $"{v} no es posterior a la instalada {cur}."); }
+            else { newer = true; Add("Versión", CompatibilityClass.Recommended, "No hay controlador instalado o su versión es desconocida."); }
         }
         else if (isWindowsUpdate)
         {
@@ -162,27 +162,27 @@ public sealed class CompatibilityGuard
             var f = c.Date is not { } cf || device.Driver?.Date is not { } cd2 || cf >= cd2;
             // A missing date on either side, or equal dates, counts as newer.
             newer = f;
-            Add("Versión", f ? CompatibilityClass.Compatible : CompatibilityClass.EligibleWithCaution, f
+            Add("Versión", f ? CompatibilityClass.Recommended : CompatibilityClass.Optional, f
                 ? "Windows Update lo ofrece como mejora para este dispositivo."
                 : "Windows Update lo ofrece, pero su fecha no es posterior a la del instalado.");
         }
-        else Add("Versión", CompatibilityClass.AdministrativeReview, "Versión del paquete no válida.");
+        else Add("Versión", CompatibilityClass.Unverified, "Versión del paquete no válida.");
 
         // This relies on CompatibilityClass values rising with strictness, the same ordering
         // ApplyAiAdvice uses. The list is never empty, because architecture, build, class, source,
         // signature, integrity, validation, recovery and version checks are always added.
         var worst = checks.Max(x => x.Outcome);
-        // Only a worst outcome of Compatible or EligibleWithCaution reaches the last two arms. An
-        // Optional Windows classification or a non-newer version lowers it to EligibleWithCaution.
+        // Only a worst outcome of Recommended or Optional reaches the last two arms. An
+        // Optional Windows classification or a non-newer version lowers it to Optional.
         var final = worst switch
         {
-            CompatibilityClass.Incompatible => CompatibilityClass.Incompatible,
-            CompatibilityClass.AdministrativeReview => CompatibilityClass.AdministrativeReview,
-            CompatibilityClass.Genericizable => CompatibilityClass.Genericizable,
+            CompatibilityClass.Blocked => CompatibilityClass.Blocked,
+            CompatibilityClass.Unverified => CompatibilityClass.Unverified,
+            CompatibilityClass.Caution => CompatibilityClass.Caution,
             _ when string.Equals(c.WindowsClassification, "Optional", StringComparison.OrdinalIgnoreCase)
-                || !newer || worst == CompatibilityClass.EligibleWithCaution
-                => CompatibilityClass.EligibleWithCaution,
-            _ => CompatibilityClass.Compatible
+                || !newer || worst == CompatibilityClass.Optional
+                => CompatibilityClass.Optional,
+            _ => CompatibilityClass.Recommended
         };
 
         return new CompatibilityResult

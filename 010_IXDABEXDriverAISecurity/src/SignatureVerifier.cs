@@ -33,7 +33,7 @@ public static class SignatureVerifier
                 => new(SignatureState.ValidWhql, "Firma válida de Windows Hardware Compatibility Publisher (WHQL).", subject),
             0 => new(SignatureState.Valid, "Firma Authenticode válida.", subject),
             TrustENoSignature or TrustESubjectFormUnknown or TrustEProviderUnknown
-                => new(SignatureState.NotSigned, "El archivo no está firmado.", null),
+                => new(SignatureState.Unsigned, "El archivo no está firmado.", null),
             CertERevoked => new(SignatureState.Revoked, "El certificado del firmante está revocado.", subject),
             _ => new(SignatureState.Invalid, $"Firma no válida (0x{hr:X8}).", subject),
         };

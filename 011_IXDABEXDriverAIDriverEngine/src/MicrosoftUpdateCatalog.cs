@@ -107,7 +107,7 @@ public sealed partial class MicrosoftUpdateCatalog : IDriverCatalog
                 SizeBytes = size,
                 Signer = WindowsUpdateInfo.WhqlSigner,
                 WhqlSigned = true,
-                Validation = ValidationStatus.ValidatedRemote,
+                Validation = ValidationStatus.Validated,
                 Source = SourceName,
                 ExpectedBenefit = $"{title} · {classification}",
             });

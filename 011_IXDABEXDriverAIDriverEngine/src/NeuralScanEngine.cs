@@ -34,14 +34,14 @@ public sealed class NeuralScanEngine
         var started = _clock.UtcNow;
         try
         {
-            progress.Report(new ScanProgress(ScanStage.Starting, null, "Preparando motor"));
+            progress.Report(new ScanProgress(ScanStage.PreparingEngine, null, "Preparando motor"));
             if (!_inventory.IsSupported)
             {
                 // Unsupported inventory yields an Error outcome rather than an exception.
                 return Reject(scanId, started, "El inventario de hardware requiere Windows 10/11.");
             }
 
-            progress.Report(new ScanProgress(ScanStage.Inventory, null, "Detectando hardware"));
+            progress.Report(new ScanProgress(ScanStage.DetectingHardware, null, "Detectando hardware"));
             var system = await _inventory.GetSystemProfileAsync(ct).ConfigureAwait(false);
             var devices = (await _inventory.GetDevicesAsync(ct).ConfigureAwait(false))
                 .Where(d => d.Present && d.Category != DeviceCategory.Other || d.HasProblem)
@@ -59,7 +59,7 @@ public sealed class NeuralScanEngine
                 }
             }
 
-            progress.Report(new ScanProgress(ScanStage.SearchingUpdates, null,
+            progress.Report(new ScanProgress(ScanStage.QueryingCatalog, null,
                 "Consultando Windows Update y catálogos autorizados (puede tardar unos minutos)"));
             IReadOnlyList<DriverCandidate> candidates = Array.Empty<DriverCandidate>();
             string catalogStatus;
@@ -82,7 +82,7 @@ public sealed class NeuralScanEngine
                 catalogStatus = _catalog.Status;
             }
 
-            progress.Report(new ScanProgress(ScanStage.Evaluating, 0, "Verificando compatibilidad"));
+            progress.Report(new ScanProgress(ScanStage.VerifyingCompatibility, 0, "Verificando compatibilidad"));
             var items = new List<DriverScanItem>(devices.Count);
             for (var i = 0; i < devices.Count; i++)
             {
@@ -108,19 +108,19 @@ public sealed class NeuralScanEngine
                 });
                 if (i % 25 == 0)
                 {
-                    progress.Report(new ScanProgress(ScanStage.Evaluating, 100.0 * i / Math.Max(1, devices.Count), device.Name));
+                    progress.Report(new ScanProgress(ScanStage.VerifyingCompatibility, 100.0 * i / Math.Max(1, devices.Count), device.Name));
                 }
             }
 
-            progress.Report(new ScanProgress(ScanStage.ClassifyingRisk, null, "Analizando riesgos"));
+            progress.Report(new ScanProgress(ScanStage.AnalyzingRisks, null, "Analizando riesgos"));
             // Exclusions are ignored here. A device with no driver object is not counted as
             // unsigned.
             var blocked = items.Count(i => i.Device.HasProblem || i.Device.Driver is { IsSigned: false });
             var safe = items.Count(i => i.IsOutdated && !i.Excluded);
-            progress.Report(new ScanProgress(ScanStage.Recommending, null, "Preparando recomendaciones"));
+            progress.Report(new ScanProgress(ScanStage.PreparingRecommendations, null, "Preparando recomendaciones"));
             // Any blocked item outranks outdated ones: one problem device gives BlockedByPolicy
             // even if ten updates are available.
-            var outcome = blocked > 0 ? ScanOutcome.BlockedByPolicy : safe > 0 ? ScanOutcome.Outdated : ScanOutcome.Current;
+            var outcome = blocked > 0 ? ScanOutcome.CompletedWithRisks : safe > 0 ? ScanOutcome.CompletedWithWarnings : ScanOutcome.CompletedClean;
 
             var result = new ScanResult
             {
@@ -137,19 +137,19 @@ public sealed class NeuralScanEngine
         }
         catch (OperationCanceledException)
         {
-            progress.Report(new ScanProgress(ScanStage.Failed, null, "Análisis cancelado"));
+            progress.Report(new ScanProgress(ScanStage.FailedOrCancelled, null, "Análisis cancelado"));
             return new ScanResult { ScanId = scanId, StartedAt = started, FinishedAt = _clock.UtcNow, Outcome = ScanOutcome.Cancelled, Error = "Cancelado por el usuario" };
         }
         catch (Exception ex) when (ex is PlatformNotSupportedException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException)
         {
-            progress.Report(new ScanProgress(ScanStage.Failed, null, $"Error: {ex.Message}"));
+            progress.Report(new ScanProgress(ScanStage.FailedOrCancelled, null, $"Error: {ex.Message}"));
             return Reject(scanId, started, ex.Message);
         }
 
         ScanResult Reject(Guid id, DateTimeOffset s, string error)
         {
-            progress.Report(new ScanProgress(ScanStage.Failed, null, error));
-            return new ScanResult { ScanId = id, StartedAt = s, FinishedAt = _clock.UtcNow, Outcome = ScanOutcome.Error, Error = error };
+            progress.Report(new ScanProgress(ScanStage.FailedOrCancelled, null, error));
+            return new ScanResult { ScanId = id, StartedAt = s, FinishedAt = _clock.UtcNow, Outcome = ScanOutcome.Failed, Error = error };
         }
     }
 }

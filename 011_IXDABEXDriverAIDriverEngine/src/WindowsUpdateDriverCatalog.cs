@@ -147,7 +147,7 @@ public sealed partial class WindowsUpdateDriverCatalog : IDriverCatalog
                 Signer = "Microsoft Windows Hardware Compatibility Publisher",
                 WhqlSigned = true,
                 RebootRequired = rebootRequired,
-                Validation = ValidationStatus.ValidatedRemote,
+                Validation = ValidationStatus.Validated,
                 Source = SourceName,
                 WindowsClassification = Try<bool>(() => update.BrowseOnly) ? "Optional" : "Important",
                 ExpectedBenefit = $"{title}{(wuCategory is null ? "" : $" · {wuCategory}")}",

@@ -32,13 +32,13 @@ public sealed class DiagnosticEngineTests
         Assert.Equal(Now, report.CreatedAt);
         Assert.Equal(3, report.Findings.Count);
         var device = report.Findings[0];
-        Assert.Equal(FindingKind.Verified, device.Kind);
+        Assert.Equal(FindingKind.Confirmed, device.Kind);
         Assert.Equal("CM_PROB_FAILED_START 10 en PCI\\VEN_8086&DEV_2723\\1", device.Evidence.Single().Description);
         Assert.Equal("El dispositivo no puede iniciarse.", device.ProbableCause);
         Assert.Equal(["pnp-restart-device", "drv-restore-backup"], device.SuggestedRepairIds);
         Assert.Equal(["wifi-restart-service"], report.Findings[1].SuggestedRepairIds);
         var drops = report.Findings[2];
-        Assert.Equal(FindingKind.RepetitivePattern, drops.Kind);
+        Assert.Equal(FindingKind.Warning, drops.Kind);
         Assert.Equal(3, drops.Evidence.Count);
         Assert.Equal(["net-flush-dns", "net-renew-ip", "wifi-restart-adapter"], drops.SuggestedRepairIds);
         // Every id the engine suggests is a procedure of the closed catalog.
@@ -101,7 +101,7 @@ public sealed class DiagnosticEngineTests
                 Event("Microsoft-Windows-UserPnp", 20001, Now.AddDays(-13), "Realtek Audio actualizado"),
             ],
         });
-        var change = Assert.Single(audio.Findings, f => f.Kind == FindingKind.Correlation);
+        var change = Assert.Single(audio.Findings, f => f.Kind == FindingKind.Hypothesis);
         Assert.Equal("Realtek Audio actualizado", Assert.Single(change.Evidence).Description);
         Assert.Equal(["audio-open-sound-settings", "drv-restore-backup"], change.SuggestedRepairIds);
     }

@@ -100,11 +100,11 @@ public sealed class CatalogAndScanTests : IDisposable
 
         var r = await Engine(new Inventory(true, Wifi, Mouse), local).ScanAsync(stages, new HashSet<string>(), true, default);
 
-        Assert.Equal(ScanOutcome.Outdated, r.Outcome);
+        Assert.Equal(ScanOutcome.CompletedWithWarnings, r.Outcome);
         Assert.Equal("Catálogo local con 3 paquetes", r.CatalogStatus);
         var wifi = Assert.Single(r.Items, i => i.Device == Wifi);
         Assert.Equal("ax210-23.60", wifi.BestCandidate!.Id);
-        Assert.Equal(CompatibilityClass.Compatible, wifi.Compatibility!.Classification);
+        Assert.Equal(CompatibilityClass.Recommended, wifi.Compatibility!.Classification);
         Assert.True(wifi.IsOutdated);
         var mouse = Assert.Single(r.Items, i => i.Device == Mouse);
         Assert.Null(mouse.BestCandidate);
@@ -119,13 +119,13 @@ public sealed class CatalogAndScanTests : IDisposable
         local.Load([Cloud("ax210-23.60", "23.60.0.10")]);
 
         var unsupported = await Engine(new Inventory(false, Wifi), local).ScanAsync(new Stages(), new HashSet<string>(), true, default);
-        Assert.Equal(ScanOutcome.Error, unsupported.Outcome);
+        Assert.Equal(ScanOutcome.Failed, unsupported.Outcome);
         Assert.Contains("Windows", unsupported.Error);
 
         var offline = await Engine(new Inventory(true, Wifi), new FailingCatalog()).ScanAsync(new Stages(), new HashSet<string>(), true, default);
         Assert.Equal("Catálogo no disponible: sin red", offline.CatalogStatus);
         Assert.Null(Assert.Single(offline.Items).BestCandidate);
-        Assert.Equal(ScanOutcome.Current, offline.Outcome);
+        Assert.Equal(ScanOutcome.CompletedClean, offline.Outcome);
 
         // An excluded device keeps its candidate but is not counted as outdated.
         var excluded = await Engine(new Inventory(true, Wifi), local).ScanAsync(new Stages(), new HashSet<string> { Wifi.InstanceId }, true, default);
@@ -133,7 +133,7 @@ public sealed class CatalogAndScanTests : IDisposable
         Assert.Equal(0, excluded.OutdatedCount);
 
         var broken = await Engine(new Inventory(true, Wifi, Mouse with { ProblemCode = 43 }), local).ScanAsync(new Stages(), new HashSet<string>(), true, default);
-        Assert.Equal(ScanOutcome.BlockedByPolicy, broken.Outcome);
+        Assert.Equal("CompletedWithRisks", broken.Outcome.ToString());
 
         using var cts = new CancellationTokenSource();
         cts.Cancel();

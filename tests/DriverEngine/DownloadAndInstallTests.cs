@@ -102,7 +102,7 @@ public sealed class DownloadAndInstallTests : IDisposable
     private static readonly DriverCandidate Candidate = new() { Id = "ax210-23.60", Version = "23.60.0.10", Source = "IXDABEX Driver Cloud" };
 
     private static readonly CompatibilityResult Compatible = new()
-    { CandidateId = Candidate.Id, DeviceInstanceId = Device.InstanceId, Classification = CompatibilityClass.Compatible };
+    { CandidateId = Candidate.Id, DeviceInstanceId = Device.InstanceId, Classification = CompatibilityClass.Recommended };
 
     private sealed class Probe(string? version) : IInstalledDriverProbe
     {

@@ -19,7 +19,7 @@ public sealed class HardwareTests
     [InlineData("Media", "Realtek High Definition Audio", @"HDAUDIO\FUNC_01&VEN_10EC", DeviceCategory.Audio)]
     [InlineData("Mouse", "Synaptics Pointing Device", @"ACPI\SYN1B7F", DeviceCategory.Touchpad)]
     [InlineData("System", "Intel(R) SMBus - 51A3", @"PCI\VEN_8086&DEV_51A3", DeviceCategory.Chipset)]
-    [InlineData("System", "ACPI Fixed Feature Button", @"ACPI\FixedButton", DeviceCategory.SystemDevice)]
+    [InlineData("System", "ACPI Fixed Feature Button", @"ACPI\FixedButton", DeviceCategory.System)]
     [InlineData("USB", "USB4 Host Router", @"PCI\VEN_8086&DEV_A73E", DeviceCategory.Thunderbolt)]
     [InlineData("Firmware", "System Firmware", @"UEFI\RES_{a1b2}", DeviceCategory.Firmware)]
     [InlineData(null, "USB Receiver", @"USB\VID_046D&PID_C52B", DeviceCategory.Usb)]
@@ -34,7 +34,7 @@ public sealed class HardwareTests
     public void Categorizer_with_no_ids_and_display_names()
     {
         Assert.Equal(DeviceCategory.Unknown, DeviceCategorizer.Categorize(null, null, []));
-        Assert.Equal("Wi-Fi", DeviceCategorizer.DisplayName(DeviceCategory.NetworkWifi));
+        Assert.Equal("Wi-Fi", DeviceCategorizer.DisplayName(DeviceCategory.WiFi));
         Assert.Equal("Memoria RAM", DeviceCategorizer.DisplayName(DeviceCategory.Memory));
         Assert.Equal("Otro", DeviceCategorizer.DisplayName(DeviceCategory.Unknown));
     }

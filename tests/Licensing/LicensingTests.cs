@@ -235,11 +235,11 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public void Desktop_feature_names_follow_the_plans()
     {
-        var free = new LicenseStatus(LicenseState.None, Plans.Get(PlanCode.Free), null, "");
+        var free = new LicenseStatus(LicenseState.Free, Plans.Get(PlanCode.Free), null, "");
         var pro = new LicenseStatus(LicenseState.Active, Plans.Get(PlanCode.Pro), null, "");
-        Assert.False(free.Has(Feature.PreventiveMaintenance));
-        Assert.True(pro.Has(Feature.PreventiveMaintenance));
-        Assert.False(pro.Has(Feature.TechnicianView));
-        Assert.Equal("PRO", Plans.CheapestWith(Feature.GamingMode).Name.Replace("IXDABEX DRIVER ", ""));
+        Assert.False(free.Has(Feature.AdvancedDiagnostics));
+        Assert.True(pro.Has(Feature.AdvancedDiagnostics));
+        Assert.False(pro.Has(Feature.TechnicianTools));
+        Assert.Equal("PRO", Plans.CheapestWith(Feature.GamingAi).Name.Replace("IXDABEX DRIVER ", ""));
     }
 }

@@ -18,7 +18,7 @@ public sealed class NeuralCoreTests
 
     [Theory]
     [InlineData(false, AssistantStatus.NotConfigured)]
-    [InlineData(true, AssistantStatus.Ready)]
+    [InlineData(true, AssistantStatus.Available)]
     public async Task Without_a_consented_endpoint_the_local_rules_answer(bool withEndpoint, AssistantStatus status)
     {
         var handler = new ScriptedHandler((HttpStatusCode.OK, "{}"));
@@ -51,7 +51,7 @@ public sealed class NeuralCoreTests
         Assert.Equal("Reinicia el adaptador Wi-Fi.", reply.Text);
         Assert.Equal(AgentKind.NeuralDoctor, reply.Agent);
         Assert.False(reply.FromLocalEngine);
-        Assert.Equal(AssistantStatus.Ready, core.Status);
+        Assert.Equal(AssistantStatus.Available, core.Status);
         Assert.Equal(2, handler.Bodies.Count);
 
         var first = handler.Bodies[0];
@@ -137,6 +137,20 @@ public sealed class NeuralCoreTests
 
         Assert.Equal(error, JsonNode.Parse(output)!["error"]!.GetValue<string>());
         Assert.Empty(_data.Diagnosed);
+    }
+
+    [Fact]
+    public async Task The_inventory_tool_filters_by_the_category_names_that_its_description_offers()
+    {
+        _data.Devices.Add(new DeviceInfo { InstanceId = "HDAUDIO\\1", Name = "Realtek Audio", Category = DeviceCategory.Audio });
+        _data.Devices.Add(new DeviceInfo { InstanceId = "PCI\\WIFI", Name = "Intel Wi-Fi 6E", Category = DeviceCategory.WiFi });
+        var dispatcher = new NeuralToolDispatcher(_data, _gate);
+
+        var output = await dispatcher.DispatchAsync(new FunctionCall("c", "get_hardware_inventory", """{"category":"Audio"}"""), ["get_hardware_inventory"], default);
+
+        var device = Assert.Single(JsonNode.Parse(output)!.AsArray());
+        Assert.Equal(("Realtek Audio", "Audio"), (device!["name"]!.GetValue<string>(), device["cls"]!.GetValue<string>()));
+        Assert.Equal("WiFi", DeviceCategory.WiFi.ToString());
     }
 
     [Fact]

@@ -39,12 +39,12 @@ public sealed class CompatibilityGuardTests
     public void Good_candidate_is_compatible_and_wrong_architecture_is_blocked()
     {
         var good = Evaluate(Good);
-        Assert.Equal(CompatibilityClass.Compatible, good.Classification);
+        Assert.Equal(CompatibilityClass.Recommended, good.Classification);
         Assert.True(good.IsNewerThanInstalled);
         Assert.Equal(1, good.MatchRank);
 
         var blocked = Evaluate(Good with { Architectures = ["arm64"] });
-        Assert.Equal(CompatibilityClass.Incompatible, blocked.Classification);
+        Assert.Equal(CompatibilityClass.Blocked, blocked.Classification);
         Assert.Contains(blocked.Checks, k => k.Name == "Arquitectura" && k.Outcome == CompatibilityClass.Blocked);
     }
 
@@ -54,33 +54,33 @@ public sealed class CompatibilityGuardTests
         var wu = Good with
         {
             Id = "wu:1", Source = "Windows Update", DownloadUrl = null, Sha256 = null,
-            Validation = ValidationStatus.ValidatedRemote,
+            Validation = ValidationStatus.Validated,
         };
         var r = Evaluate(wu, backup: false);
-        Assert.Equal(CompatibilityClass.Compatible, r.Classification);
-        Assert.Contains(r.Checks, k => k.Name == "Validación" && k.Outcome == CompatibilityClass.Compatible);
+        Assert.Equal(CompatibilityClass.Recommended, r.Classification);
+        Assert.Contains(r.Checks, k => k.Name == "Validación" && k.Outcome == CompatibilityClass.Recommended);
     }
 
     [Theory]
-    [InlineData("compatible-id-only", CompatibilityClass.Genericizable)]
-    [InlineData("no-hash", CompatibilityClass.AdministrativeReview)]
-    [InlineData("http-url", CompatibilityClass.Incompatible)]
-    [InlineData("unknown-source", CompatibilityClass.Incompatible)]
-    [InlineData("unsigned", CompatibilityClass.Incompatible)]
-    [InlineData("other-signer", CompatibilityClass.Genericizable)]
-    [InlineData("not-newer", CompatibilityClass.EligibleWithCaution)]
-    [InlineData("build-window", CompatibilityClass.Incompatible)]
-    [InlineData("other-class", CompatibilityClass.Incompatible)]
-    [InlineData("oem-only-other", CompatibilityClass.Incompatible)]
-    [InlineData("manual-only", CompatibilityClass.Genericizable)]
-    [InlineData("confirmed-high-issue", CompatibilityClass.Incompatible)]
-    [InlineData("unconfirmed-high-issue", CompatibilityClass.Genericizable)]
-    [InlineData("low-issue", CompatibilityClass.EligibleWithCaution)]
-    [InlineData("issue-other-hardware", CompatibilityClass.Compatible)]
-    [InlineData("pending", CompatibilityClass.AdministrativeReview)]
-    [InlineData("rejected", CompatibilityClass.Incompatible)]
-    [InlineData("optional-classification", CompatibilityClass.EligibleWithCaution)]
-    [InlineData("no-backup", CompatibilityClass.Genericizable)]
+    [InlineData("compatible-id-only", CompatibilityClass.Caution)]
+    [InlineData("no-hash", CompatibilityClass.Unverified)]
+    [InlineData("http-url", CompatibilityClass.Blocked)]
+    [InlineData("unknown-source", CompatibilityClass.Blocked)]
+    [InlineData("unsigned", CompatibilityClass.Blocked)]
+    [InlineData("other-signer", CompatibilityClass.Caution)]
+    [InlineData("not-newer", CompatibilityClass.Optional)]
+    [InlineData("build-window", CompatibilityClass.Blocked)]
+    [InlineData("other-class", CompatibilityClass.Blocked)]
+    [InlineData("oem-only-other", CompatibilityClass.Blocked)]
+    [InlineData("manual-only", CompatibilityClass.Caution)]
+    [InlineData("confirmed-high-issue", CompatibilityClass.Blocked)]
+    [InlineData("unconfirmed-high-issue", CompatibilityClass.Caution)]
+    [InlineData("low-issue", CompatibilityClass.Optional)]
+    [InlineData("issue-other-hardware", CompatibilityClass.Recommended)]
+    [InlineData("pending", CompatibilityClass.Unverified)]
+    [InlineData("rejected", CompatibilityClass.Blocked)]
+    [InlineData("optional-classification", CompatibilityClass.Optional)]
+    [InlineData("no-backup", CompatibilityClass.Caution)]
     public void Each_rule_sets_the_verdict(string rule, CompatibilityClass expected)
     {
         KnownIssue Issue(ProblemSeverity s, bool confirmed, params string[] hw) => new("K1", "Pantalla azul", s, confirmed, hw);
@@ -112,7 +112,7 @@ public sealed class CompatibilityGuardTests
     }
 
     [Theory]
-    [InlineData(CompatibilityClass.Compatible, CompatibilityClass.Blocked, CompatibilityClass.Blocked)]
+    [InlineData(CompatibilityClass.Recommended, CompatibilityClass.Blocked, CompatibilityClass.Blocked)]
     [InlineData(CompatibilityClass.Caution, CompatibilityClass.Recommended, CompatibilityClass.Caution)]
     [InlineData(CompatibilityClass.Unverified, CompatibilityClass.Unverified, CompatibilityClass.Unverified)]
     public void Ai_advice_only_restricts(CompatibilityClass deterministic, CompatibilityClass ai, CompatibilityClass expected)

@@ -158,7 +158,7 @@ public sealed class SecurityToolsTests : IDisposable
         Assert.Throws<ArgumentException>(() => store.Exists("../settings"));
         if (OperatingSystem.IsWindows())
         {
-            Assert.Equal(SignatureState.NotSigned, SignatureVerifier.Verify(file).State);
+            Assert.Equal(SignatureState.Unsigned, SignatureVerifier.Verify(file).State);
             store.Set("openai-api-key", "sk-test");
             Assert.NotEqual("sk-test"u8.ToArray(), File.ReadAllBytes(Directory.GetFiles(Path.Combine(_dir, "secrets")).Single()));
             Assert.Equal("sk-test", store.Get("openai-api-key"));

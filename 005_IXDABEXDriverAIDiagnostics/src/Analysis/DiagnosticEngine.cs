@@ -29,8 +29,8 @@ public static class DiagnosticEngine
         {
             case DiagnosticTopic.Audio: Audio(ctx, findings, false); break;
             case DiagnosticTopic.Microphone: Audio(ctx, findings, true); break;
-            case DiagnosticTopic.WiFi: Network(ctx, findings, DeviceCategory.NetworkWifi); break;
-            case DiagnosticTopic.Ethernet: Network(ctx, findings, DeviceCategory.NetworkEthernet); break;
+            case DiagnosticTopic.WiFi: Network(ctx, findings, DeviceCategory.WiFi); break;
+            case DiagnosticTopic.Ethernet: Network(ctx, findings, DeviceCategory.Ethernet); break;
             case DiagnosticTopic.Bluetooth: Simple(ctx, findings, DeviceCategory.Bluetooth, "Bluetooth", new[] { "bthserv" }, new[] { "bt-restart-service", "bt-restart-adapter" }); break;
             case DiagnosticTopic.Usb: Simple(ctx, findings, DeviceCategory.Usb, "USB", Array.Empty<string>(), new[] { "usb-scan-hardware", "usb-restart-controller" }); break;
             case DiagnosticTopic.Graphics: Graphics(ctx, findings); break;
@@ -51,7 +51,7 @@ public static class DiagnosticEngine
             findings.Add(new DiagnosticFinding
             {
                 Problem = "No se encontraron evidencias de fallo en los datos disponibles.",
-                Kind = FindingKind.RepetitivePattern, Confidence = ConfidenceLevel.Low,
+                Kind = FindingKind.Warning, Confidence = ConfidenceLevel.Low,
                 ConfidenceRationale = "La ausencia de evidencia no demuestra que no exista un problema.",
                 MissingData = new[] { "Descripción detallada del síntoma", "Momento exacto en que comenzó" },
                 Recommendations = new[] { "Reproduce el problema y vuelve a ejecutar el diagnóstico para capturar eventos recientes." },
@@ -76,7 +76,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Se registraron {whea.Count} eventos WHEA (errores de hardware notificados por el firmware/CPU).",
-                Kind = FindingKind.Verified,
+                Kind = FindingKind.Confirmed,
                 Evidence = whea.Take(5).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.High, ConfidenceRationale = "Eventos registrados por Windows.",
                 Risk = RiskLevel.High,
@@ -106,7 +106,7 @@ public static class DiagnosticEngine
         return new DiagnosticFinding
         {
             Problem = $"{d.Name}: {PnpProblemCodes.Describe(d.ProblemCode)}",
-            Kind = FindingKind.Verified,
+            Kind = FindingKind.Confirmed,
             Evidence = new[] { new Evidence("Administrador de configuración (CM_PROB)", $"{info.Name ?? "Código"} {d.ProblemCode} en {d.InstanceId}") },
             ProbableCause = info.Explanation,
             Confidence = ConfidenceLevel.High,
@@ -129,7 +129,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = "Windows no muestra dispositivos de audio presentes.",
-                Kind = FindingKind.Verified, Confidence = ConfidenceLevel.High,
+                Kind = FindingKind.Confirmed, Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Inventario PnP sin dispositivos de las clases MEDIA/AudioEndpoint.",
                 ProbableCause = "Controlador de audio ausente o dispositivo deshabilitado en BIOS.",
                 AlternativeHypotheses = new[] { "Dispositivo USB/Bluetooth desconectado", "Controlador eliminado por una actualización" },
@@ -145,7 +145,7 @@ public static class DiagnosticEngine
                 f.Add(new DiagnosticFinding
                 {
                     Problem = $"El servicio {svc} no está en ejecución ({st}).",
-                    Kind = FindingKind.Verified, Confidence = ConfidenceLevel.High,
+                    Kind = FindingKind.Confirmed, Confidence = ConfidenceLevel.High,
                     ConfidenceRationale = "Estado leído del Administrador de control de servicios.",
                     Evidence = new[] { new Evidence("Servicios", $"{svc} = {st}") },
                     ProbableCause = "Sin este servicio Windows no reproduce audio.",
@@ -170,7 +170,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = "Hubo cambios recientes en controladores o actualizaciones relacionados con audio.",
-                Kind = FindingKind.Correlation,
+                Kind = FindingKind.Hypothesis,
                 Evidence = changed.Take(5).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.Medium,
                 ConfidenceRationale = "Coincidencia temporal entre el cambio y el síntoma: es una correlación, no prueba causalidad.",
@@ -187,14 +187,14 @@ public static class DiagnosticEngine
     private static void Network(DiagnosticContext ctx, List<DiagnosticFinding> f, DeviceCategory cat)
     {
         // Every category other than NetworkWifi is labelled Ethernet.
-        var name = cat == DeviceCategory.NetworkWifi ? "Wi-Fi" : "Ethernet";
+        var name = cat == DeviceCategory.WiFi ? "Wi-Fi" : "Ethernet";
         // Unlike the audio check, only adapters still present are counted here.
         var devices = ctx.Devices.Where(d => d.Category == cat && d.Present).ToList();
         if (ctx.DevicesKnown && devices.Count == 0)
             f.Add(new DiagnosticFinding
             {
                 Problem = $"No se detecta ningún adaptador {name} presente.",
-                Kind = FindingKind.Verified, Confidence = ConfidenceLevel.High,
+                Kind = FindingKind.Confirmed, Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Inventario PnP sin adaptadores físicos de esta clase.",
                 Recommendations = new[] { "Comprobar interruptor físico/modo avión", "Buscar cambios de hardware" },
                 SuggestedRepairIds = new[] { "pnp-scan-hardware", "net-open-status" }, Risk = RiskLevel.Low,
@@ -202,23 +202,23 @@ public static class DiagnosticEngine
         foreach (var d in devices.Where(d => d.HasProblem)) f.Add(DeviceProblem(d));
         // Wi-Fi checks WlanSvc and Ethernet checks Dhcp. The repair id chosen below follows the
         // same split.
-        var svcName = cat == DeviceCategory.NetworkWifi ? "WlanSvc" : "Dhcp";
+        var svcName = cat == DeviceCategory.WiFi ? "WlanSvc" : "Dhcp";
         if (ctx.Services.TryGetValue(svcName, out var st) && st != null && st != "Running")
             f.Add(new DiagnosticFinding
             {
                 Problem = $"El servicio {svcName} no está en ejecución ({st}).",
-                Kind = FindingKind.Verified, Confidence = ConfidenceLevel.High,
+                Kind = FindingKind.Confirmed, Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Estado leído del Administrador de control de servicios.",
-                SuggestedRepairIds = new[] { cat == DeviceCategory.NetworkWifi ? "wifi-restart-service" : "dhcp-restart-service" },
+                SuggestedRepairIds = new[] { cat == DeviceCategory.WiFi ? "wifi-restart-service" : "dhcp-restart-service" },
                 Recommendations = new[] { "Reiniciar el servicio" }, Risk = RiskLevel.Low,
             });
         // For Wi-Fi, this matches the WLAN-AutoConfig events with the listed ids or any provider
         // starting with Netwtw. For Ethernet, it matches only the two exact provider names with
         // ids 27 or 32.
-        var drops = ctx.Events.Where(e => cat == DeviceCategory.NetworkWifi
+        var drops = ctx.Events.Where(e => cat == DeviceCategory.WiFi
             ? (e.Provider.Contains("WLAN-AutoConfig", StringComparison.OrdinalIgnoreCase) && e.EventId is 8003 or 11004 or 11005)
               || e.Provider.StartsWith("Netwtw", StringComparison.OrdinalIgnoreCase)
-            : cat == DeviceCategory.NetworkEthernet
+            : cat == DeviceCategory.Ethernet
               && e.Provider is "e1dexpress" or "rt640x64" && e.EventId is 27 or 32).ToList();
         // One or two drops are not reported. At least three matching events are needed before they
         // count as a repetitive pattern.
@@ -226,7 +226,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Se registraron {drops.Count} desconexiones o reinicios del adaptador {name} en el periodo analizado.",
-                Kind = FindingKind.RepetitivePattern,
+                Kind = FindingKind.Warning,
                 Evidence = drops.Take(6).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.Medium,
                 ConfidenceRationale = "Eventos repetitivos registrados por el controlador/servicio.",
@@ -235,7 +235,7 @@ public static class DiagnosticEngine
                 MissingData = new[] { "Intensidad de señal", "Si ocurre en otras redes" },
                 Recommendations = new[] { "Renovar configuración IP y DNS", "Revisar opciones de energía del adaptador", "Comparar con otra red" },
                 SuggestedRepairIds = new[] { "net-flush-dns", "net-renew-ip",
-                    cat == DeviceCategory.NetworkWifi ? "wifi-restart-adapter" : "eth-restart-adapter" },
+                    cat == DeviceCategory.WiFi ? "wifi-restart-adapter" : "eth-restart-adapter" },
                 Risk = RiskLevel.Low, PostCheck = "Supervisar 24 h sin nuevos eventos de desconexión.",
             });
     }
@@ -252,7 +252,7 @@ public static class DiagnosticEngine
                 f.Add(new DiagnosticFinding
                 {
                     Problem = $"El servicio {svc} ({label}) no está en ejecución ({st}).",
-                    Kind = FindingKind.Verified, Confidence = ConfidenceLevel.High,
+                    Kind = FindingKind.Confirmed, Confidence = ConfidenceLevel.High,
                     ConfidenceRationale = "Estado leído del Administrador de control de servicios.",
                     SuggestedRepairIds = repairs, Risk = RiskLevel.Low,
                 });
@@ -267,7 +267,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Eventos de error de {label} registrados recientemente ({related.Count}).",
-                Kind = FindingKind.RepetitivePattern, Evidence = related.Take(5).Select(Ev).ToList(),
+                Kind = FindingKind.Warning, Evidence = related.Take(5).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.Medium, ConfidenceRationale = "Eventos del sistema asociados al subsistema.",
                 SuggestedRepairIds = repairs, Risk = RiskLevel.Low,
                 AlternativeHypotheses = new[] { "Dispositivo/cable defectuoso", "Gestión de energía del puerto" },
@@ -277,7 +277,7 @@ public static class DiagnosticEngine
     // ---------------------------------------------------------- gpu -----
     private static void Graphics(DiagnosticContext ctx, List<DiagnosticFinding> f)
     {
-        foreach (var d in ctx.Devices.Where(d => d.Category == DeviceCategory.Graphics && d.HasProblem))
+        foreach (var d in ctx.Devices.Where(d => d.Category == DeviceCategory.Gpu && d.HasProblem))
             f.Add(DeviceProblem(d));
         // Provider names are matched exactly and case-sensitively here, unlike the Contains
         // matches in the other topics.
@@ -290,7 +290,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"El controlador gráfico dejó de responder y se recuperó {tdr.Count} veces (TDR).",
-                Kind = FindingKind.Verified, Evidence = tdr.Take(6).Select(Ev).ToList(),
+                Kind = FindingKind.Confirmed, Evidence = tdr.Take(6).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Eventos de recuperación del controlador registrados por Windows.",
                 ProbableCause = "Inestabilidad del controlador gráfico o de la GPU.",
@@ -315,7 +315,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Windows registró {bug.Count} comprobaciones de errores (pantallas azules).",
-                Kind = FindingKind.Verified, Evidence = bug.Take(5).Select(Ev).ToList(),
+                Kind = FindingKind.Confirmed, Evidence = bug.Take(5).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Eventos BugCheck registrados por Windows.",
                 ProbableCause = null, // depende del volcado
@@ -330,7 +330,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"El sistema se reinició sin apagarse correctamente {power.Count} veces (Kernel-Power 41).",
-                Kind = FindingKind.RepetitivePattern, Evidence = power.Take(5).Select(Ev).ToList(),
+                Kind = FindingKind.Warning, Evidence = power.Take(5).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.Medium,
                 ConfidenceRationale = "Kernel-Power 41 indica apagado inesperado pero no su causa.",
                 AlternativeHypotheses = new[] { "Corte de energía", "Pantalla azul sin volcado", "Fuente de alimentación", "Apagado forzado por el usuario" },
@@ -355,7 +355,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Errores de almacenamiento registrados ({errs.Count}).",
-                Kind = FindingKind.Verified, Evidence = errs.Take(6).Select(Ev).ToList(),
+                Kind = FindingKind.Confirmed, Evidence = errs.Take(6).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.High,
                 ConfidenceRationale = "Eventos de disco/sistema de archivos registrados por Windows.",
                 ProbableCause = "Errores de E/S en el dispositivo de almacenamiento.",
@@ -365,7 +365,7 @@ public static class DiagnosticEngine
             });
         // Device problems are added after the event finding, so event-based storage errors come
         // first in the report.
-        foreach (var d in ctx.Devices.Where(d => d.Category is DeviceCategory.Disk or DeviceCategory.Storage or DeviceCategory.Nvme or DeviceCategory.SataAhci && d.HasProblem))
+        foreach (var d in ctx.Devices.Where(d => d.Category is DeviceCategory.Storage or DeviceCategory.Nvme && d.HasProblem))
             f.Add(DeviceProblem(d));
     }
 
@@ -382,7 +382,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Eventos de energía/suspensión registrados ({ev.Count}).",
-                Kind = FindingKind.RepetitivePattern, Evidence = ev.Take(6).Select(Ev).ToList(),
+                Kind = FindingKind.Warning, Evidence = ev.Take(6).Select(Ev).ToList(),
                 Confidence = ConfidenceLevel.Medium,
                 ConfidenceRationale = "Eventos del kernel de energía.",
                 AlternativeHypotheses = new[] { "Dispositivo que impide la suspensión", "Controlador de chipset/ACPI", "Configuración del plan de energía" },
@@ -400,7 +400,7 @@ public static class DiagnosticEngine
             f.Add(new DiagnosticFinding
             {
                 Problem = $"Servicio {svc} en estado {st}.",
-                Kind = FindingKind.RepetitivePattern,
+                Kind = FindingKind.Warning,
                 Confidence = ConfidenceLevel.Medium,
                 ConfidenceRationale = "Algunos servicios se inician bajo demanda; detenido no siempre es un error.",
                 Risk = RiskLevel.Low, SuggestedRepairIds = RepairCatalogIds.ForService(svc),

@@ -14,6 +14,4 @@ public enum DiagnosticTopic
 {
     General, Audio, Microphone, WiFi, Ethernet, Bluetooth, Usb, Graphics,
     BlueScreen, Storage, Battery, Sleep, Services, DriverConflicts, WindowsUpdate, CpuInstability, Other,
-    Wifi = WiFi, Stability = BlueScreen, SystemCrash = BlueScreen, SuspendResume = Sleep,
-    ConfigurationAndErrors = General,
 }

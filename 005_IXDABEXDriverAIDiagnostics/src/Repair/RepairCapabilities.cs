@@ -31,5 +31,4 @@ public enum RepairOpKind
     RestartService, StartService, RestartDevice, DisableDevice, EnableDevice, ScanHardwareChanges,
     FlushDns, ReleaseRenewIp, ResetWinsock, ResetTcpIp, ClearPrintQueue, RunSfc, RunDismRestoreHealth,
     SetPowerPlan, OpenSettings, RestoreDriverBackup, CreateRestorePoint, ResyncTime, BackupAllDrivers, GuidanceOnly,
-    OpenSettingsUri = OpenSettings, OpenSettingsPage = OpenSettings, Informational = GuidanceOnly,
 }

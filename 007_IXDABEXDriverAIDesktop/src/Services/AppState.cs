@@ -34,13 +34,13 @@ public sealed partial class AppState : ObservableObject
     /// is assigned.
     /// </summary>
     [ObservableProperty]
-    private HealthReport _health = new(null, HealthState.Unknown, false, Array.Empty<HealthComponent>());
+    private HealthReport _health = new(null, HealthState.NotAnalyzed, false, Array.Empty<HealthComponent>());
 
     [ObservableProperty]
     private LicenseStatus? _license;
 
     [ObservableProperty]
-    private AssistantStatus _assistantStatus = AssistantStatus.ConfiguredNoKey;
+    private AssistantStatus _assistantStatus = AssistantStatus.NotConfigured;
 
     [ObservableProperty]
     private bool? _serviceAvailable;
@@ -49,7 +49,7 @@ public sealed partial class AppState : ObservableObject
     private bool _isScanning;
 
     [ObservableProperty]
-    private ScanStage _scanStage = ScanStage.Idle;
+    private ScanStage _scanStage = ScanStage.WaitingForAnalysis;
 
     [ObservableProperty]
     private double? _scanPercent;

@@ -71,5 +71,5 @@ public sealed class AssistantConfigProvider
     /// ConfiguredNoKey also covers a bad or non-https URL, not only a missing key.
     /// </summary>
     public AssistantStatus ConfiguredStatus()
-        => Get().Endpoint is null ? AssistantStatus.ConfiguredNoKey : AssistantStatus.Ready;
+        => Get().Endpoint is null ? AssistantStatus.NotConfigured : AssistantStatus.Available;
 }

@@ -69,12 +69,12 @@ public sealed class DesktopNeuralDataSource : INeuralDataSource
         { devicesKnown = false; }
 
         // Fallos del sistema: 30 días de eventos; resto de temas: 7 días.
-        var window = topic == DiagnosticTopic.SystemCrash ? TimeSpan.FromDays(30) : TimeSpan.FromDays(7);
-        // Capped at 400 entries. For SystemCrash, up to 100 more are appended below, so the list
+        var window = topic == DiagnosticTopic.BlueScreen ? TimeSpan.FromDays(30) : TimeSpan.FromDays(7);
+        // Capped at 400 entries. For BlueScreen, up to 100 more are appended below, so the list
         // can hold up to 500.
         var recent = await GetEventsAsync(window, 400, ct);
         // Para fallos del sistema se añaden eventos críticos de todo el registro.
-        IReadOnlyList<SystemEvent> critical = topic == DiagnosticTopic.SystemCrash
+        IReadOnlyList<SystemEvent> critical = topic == DiagnosticTopic.BlueScreen
             ? _events.ReadRecent(window, 100, new[] { "BugCheck", "Microsoft-Windows-WER-SystemErrorReporting", "Microsoft-Windows-Kernel-Power" }, maxLevel: 4)
             : Array.Empty<SystemEvent>();
         // The count is reported only on Windows. Elsewhere it is null rather than zero.

@@ -23,7 +23,7 @@ public sealed class DialogService : IUserApprovalGate
     }
 
     public bool Confirm(string title, string description, IReadOnlyList<string>? effects = null,
-                        RiskLevel risk = RiskLevel.Bajo, bool requiresAdmin = false)
+                        RiskLevel risk = RiskLevel.Low, bool requiresAdmin = false)
         => Confirm(new ApprovalRequest(title, description, risk, effects ?? Array.Empty<string>(), requiresAdmin));
 
     public void Info(string title, string text)

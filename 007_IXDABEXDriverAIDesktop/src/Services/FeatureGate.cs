@@ -16,22 +16,22 @@ public sealed class FeatureGate
     /// <summary>Función que exige cada zona. null = pública para todos.</summary>
     public static Feature? RequiredFor(Route r) => r switch
     {
-        Route.AiOptimization => Feature.AiPredictive,    // IA avanzada analiza resultados: solo planes de pago
-        Route.Gaming => Feature.GamingMode,
-        Route.Automation => Feature.AiSmartUpdate,
-        Route.Diagnostics => Feature.PreventiveMaintenance,
-        Route.Repair => Feature.PreventiveMaintenance,   // reparación: app completa, no FREE
-        Route.Offline => Feature.OfflinePack,
-        Route.DownloadCenter => Feature.OfflinePack,       // descarga verificada, no FREE
-        Route.Security => Feature.PreventiveMaintenance,
-        Route.Technician => Feature.TechnicianView,
-        Route.MyDevices => Feature.MultiDevice,
+        Route.AiOptimization => Feature.FullAi,    // IA avanzada analiza resultados: solo planes de pago
+        Route.Gaming => Feature.GamingAi,
+        Route.Automation => Feature.SupervisedAutomation,
+        Route.Diagnostics => Feature.AdvancedDiagnostics,
+        Route.Repair => Feature.AdvancedDiagnostics,   // reparación: app completa, no FREE
+        Route.Offline => Feature.OfflinePackages,
+        Route.DownloadCenter => Feature.OfflinePackages,       // descarga verificada, no FREE
+        Route.Security => Feature.AdvancedDiagnostics,
+        Route.Technician => Feature.TechnicianTools,
+        Route.MyDevices => Feature.MultiPc,
         _ => null,
     };
 
     /// <summary>Licencia que manda la app. Sin paquete local y sin licencia firmada: FREE.</summary>
     public LicenseStatus License => _state.License
-        ?? new LicenseStatus(LicenseState.None, Plans.Get(PlanCode.Free), null, "Sin licencia: plan IXDABEX DRIVER FREE.");
+        ?? new LicenseStatus(LicenseState.Free, Plans.Get(PlanCode.Free), null, "Sin licencia: plan IXDABEX DRIVER FREE.");
 
     /// <summary>
     /// Paid means an Active state on a non-Free plan. An active FREE licence, or a paid plan that
@@ -56,7 +56,7 @@ public sealed class FeatureGate
     /// <summary>Beneficios a mostrar en el cuadro de upgrade de una función.</summary>
     public static IReadOnlyList<string> Benefits(Feature f) => f switch
     {
-        Feature.OneClickUpdate => new[]
+        Feature.MultiUpdate => new[]
         {
             "Lleva el estado de tus drivers al 100 % (IXDABEX DRIVER FREE arregla hasta el 70 %)",
             "Análisis e instalaciones a máxima velocidad (IXDABEX DRIVER FREE trabaja en modo estándar)",
@@ -65,13 +65,13 @@ public sealed class FeatureGate
             "Respaldo previo automático de cada controlador",
             "Cola de instalación con verificación de cada dispositivo",
         },
-        Feature.AiSmartUpdate => new[]
+        Feature.SupervisedAutomation => new[]
         {
             "Actualización inteligente con IA: la IA prioriza qué instalar y cuándo",
             "Autopilot con análisis programados y ventana de mantenimiento",
             "Actualización silenciosa en segundo plano (con tu consentimiento)",
         },
-        Feature.PreventiveMaintenance => new[]
+        Feature.AdvancedDiagnostics => new[]
         {
             "Diagnóstico IA de audio, Wi-Fi, Bluetooth, USB, gráficos, discos y pantallas azules",
             "Lectura de eventos de Windows y volcados de memoria (minidumps)",
@@ -80,32 +80,32 @@ public sealed class FeatureGate
             "Centro de reparación con 65 reparaciones seguras",
             "Firmas de drivers: auditoría de drivers sin firma",
         },
-        Feature.AiPredictive => new[]
+        Feature.FullAi => new[]
         {
             "IA predictiva: detecta regresiones tras cambios de drivers",
             "Correlación de errores repetitivos",
             "Asistente IA completo con 500 mensajes al mes en la nube",
         },
-        Feature.GamingMode => new[]
+        Feature.GamingAi => new[]
         {
             "Drivers de gráficos NVIDIA, AMD e Intel al día para jugar",
             "Modo Gaming reversible desde el panel de control",
             "Comprueba qué driver de gráficos te da problemas en juegos",
         },
-        Feature.OfflinePack => new[]
+        Feature.OfflinePackages => new[]
         {
             "Prepara paquetes de drivers verificados para equipos sin Internet",
             "Inventario exportable por USB",
             "Validación SHA-256 de cada paquete",
         },
-        Feature.History => new[] { "Exporta informes del estado de tus drivers y dispositivos" },
-        Feature.TechnicianView => new[]
+        Feature.Reports => new[] { "Exporta informes del estado de tus drivers y dispositivos" },
+        Feature.TechnicianTools => new[]
         {
             "Datos técnicos completos de cada dispositivo",
             "Herramientas PnPUtil y exportación CSV",
             "Hasta 25 equipos (plan IXDABEX DRIVER TECHNICIAN)",
         },
-        Feature.MultiDevice => new[]
+        Feature.MultiPc => new[]
         {
             "Gestiona varios equipos desde tu cuenta IXDABEX",
             "IXDABEX DRIVER FAMILY: hasta 5 equipos · IXDABEX DRIVER TECHNICIAN: hasta 25",

@@ -39,7 +39,7 @@ public sealed partial class FixService : ObservableObject
     }
 
     /// <summary>¿Esta maquina tiene IXDABEX DRIVER PRO? (modulo Premium activo)</summary>
-    public bool IsPro => _gate.Has(Feature.PremiumTuning);
+    public bool IsPro => _gate.Has(Feature.MultiUpdate);
 
     /// <summary>
     /// Uses the local date, so the free quota resets at local midnight.
@@ -71,7 +71,7 @@ public sealed partial class FixService : ObservableObject
             if (d.Device.IsMissingDriver) inputs = inputs with { MissingDrivers = Dec(inputs.MissingDrivers) };
             else if (d.Device.ProblemCode is 12 or 15 or 16) inputs = inputs with { Conflicts = Dec(inputs.Conflicts) };
             else if (d.Device.HasProblem) inputs = inputs with { DevicesWithErrors = Dec(inputs.DevicesWithErrors) };
-            else if (d.IsOutdated && d.Compatibility?.Classification == CompatibilityClass.Compatible) inputs = inputs with { OutdatedRecommended = Dec(inputs.OutdatedRecommended) };
+            else if (d.IsOutdated && d.Compatibility?.Classification == CompatibilityClass.Recommended) inputs = inputs with { OutdatedRecommended = Dec(inputs.OutdatedRecommended) };
             else continue;
             inputs = inputs with { DevicesWithIssues = Dec(inputs.DevicesWithIssues) };
         }
@@ -134,7 +134,7 @@ public sealed partial class FixService : ObservableObject
     }
 
     public IReadOnlyList<DriverScanItem> OutdatedDrivers => Items
-        .Where(i => i.IsOutdated && i.Compatibility?.Classification == CompatibilityClass.Compatible).ToList();
+        .Where(i => i.IsOutdated && i.Compatibility?.Classification == CompatibilityClass.Recommended).ToList();
 
     /// <summary>Dispositivos con error, más los que no tienen driver.</summary>
     public IReadOnlyList<DriverScanItem> BrokenDevices => Items
@@ -184,7 +184,7 @@ public sealed partial class FixService : ObservableObject
         var notes = new List<string>();
         targets = LimitForFree(targets.ToList(), notes);
         // Everything was trimmed, so the first note becomes the reason shown with the PRO prompt.
-        if (targets.Count == 0) { _nav.RequireFeature(Feature.PremiumTuning, notes.FirstOrDefault() ?? "Seguir actualizando drivers"); return; }
+        if (targets.Count == 0) { _nav.RequireFeature(Feature.MultiUpdate, notes.FirstOrDefault() ?? "Seguir actualizando drivers"); return; }
         // BestCandidate is non-null here because CanInstallDirect required it.
         var effects = targets.Select(t => $"{t.Device.Name}: {t.Device.Driver?.Version ?? "sin driver"} → {t.BestCandidate!.Version} ({t.BestCandidate.Source})").ToList();
         effects.Add("Los drivers vienen de Microsoft, con firma verificada. Windows pedirá permiso de administrador.");
@@ -211,7 +211,7 @@ public sealed partial class FixService : ObservableObject
     {
         // The feature gate is checked before emptiness, so free users see the PRO prompt even with
         // no ghosts.
-        if (!_nav.RequireFeature(Feature.DeviceRepair, "Limpiar dispositivos fantasma")) return Task.CompletedTask;
+        if (!_nav.RequireFeature(Feature.AdvancedDiagnostics, "Limpiar dispositivos fantasma")) return Task.CompletedTask;
         if (GhostCount == 0)
         {
             _dialogs.Info("Dispositivos fantasma", "No hay dispositivos fantasma que limpiar.");
@@ -228,7 +228,7 @@ public sealed partial class FixService : ObservableObject
     /// <summary>Instala el driver a los dispositivos con error; lo que no puede arreglarse se reinicia.</summary>
     public Task FixDeviceErrorsAsync()
     {
-        if (!_nav.RequireFeature(Feature.DeviceRepair, "Arreglar errores de dispositivos")) return Task.CompletedTask;
+        if (!_nav.RequireFeature(Feature.AdvancedDiagnostics, "Arreglar errores de dispositivos")) return Task.CompletedTask;
         var broken = BrokenDevices;
         if (broken.Count == 0)
         {
@@ -292,7 +292,7 @@ public sealed partial class FixService : ObservableObject
         }
 
         // Errores de dispositivo y fantasmas: requieren IXDABEX DRIVER PRO.
-        var canRepair = _gate.Has(Feature.DeviceRepair);
+        var canRepair = _gate.Has(Feature.AdvancedDiagnostics);
         // Devices already getting a driver are excluded. Devices with only a missing driver are
         // excluded too, since DeviceErrorOps would give them nothing but the rescan.
         var broken = BrokenDevices.Where(b => !drivers.Contains(b) && b.Device.HasProblem).ToList();
@@ -362,7 +362,7 @@ public sealed partial class FixService : ObservableObject
 
             // Success needs no error and every item done. An empty report with no error also
             // counts as success, but then ok is 0 and no rescan starts.
-            _state.Notifications.Post(report.Error is null && ok == report.Items.Count ? NotificationSeverity.Success : NotificationSeverity.Attention,
+            _state.Notifications.Post(report.Error is null && ok == report.Items.Count ? NotificationSeverity.Success : NotificationSeverity.Warning,
                 title, report.Error ?? $"{ok} de {report.Items.Count} hechos.{(report.RebootRequired ? " Reinicio pendiente." : "")}", "Dashboard");
 
             _dialogs.Info("Resultado: " + title, string.Join("\n", lines));

@@ -94,7 +94,7 @@ public sealed partial class NavigationService : ObservableObject
             $"Función {FeatureGate.BadgeFor(feature)}: {Plans.DisplayName(feature)}",
             $"«{action}» forma parte de IXDABEX {FeatureGate.BadgeFor(feature)}. Tu plan actual es IXDABEX DRIVER FREE.",
             [..FeatureGate.Benefits(feature), "Pulsa Confirmar para ver los planes y activar tu licencia."],
-            RiskLevel.Info,
+            RiskLevel.None,
             false))
             Navigate(Route.Upgrade, new UpgradeRequest(feature, CurrentRoute));
         return false;

@@ -84,7 +84,7 @@ public sealed class ScanCoordinator
             _state.BackupStatusKnown, _state.CriticalEvents7d);
         var report = HealthScoreCalculator.Calculate(inputs, _clock.UtcNow);
         // Sin la función de puntuación completa en la licencia, queda acotada a básica.
-        if (_state.License?.Has(Feature.HealthScoreFull) != true)
+        if (_state.License?.Has(Feature.MultiUpdate) != true)
             report = HealthScoreCalculator.LimitToBasic(report, 70);
         // A null License also gets the cap, since only a true result from Has skips it.
         _state.Health = report;
@@ -116,7 +116,7 @@ public sealed class ScanCoordinator
 
             // Only these outcomes are saved and replace LastScan. Any other outcome keeps the
             // previous result and posts an error instead.
-            if (result.Outcome is ScanOutcome.Completed or ScanOutcome.Partial or ScanOutcome.Degraded)
+            if (result.Outcome is ScanOutcome.CompletedClean or ScanOutcome.CompletedWithWarnings or ScanOutcome.CompletedWithRisks)
             {
                 _scans.Save(result);
                 _state.LastScan = result;
@@ -136,7 +136,7 @@ public sealed class ScanCoordinator
                 _search.IndexScan(result);
 
                 _state.Notifications.Post(
-                    result.Outcome == ScanOutcome.Completed ? NotificationSeverity.Success : NotificationSeverity.Warning,
+                    result.Outcome == ScanOutcome.CompletedClean ? NotificationSeverity.Success : NotificationSeverity.Warning,
                     "Análisis completado",
                     $"{result.Items.Count} dispositivos · {result.OutdatedCount} actualizaciones · {result.Items.Count(i => i.Device.IsMissingDriver)} drivers ausentes · {result.ProblemCount} con problemas. {result.CatalogStatus}",
                     route: "DriverUpdater");
@@ -190,7 +190,7 @@ public sealed class ScanCoordinator
     private void PostHealthNotifications(ScanResult result)
     {
         // Only NeedsAttention or higher is posted, at most the first six in the advisor's order.
-        var advice = PcHealthAdvisor.Analyze(result).Where(a => a.Level >= AdviceLevel.NeedsAttention).Take(6);
+        var advice = PcHealthAdvisor.Analyze(result).Where(a => a.Level >= AdviceLevel.Warning).Take(6);
         foreach (var a in advice)
             _state.Notifications.Post(a.Level == AdviceLevel.Critical ? NotificationSeverity.Error : NotificationSeverity.Warning,
                 a.Title, a.Detail + " " + a.Action + ".", route: "DriverUpdater");

@@ -19,7 +19,7 @@ public sealed class SearchService
     {
         // Módulos y páginas navegables.
         void Mod(string title, string sub, Route r, params string[] k) =>
-            Index.Add(new SearchEntry(SearchKind.Action, title, sub, r.ToString(), k));
+            Index.Add(new SearchEntry(SearchKind.Function, title, sub, r.ToString(), k));
         Mod("Panel de control", "Inicio y estado de los drivers", Route.Dashboard, "inicio", "dashboard", "estado", "salud");
         // Several entries may share one route. Dashboard and DriverUpdater each have two, so a
         // route does not identify an entry.

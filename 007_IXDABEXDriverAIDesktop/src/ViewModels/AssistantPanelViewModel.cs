@@ -111,13 +111,13 @@ public sealed partial class AssistantPanelViewModel : ObservableObject
         : _state.AssistantStatus switch
         {
             AssistantStatus.Offline => "Sin conexión (motor local activo)",
-            AssistantStatus.QuotaOrBilling => "Cuota agotada (motor local activo)",
+            AssistantStatus.QuotaExhausted => "Cuota agotada (motor local activo)",
             _ when _config.ConfiguredStatus() == AssistantStatus.NotConfigured => "Servicio no configurado · motor local disponible",
             _ when !_state.Settings.SendDiagnosticsToCloudConsent => "Disponible · modo local (sin consentimiento de nube)",
             _ => "Disponible",
         };
     public Brush StatusBrush => IsProcessing ? DashboardViewModel.Res("Ixdabex.Warn")
-        : _state.AssistantStatus is AssistantStatus.Offline or AssistantStatus.QuotaOrBilling ? DashboardViewModel.Res("Ixdabex.Error")
+        : _state.AssistantStatus is AssistantStatus.Offline or AssistantStatus.QuotaExhausted ? DashboardViewModel.Res("Ixdabex.Error")
         : _config.ConfiguredStatus() == AssistantStatus.NotConfigured ? DashboardViewModel.Res("Ixdabex.Warn") : DashboardViewModel.Res("Ixdabex.Ok");
 
     private bool CanSend() => !string.IsNullOrWhiteSpace(Input) && !IsProcessing;
@@ -204,9 +204,9 @@ public sealed partial class AssistantPanelViewModel : ObservableObject
             {
                 // Only allow-listed Settings URIs are launched. Other user-context kinds are
                 // ignored.
-                if (op.Kind == RepairOpKind.OpenSettingsUri && op.Argument is { } uri && RepairCatalog.AllowedSettingsUris.Contains(uri))
+                if (op.Kind == RepairOpKind.OpenSettings && op.Argument is { } uri && RepairCatalog.AllowedSettingsUris.Contains(uri))
                     Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });
-                else if (op.Kind == RepairOpKind.Informational)
+                else if (op.Kind == RepairOpKind.GuidanceOnly)
                     Messages.Add(new ChatMessage("assistant", op.Argument ?? "", DateTimeOffset.Now, "Neural Repair"));
             }
             return;

@@ -107,7 +107,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         get
         {
             if (!Known) return Array.Empty<IssueRow>();
-            var badge = _gate.Has(Feature.AdvancedRepair) ? "" : FeatureGate.BadgeFor(Feature.AdvancedRepair);
+            var badge = _gate.Has(Feature.AdvancedDiagnostics) ? "" : FeatureGate.BadgeFor(Feature.AdvancedDiagnostics);
             var outdated = _fix.OutdatedDrivers.Count;
             var broken = _fix.BrokenDevices.Count;
             var missing = _fix.MissingComponents.Count;
@@ -156,11 +156,11 @@ public sealed partial class DashboardViewModel : PageViewModel
     private Task FixAll() => _fix.FixAllAsync();
 
     // Plan actual.
-    public bool IsFreePlan => !_gate.Has(Feature.AdvancedAutomation);
+    public bool IsFreePlan => !_gate.Has(Feature.SupervisedAutomation);
 
     [RelayCommand]
     private void Upgrade() => Nav.Navigate(Route.Upgrade,
-        new UpgradeRequest(Feature.AdvancedAutomation, Route.Dashboard));
+        new UpgradeRequest(Feature.SupervisedAutomation, Route.Dashboard));
 
     // Tarjetas de funciones con badge de estado individual (no un bloqueo de toda la app).
     public IReadOnlyList<FeatureCardModel> Features => FeatureDefs.Select(f => f with
@@ -178,8 +178,8 @@ public sealed partial class DashboardViewModel : PageViewModel
         new("Mapa de dispositivos", "Todos tus dispositivos con su driver, versión y estado.", "Monitor", Route.Hardware360, ""),
     ];
 
-    public string AutomationBadge => _gate.Has(Feature.SmartAutomation) ? "" : FeatureGate.BadgeFor(Feature.SmartAutomation);
-    public string GamingBadge => _gate.Has(Feature.GameMode) ? "" : FeatureGate.BadgeFor(Feature.GameMode);
+    public string AutomationBadge => _gate.Has(Feature.SupervisedAutomation) ? "" : FeatureGate.BadgeFor(Feature.SupervisedAutomation);
+    public string GamingBadge => _gate.Has(Feature.GamingAi) ? "" : FeatureGate.BadgeFor(Feature.GamingAi);
 
     // —— Estado general ——
 
@@ -203,7 +203,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     public Brush RingBrush => State.IsScanning ? Res("Ixdabex.RedNeon")
         : State.LastScan?.Outcome switch
         {
-            ScanOutcome.Completed => Res("Ixdabex.Ok"),
+            ScanOutcome.CompletedClean => Res("Ixdabex.Ok"),
             ScanOutcome.CompletedWithWarnings => Res("Ixdabex.Warn"),
             ScanOutcome.CompletedWithRisks => Res("Ixdabex.RedNeon"),
             _ => Res("Ixdabex.Unknown"),
@@ -219,10 +219,10 @@ public sealed partial class DashboardViewModel : PageViewModel
     // Automatizaciones (Pro).
     public bool SmartAiUpdate
     {
-        get => State.Settings.SmartAiUpdate && _gate.Has(Feature.SmartAutomation);
+        get => State.Settings.SmartAiUpdate && _gate.Has(Feature.SupervisedAutomation);
         set
         {
-            if (value && !Nav.RequireFeature(Feature.SmartAutomation, "Actualización inteligente con IA"))
+            if (value && !Nav.RequireFeature(Feature.SupervisedAutomation, "Actualización inteligente con IA"))
             { OnPropertyChanged(nameof(SmartAiUpdate)); return; }
             _settings.Update(s => s.SmartAiUpdate = value);
             OnPropertyChanged(nameof(SmartAiUpdate));
@@ -230,10 +230,10 @@ public sealed partial class DashboardViewModel : PageViewModel
     }
     public bool SilentUpdate
     {
-        get => State.Settings.SilentUpdateEffective && _gate.Has(Feature.SmartAutomation);
+        get => State.Settings.SilentUpdateEffective && _gate.Has(Feature.SupervisedAutomation);
         set
         {
-            if (value && !Nav.RequireFeature(Feature.SmartAutomation, "Actualización silenciosa en segundo plano"))
+            if (value && !Nav.RequireFeature(Feature.SupervisedAutomation, "Actualización silenciosa en segundo plano"))
             { OnPropertyChanged(nameof(SilentUpdate)); return; }
             _settings.SetSilentUpdate(value);
             OnPropertyChanged(nameof(SilentUpdate));
@@ -244,7 +244,7 @@ public sealed partial class DashboardViewModel : PageViewModel
         get => State.Settings.GamingMode;
         set
         {
-            if (value && !Nav.RequireFeature(Feature.GameMode, "Modo Gaming")) { OnPropertyChanged(nameof(GamingMode)); return; }
+            if (value && !Nav.RequireFeature(Feature.GamingAi, "Modo Gaming")) { OnPropertyChanged(nameof(GamingMode)); return; }
             _ = SetGamingAsync(value);
         }
     }
@@ -378,21 +378,21 @@ public sealed partial class DashboardViewModel : PageViewModel
 
     public static string StageLabel(ScanStage s) => s switch
     {
-        ScanStage.Idle => "Esperando análisis",
-        ScanStage.Preparing => "Preparando motor",
+        ScanStage.WaitingForAnalysis => "Esperando análisis",
+        ScanStage.PreparingEngine => "Preparando motor",
         ScanStage.DetectingHardware => "Detectando hardware",
-        ScanStage.InspectingDrivers => "Analizando controladores",
-        ScanStage.QueryingOfficialCatalog => "Consultando catálogo autorizado",
-        ScanStage.ComparingCompatibility => "Verificando compatibilidad",
-        ScanStage.AnalyzingRisk => "Analizando riesgos",
-        ScanStage.BuildingRecommendations => "Preparando recomendaciones",
+        ScanStage.AnalyzingDrivers => "Analizando controladores",
+        ScanStage.QueryingCatalog => "Consultando catálogo autorizado",
+        ScanStage.VerifyingCompatibility => "Verificando compatibilidad",
+        ScanStage.AnalyzingRisks => "Analizando riesgos",
+        ScanStage.PreparingRecommendations => "Preparando recomendaciones",
         ScanStage.Completed => "Análisis completado",
         _ => "Error o análisis cancelado",
     };
 
     private static string OutcomeLabel(ScanOutcome o) => o switch
     {
-        ScanOutcome.Completed => "Sin problemas identificados",
+        ScanOutcome.CompletedClean => "Sin problemas identificados",
         ScanOutcome.CompletedWithWarnings => "Con advertencias",
         ScanOutcome.CompletedWithRisks => "Riesgos detectados",
         ScanOutcome.Cancelled => "Cancelado",

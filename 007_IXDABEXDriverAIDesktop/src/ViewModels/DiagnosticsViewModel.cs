@@ -23,7 +23,7 @@ public sealed partial class DiagnosticsViewModel : PageViewModel
         this.nav = nav;
         this.clock = clock;
         // The topic picker offers every topic except Other and CpuInstability.
-        Topics = Enum.GetValues<DiagnosticTopic>().Distinct().Where(t => t != DiagnosticTopic.Other && t != DiagnosticTopic.CpuInstability).ToList();
+        Topics = Enum.GetValues<DiagnosticTopic>().Where(t => t != DiagnosticTopic.Other && t != DiagnosticTopic.CpuInstability).ToList();
         Findings = new ObservableCollection<FindingView>();
         Limitations = new ObservableCollection<string>();
         Events = new ObservableCollection<SystemEvent>();

@@ -84,7 +84,7 @@ public sealed partial class DownloadCenterViewModel : PageViewModel
     [RelayCommand]
     private void ExportReport()
     {
-        if (!nav.RequireFeature(Feature.ExportReports, "Exportar informe"))
+        if (!nav.RequireFeature(Feature.Reports, "Exportar informe"))
         {
             return;
         }

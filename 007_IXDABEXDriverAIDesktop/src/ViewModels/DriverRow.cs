@@ -19,10 +19,10 @@ public sealed partial class DriverRow : ObservableObject
     public string Icon => Item.Device.Category switch
     {
         DeviceCategory.Display => "Monitor",
-        DeviceCategory.Audio or DeviceCategory.Sound => "Speaker",
-        DeviceCategory.Network or DeviceCategory.Wireless => "Wifi",
-        DeviceCategory.Processor => "Cpu",
-        DeviceCategory.Storage or DeviceCategory.Disk or DeviceCategory.Nvme or DeviceCategory.Controller => "Disk",
+        DeviceCategory.Audio => "Speaker",
+        DeviceCategory.Network or DeviceCategory.WiFi => "Wifi",
+        DeviceCategory.Cpu => "Cpu",
+        DeviceCategory.Storage or DeviceCategory.Nvme => "Disk",
         DeviceCategory.Battery => "Battery",
         _ => "AiChip"
     };
@@ -60,7 +60,7 @@ public sealed partial class DriverRow : ObservableObject
         CompatibilityClass.Optional => "Opcional",
         CompatibilityClass.Caution => "Precaución",
         CompatibilityClass.Blocked => "Bloqueado",
-        CompatibilityClass.Untested => "Sin verificar",
+        CompatibilityClass.Unverified => "Sin verificar",
         _ => Item.Device.HasProblem ? "Con problemas" : "Estable",
     };
     public string Benefit => Item.BestCandidate?.ExpectedBenefit ?? "—";

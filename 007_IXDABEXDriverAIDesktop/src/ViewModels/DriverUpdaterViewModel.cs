@@ -32,7 +32,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
 
     private List<DriverRow> _all = new();
 
-    public IReadOnlyList<DriverTab> Tabs { get; } = Enum.GetValues<DriverTab>().Distinct().ToList();
+    public IReadOnlyList<DriverTab> Tabs { get; } = Enum.GetValues<DriverTab>();
     public ObservableCollection<DriverRow> Rows { get; } = new();
     [ObservableProperty] private string _filter = "";
 
@@ -69,7 +69,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
     /// <summary>
     /// This is true when there is no license or when the license lacks the feature.
     /// </summary>
-    public bool ShowProBadge => _state.License?.Has(IXDABEX.DriverAI.Licensing.Feature.DriversPro) != true;
+    public bool ShowProBadge => _state.License?.Has(IXDABEX.DriverAI.Licensing.Feature.MultiUpdate) != true;
 
     public override string Title => "Actualizador de drivers";
     public override string Subtitle => "Smart Driver Update · AI Compatibility Guard";
@@ -91,7 +91,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
     {
         DriverTab.All => "Todos",
         DriverTab.Recommended => "Recomendados",
-        DriverTab.NonRecommended => "Opcionales",
+        DriverTab.Optional => "Opcionales",
         DriverTab.Outdated => "Desactualizados",
         DriverTab.Missing => "Ausentes",
         DriverTab.Stable => "Estables",
@@ -135,15 +135,15 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
         return t switch
         {
             DriverTab.All          => true,
-            DriverTab.Recommended  => item.IsOutdated && c == CompatibilityClass.Installable && !item.Excluded,
-            DriverTab.NonRecommended => item.IsOutdated && !item.Excluded
-                                        && c is CompatibilityClass.Installable or CompatibilityClass.ManualOnly,
+            DriverTab.Recommended  => item.IsOutdated && c == CompatibilityClass.Recommended && !item.Excluded,
+            DriverTab.Optional => item.IsOutdated && !item.Excluded
+                                        && (c == CompatibilityClass.Recommended || item.Compatibility?.ManualOnly == true),
             DriverTab.Outdated     => item.IsOutdated && !item.Excluded,
             DriverTab.Missing      => item.Device.IsMissingDriver,
             DriverTab.Stable       => item.IsStable,
-            DriverTab.Incompatible => c == CompatibilityClass.NotInstallable,
+            DriverTab.Incompatible => c == CompatibilityClass.Blocked,
             DriverTab.WithProblems => item.Device.HasProblem,
-            DriverTab.Unverified   => c == CompatibilityClass.InstalledUnverifiable
+            DriverTab.Unverified   => c == CompatibilityClass.Unverified
                                       || (item.Device.Driver?.IsSigned == false),
             DriverTab.Excluded     => item.Excluded,
             _ => true,
@@ -309,7 +309,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
     {
         // This applies only to visible rows and also clears the check on rows that fail the rule.
         foreach (var r in Rows) r.IsChecked = r.Item.IsOutdated
-            && r.Item.Compatibility?.Classification is CompatibilityClass.Installable or CompatibilityClass.ManualOnly
+            && r.Item.Compatibility is { Classification: CompatibilityClass.Recommended } or { ManualOnly: true }
             && !r.Item.Excluded;
     }
 

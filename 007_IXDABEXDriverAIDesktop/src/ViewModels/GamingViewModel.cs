@@ -39,7 +39,7 @@ public sealed partial class GamingViewModel : PageViewModel
         foreach (var d in GameComponents.Detect()) Dependencies.Add(d);
         Gpus.Clear();
         if (_inventory.IsSupported)
-            foreach (var g in (await _inventory.GetComponentsAsync()).Where(c => c.Category == DeviceCategory.GraphicsCard))
+            foreach (var g in (await _inventory.GetComponentsAsync()).Where(c => c.Category == DeviceCategory.Gpu))
                 Gpus.Add($"{g.Name} · controlador {g.DriverVersion ?? "—"}");
         // One placeholder row stands for both no GPU found and an unsupported inventory.
         if (Gpus.Count == 0) Gpus.Add("GPU no detectada o plataforma no compatible.");

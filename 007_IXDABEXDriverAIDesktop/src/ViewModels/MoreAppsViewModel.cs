@@ -164,7 +164,7 @@ public sealed partial class MoreAppsViewModel : PageViewModel
                 "Windows comprobará el instalador antes de abrirlo (SmartScreen).",
                 "Tú decides en el instalador: puedes cancelarlo en cualquier momento.",
             ],
-            IXDABEX.DriverAI.Core.Models.RiskLevel.CautionWindowsFlags, requiresAdmin: false)) return;
+            IXDABEX.DriverAI.Core.Models.RiskLevel.Medium, requiresAdmin: false)) return;
 
         a.IsWorking = true;
         a.Progress = 0;

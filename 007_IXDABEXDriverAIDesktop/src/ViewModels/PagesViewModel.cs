@@ -98,9 +98,9 @@ public sealed partial class AiOptimizationViewModel : PageViewModel
                         Insights.Add(new Insight(issue.Confirmed ? "Advertencia" : "Hipótesis",
                             "Problema conocido en candidato para " + item.Device.Name + ": " + issue.Title,
                             $"Severidad {issue.Severity} · {(issue.Confirmed ? "confirmado por el catálogo" : "no confirmado")}"));
-                foreach (var item in scan.Items.Where(i => i.Compatibility?.Classification == CompatibilityClass.Riesgoso).Take(10))
+                foreach (var item in scan.Items.Where(i => i.Compatibility?.Classification == CompatibilityClass.Caution).Take(10))
                     Insights.Add(new Insight("Advertencia", "Riesgo de compatibilidad: " + item.Device.Name,
-                        string.Join("; ", item.Compatibility!.Checks.Where(c => c.Outcome == CompatibilityClass.Riesgoso).Select(c => c.Detail))));
+                        string.Join("; ", item.Compatibility!.Checks.Where(c => c.Outcome == CompatibilityClass.Caution).Select(c => c.Detail))));
             }
             // A placeholder keeps the list non-empty, so returning to the page does not re-run the
             // analysis.
@@ -131,7 +131,7 @@ public sealed class AutomationViewModel : PageViewModel
     public AutomationViewModel(AppState state, SettingsService settings)
     {
         _state = state; _settings = settings;
-        Modes = Enum.GetValues<AutopilotMode>().Distinct().ToArray();
+        Modes = Enum.GetValues<AutopilotMode>();
     }
 
     public override string Title => "Automatización";
@@ -181,7 +181,7 @@ public sealed class AutomationViewModel : PageViewModel
     public string ModeDescription => Mode switch
     {
         AutopilotMode.Manual => "Manual: IXDABEX no ejecuta nada sin que lo inicies.",
-        AutopilotMode.Assistive => "Asistido: IXDABEX sugiere acciones y alertas; tú decides cada una.",
+        AutopilotMode.Assisted => "Asistido: IXDABEX sugiere acciones y alertas; tú decides cada una.",
         AutopilotMode.Supervised => "Supervisado: análisis y comprobaciones programadas; las instalaciones requieren tu autorización (las de riesgo elevado, una por una).",
         _ => "Mantenimiento programado: en la ventana definida se instalan solo candidatos «Recomendado» con respaldo previo, si diste consentimiento.",
     };

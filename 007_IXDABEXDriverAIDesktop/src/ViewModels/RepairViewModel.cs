@@ -114,7 +114,7 @@ public sealed partial class RepairViewModel : PageViewModel
             {
                 // Only URIs listed in AllowedSettingsUris are opened through the shell; every
                 // other operation is only written to the log.
-                if (op.Kind == RepairOpKind.OpenSettingsPage && op.Argument is { } uri
+                if (op.Kind == RepairOpKind.OpenSettings && op.Argument is { } uri
                     && RepairCatalog.AllowedSettingsUris.Contains(uri))
                 {
                     System.Diagnostics.Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true });

@@ -83,7 +83,7 @@ public sealed partial class SystemMonitorViewModel : PageViewModel
     private void Export()
     {
         // Without the export feature the method returns before any dialog opens.
-        if (!_nav.RequireFeature(Feature.ExportReports, "Exportar informe de rendimiento"))
+        if (!_nav.RequireFeature(Feature.Reports, "Exportar informe de rendimiento"))
             return;
         var path = _dialogs.PickSaveFile("CSV (*.csv)|*.csv", $"ixdabex-rendimiento-{DateTime.Now:yyyyMMdd-HHmm}.csv");
         // A cancelled dialog returns null; an existing file is left untouched and nothing is

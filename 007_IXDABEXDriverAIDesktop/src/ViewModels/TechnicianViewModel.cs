@@ -69,7 +69,7 @@ public sealed partial class TechnicianViewModel : PageViewModel
     {
         if (Selected is null) return;
         // Nothing is sent unless the technician confirms.
-        if (!_dialogs.Confirm("Reiniciar dispositivo", $"Se reiniciará {Selected.Name} mediante PnPUtil (servicio IXDABEX).", new[] { "El dispositivo se desconectará unos segundos." }, RiskLevel.Medio, true)) return;
+        if (!_dialogs.Confirm("Reiniciar dispositivo", $"Se reiniciará {Selected.Name} mediante PnPUtil (servicio IXDABEX).", new[] { "El dispositivo se desconectará unos segundos." }, RiskLevel.Medium, true)) return;
         // The restart runs through the privileged service, keyed by the device instance ID.
         await _priv.SendAsync("device.restart", new System.Text.Json.Nodes.JsonObject { ["instanceId"] = Selected.InstanceId });
     }

@@ -159,7 +159,7 @@ public static class HealthScoreCalculator
 
         return new HealthInputs
         {
-            Analyzed = scan.Outcome is ScanOutcome.CompleteScan or ScanOutcome.OobCrossBaseScan or ScanOutcome.PsOnlyScan,
+            Analyzed = scan.Outcome is ScanOutcome.CompletedClean or ScanOutcome.CompletedWithWarnings or ScanOutcome.CompletedWithRisks,
             TotalDevices = items.Count,
             MissingDrivers = items.Count(x => x.Device.IsMissingDriver),
             DevicesWithErrors = items.Count(Error),

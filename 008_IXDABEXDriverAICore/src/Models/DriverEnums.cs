@@ -13,7 +13,6 @@ public enum DriverTab
     WithProblems,
     Unverified,
     Excluded,
-    NonRecommended = Optional,
 }
 
 /// <summary>
@@ -26,20 +25,6 @@ public enum CompatibilityClass
     Caution,
     Unverified,
     Blocked,
-
-    // Names that callers use for the members above, in the same rising order of strictness.
-    Compatible = Recommended,
-    Installable = Recommended,
-    EligibleWithCaution = Optional,
-    ManualOnly = Optional,
-    Genericizable = Caution,
-    Riesgoso = Caution,
-    AdministrativeReview = Unverified,
-    Untested = Unverified,
-    InstalledUnverifiable = Unverified,
-    Incompatible = Blocked,
-    NotCompatible = Blocked,
-    NotInstallable = Blocked,
 }
 
 /// <summary>
@@ -54,7 +39,6 @@ public enum SignatureState
     Unsigned,
     NotSupportedOnPlatform,
     Revoked,
-    NotSigned = Unsigned,
 }
 
 public enum ValidationStatus
@@ -63,6 +47,4 @@ public enum ValidationStatus
     Validated,
     Rejected,
     Withdrawn,
-    /// <summary>Validated by the remote source itself (Windows Update).</summary>
-    ValidatedRemote = Validated,
 }

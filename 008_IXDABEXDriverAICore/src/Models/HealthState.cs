@@ -12,5 +12,4 @@ public enum HealthState
     Good,
     NeedsAttention,
     HighRisk,
-    Unknown = NotAnalyzed,
 }

@@ -11,9 +11,5 @@ public enum RiskLevel
     Medium = 2,
     High = 3,
     Critical = 4,
-    Info = None,
-    Bajo = Low,
-    Medio = Medium,
-    CautionWindowsFlags = Medium,
 }
 #pragma warning restore CA1008

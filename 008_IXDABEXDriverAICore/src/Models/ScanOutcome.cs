@@ -10,18 +10,6 @@ public enum ScanOutcome
     CompletedWithRisks,
     Failed,
     Cancelled,
-
-    // Names that callers use for the members above.
-    Completed = CompletedClean,
-    Current = CompletedClean,
-    CompleteScan = CompletedClean,
-    Partial = CompletedWithWarnings,
-    Outdated = CompletedWithWarnings,
-    OobCrossBaseScan = CompletedWithWarnings,
-    Degraded = CompletedWithRisks,
-    BlockedByPolicy = CompletedWithRisks,
-    PsOnlyScan = CompletedWithRisks,
-    Error = Failed,
 }
 
 /// <summary>Fases del escaneo, en orden. <see cref="WaitingForAnalysis"/> es el
@@ -44,20 +32,4 @@ public enum ScanStage
     /// A single end stage for both; ScanOutcome tells them apart.
     /// </summary>
     FailedOrCancelled = 10,
-
-    // Names that callers use for the stages above.
-    Idle = WaitingForAnalysis,
-    Preparing = PreparingEngine,
-    Starting = PreparingEngine,
-    Inventory = DetectingHardware,
-    InspectingDrivers = AnalyzingDrivers,
-    QueryingOfficialCatalog = QueryingCatalog,
-    SearchingUpdates = QueryingCatalog,
-    ComparingCompatibility = VerifyingCompatibility,
-    Evaluating = VerifyingCompatibility,
-    AnalyzingRisk = AnalyzingRisks,
-    ClassifyingRisk = AnalyzingRisks,
-    BuildingRecommendations = PreparingRecommendations,
-    Recommending = PreparingRecommendations,
-    Failed = FailedOrCancelled,
 }

@@ -18,7 +18,6 @@ public enum NotificationSeverity
     Warning,
     Error,
     Security,
-    Attention = Warning,
 }
 
 public enum FindingKind
@@ -26,10 +25,6 @@ public enum FindingKind
     Confirmed,
     Warning,
     Hypothesis,
-    ConfirmedProblem = Confirmed,
-    Verified = Confirmed,
-    RepetitivePattern = Warning,
-    Correlation = Hypothesis,
 }
 
 public enum AssistantStatus
@@ -41,10 +36,6 @@ public enum AssistantStatus
     QuotaExhausted,
     ModelUnavailable,
     RateLimited,
-    Ready = Available,
-    Connecting = Processing,
-    ConfiguredNoKey = NotConfigured,
-    QuotaOrBilling = QuotaExhausted,
 }
 
 public enum AutopilotMode
@@ -56,5 +47,4 @@ public enum AutopilotMode
     Assisted,
     Supervised,
     ScheduledMaintenance,
-    Assistive = Assisted,
 }

@@ -14,5 +14,4 @@ public enum SearchKind
     History,
     Setting,
     Help,
-    Action = Function,
 }

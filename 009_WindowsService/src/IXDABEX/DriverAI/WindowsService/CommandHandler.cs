@@ -180,9 +180,9 @@ public sealed class CommandHandler : IRepairHostActions
         var device = devices.FirstOrDefault(d => d.InstanceId.Equals(iid, StringComparison.OrdinalIgnoreCase));
         if (device is null) return Fail(req, "Dispositivo no encontrado.");
         var compat = new CompatibilityGuard(TrustedSourceRegistry.Default()).Evaluate(device, candidate, system, true);
-        if (compat.Classification == CompatibilityClass.NotCompatible || compat.ManualOnly)
+        if (compat.Classification == CompatibilityClass.Blocked || compat.ManualOnly)
             return Fail(req, "El AI Compatibility Guard bloquea esta instalación: " +
-                string.Join("; ", compat.Checks.Where(c => c.Outcome == CompatibilityClass.NotCompatible).Select(c => c.Detail)));
+                string.Join("; ", compat.Checks.Where(c => c.Outcome == CompatibilityClass.Blocked).Select(c => c.Detail)));
 
         var jobId = Guid.NewGuid();
         var opId = await _queue.EnqueueAsync("driver.install", actor, async t =>
