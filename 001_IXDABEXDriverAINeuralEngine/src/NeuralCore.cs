@@ -96,8 +96,11 @@ public sealed class NeuralCore
             // unchanged.
             _previousResponseId = turn.ResponseId;
             SetStatus(AssistantStatus.Available);
-            return new AssistantReply(turn.Text ?? "No se obtuvo respuesta del modelo.", agent.Kind, false,
-                Array.Empty<string>());
+            // The plans that the user approved are taken here and their procedures handed on, so
+            // the panel offers them and runs them through the service.
+            var approved = _tools.ApprovedPlans.Select(p => p.PlanId).ToList()
+                .SelectMany(id => _tools.TakeApproved(id)!.ProcedureIds).ToList();
+            return new AssistantReply(turn.Text ?? "No se obtuvo respuesta del modelo.", agent.Kind, false, approved);
         }
         catch (AiServiceException ex)
         {

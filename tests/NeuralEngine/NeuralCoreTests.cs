@@ -74,6 +74,25 @@ public sealed class NeuralCoreTests
     }
 
     [Fact]
+    public async Task A_plan_approved_in_the_cloud_conversation_is_handed_on_in_the_reply_once()
+    {
+        var dispatcher = new NeuralToolDispatcher(_data, _gate);
+        var proposal = await dispatcher.DispatchAsync(new FunctionCall("c0", "propose_repair_plan",
+            """{"procedure_ids":["net-flush-dns","eth-reset-tcpip"],"instance_id":null,"rationale":"Sin DNS"}"""), AgentRegistry.Get(AgentKind.NeuralRepair).AllowedTools, default);
+        var planId = JsonNode.Parse(proposal)!["plan_id"]!.GetValue<string>();
+        var handler = new ScriptedHandler(
+            (HttpStatusCode.OK, ScriptedHandler.Calls("resp_1", ("c1", "request_user_approval", $$"""{"plan_id":"{{planId}}","summary":"Restablece la red"}"""))),
+            (HttpStatusCode.OK, ScriptedHandler.Text("resp_2", "Plan aprobado.")));
+        var core = new NeuralCore(new OpenAiResponsesClient(new HttpClient(handler)), dispatcher, new LocalRulesEngine(_data), () => new AiConfiguration(Endpoint, true));
+
+        var reply = await core.SendAsync("Repara mi conexión a Internet", default);
+
+        Assert.Equal(["net-flush-dns", "eth-reset-tcpip"], reply.SuggestedRepairIds);
+        Assert.Empty(dispatcher.ApprovedPlans);
+        Assert.Empty((await core.SendAsync("Repara mi conexión a Internet", default)).SuggestedRepairIds);
+    }
+
+    [Fact]
     public async Task Service_errors_fall_back_to_local_rules_and_tool_rounds_are_capped()
     {
         var limited = Core(new ScriptedHandler((HttpStatusCode.TooManyRequests, "{}")), Endpoint);

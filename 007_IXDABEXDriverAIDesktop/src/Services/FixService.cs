@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using IXDABEX.DriverAI.Core.Install;
 using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.Gaming;
 using IXDABEX.DriverAI.Hardware;
@@ -28,13 +29,14 @@ public sealed partial class FixService : ObservableObject
     private readonly ScanCoordinator _scan;
     private readonly SettingsService _settings;
     private readonly FeatureGate _gate;
+    private readonly Core.Data.InstallJobRepository _jobs;
 
     public const int FreeDailyInstalls = 3;
     public const int FreeHealthCap = 70;
 
-    public FixService(AppState state, WindowsUpdateInstallService elevated, DialogService dialogs, NavigationService nav, ScanCoordinator scan, SettingsService settings, FeatureGate gate)
+    public FixService(AppState state, WindowsUpdateInstallService elevated, DialogService dialogs, NavigationService nav, ScanCoordinator scan, SettingsService settings, FeatureGate gate, Core.Data.InstallJobRepository jobs)
     {
-        _state = state; _elevated = elevated; _dialogs = dialogs; _nav = nav; _scan = scan; _settings = settings; _gate = gate;
+        _state = state; _elevated = elevated; _dialogs = dialogs; _nav = nav; _scan = scan; _settings = settings; _gate = gate; _jobs = jobs;
         state.PropertyChanged += OnStateChanged;
     }
 
@@ -349,10 +351,14 @@ public sealed partial class FixService : ObservableObject
 
             // Contabilidad del plan gratis: solo cuentan las instalaciones de drivers hechas.
             // Las que fallan no cuentan.
-            var installed = report.Items.Count(i => i.Success
-                && (i.UpdateId.StartsWith("wu:", StringComparison.Ordinal) || i.UpdateId.StartsWith("cat:", StringComparison.Ordinal)));
+            var drivers = report.Items.Where(i => i.UpdateId.StartsWith("wu:", StringComparison.Ordinal) || i.UpdateId.StartsWith("cat:", StringComparison.Ordinal)).ToList();
+            var installed = drivers.Count(i => i.Success);
             // Counting happens after the run, so the quota reflects real successes, not the plan.
             CountFreeInstalls(installed);
+            // Each driver of the run goes to the install history, with the device whose candidate it was.
+            foreach (var i in drivers)
+                _jobs.Upsert(Guid.NewGuid(), i.Title, Items.FirstOrDefault(s => s.BestCandidate?.Id == i.UpdateId)?.Device.InstanceId ?? "",
+                    (i.Success ? InstallState.Completed : InstallState.Failed).ToString(), null, i.Success ? null : i.Message);
 
             var ok = report.Items.Count(i => i.Success);
             var lines = report.Items.Select(i => $"{(i.Success ? "✓" : "✗")} {i.Title}: {i.Message}").ToList();

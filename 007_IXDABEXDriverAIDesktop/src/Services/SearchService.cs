@@ -34,6 +34,7 @@ public sealed class SearchService
         Mod("Diagnóstico IA", "AI Diagnostic Center", Route.Diagnostics, "eventos", "pantalla azul", "bsod", "sonido", "wifi");
         Mod("Centro de reparación", "AI Repair Center", Route.Repair, "reparar", "solucionar");
         Mod("Hardware 360", "Mapa digital del equipo", Route.Hardware360, "componentes", "especificaciones", "temperatura");
+        Mod("Monitoreo del sistema", "Performance Monitor", Route.SystemMonitor, "rendimiento", "cpu", "ram", "gpu", "disco");
         Mod("Gaming AI", "AI Gaming Performance Center", Route.Gaming, "juegos", "fps", "directx", "perfil");
         Mod("Seguridad", "Driver Security", Route.Security, "firma", "hash", "auditoria");
         Mod("Automatización", "AI Autopilot", Route.Automation, "programado", "mantenimiento");

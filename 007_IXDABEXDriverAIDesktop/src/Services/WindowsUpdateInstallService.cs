@@ -97,6 +97,13 @@ public sealed class WindowsUpdateInstallService
         {
             foreach (var g in GhostDevices.List())
             {
+                // PnPUtil only takes the instance ids that InputValidation admits; any other ghost
+                // becomes a failed item and the run goes on.
+                if (!InputValidation.IsDeviceInstanceId(g.InstanceId))
+                {
+                    items.Add(new("ghost:" + g.InstanceId, g.Name, false, "ID no admitido por PnPUtil"));
+                    continue;
+                }
                 var r = await pnp.RemoveDeviceAsync(g.InstanceId, default);
                 items.Add(new("ghost:" + g.InstanceId, g.Name, r.ExitCode == 0,
                     r.ExitCode == 0 ? "Eliminado" : $"PnPUtil terminó con código {r.ExitCode}"));

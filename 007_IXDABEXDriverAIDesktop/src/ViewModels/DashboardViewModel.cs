@@ -209,7 +209,7 @@ public sealed partial class DashboardViewModel : PageViewModel
             _ => Res("Ixdabex.Unknown"),
         };
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task Scan()
     {
         if (State.IsScanning) { _scan.Cancel(); return; }

@@ -30,14 +30,15 @@ public sealed partial class OfflineViewModel : PageViewModel
     private readonly IHardwareInventory _hw;
     private readonly IDriverCatalog _catalog;
     private readonly DialogService _dialogs;
+    private readonly LocalDriverCatalog _local;
     private OfflineInventory? _imported;
     /// <summary>
     /// Starts empty, so CreateBundle refuses to run until an import has resolved candidates.
     /// </summary>
     private IReadOnlyList<DriverCandidate> _resolved = Array.Empty<DriverCandidate>();
 
-    public OfflineViewModel(IHardwareInventory inventory, IDriverCatalog catalog, DialogService dialogs)
-    { _hw = inventory; _catalog = catalog; _dialogs = dialogs; }
+    public OfflineViewModel(IHardwareInventory inventory, IDriverCatalog catalog, DialogService dialogs, LocalDriverCatalog local)
+    { _hw = inventory; _catalog = catalog; _dialogs = dialogs; _local = local; }
 
     [RelayCommand]
     private async Task ExportInventory()
@@ -117,6 +118,9 @@ public sealed partial class OfflineViewModel : PageViewModel
         // A null manifest means rejection; otherwise extractTo is where the verified files were
         // placed.
         var (manifest, extractTo, reason) = await OfflineBundle.ValidateAsync(path, AppPaths.Offline);
+        // The local catalog is the composite catalog's first source, so the next scan lists the
+        // bundle's candidates.
+        if (manifest is not null) _local.Load(manifest.Candidates);
         Log.Insert(0, manifest is null
             ? "Paquete rechazado: " + reason
             : $"Paquete {manifest.BundleId} válido: {manifest.Files.Count} archivos verificados en {extractTo}. " +

@@ -137,6 +137,9 @@ public sealed partial class SettingsViewModel : PageViewModel
         // The name has minute resolution, so a second export within the same minute does nothing
         // and shows no message.
         if (File.Exists(file)) return;
+        // Pooled connections are released first, so the recent data leaves the -wal file for the
+        // database that is copied.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         File.Copy(AppPaths.Database, file);
         _dialogs.Info("Exportar datos", "Base de datos local exportada a " + file + ". No incluye secretos (protegidos con DPAPI).");
     }

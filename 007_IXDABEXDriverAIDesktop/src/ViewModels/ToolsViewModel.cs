@@ -127,6 +127,8 @@ public sealed partial class ToolsViewModel : PageViewModel
         {
             Go("Información del sistema", "Cada dispositivo con su fabricante, driver, versión y estado.",
                 "Cpu", Route.Hardware360),
+            Go("Monitoreo del sistema", "Uso real de CPU, RAM, GPU y disco, medido en vivo.",
+                "Monitor", Route.SystemMonitor),
             Go("Diagnóstico de drivers", "Encuentra qué driver causa pantallazos, cortes de red o de sonido.",
                 "Pulse", Route.Diagnostics),
             Go("Más reparaciones (65)", "Todas las reparaciones seguras, paso a paso, por categoría.",
