@@ -1,7 +1,7 @@
-using System.Runtime.CompilerServices;
 using IXDABEX.DriverAI.Core.Data;
 using IXDABEX.DriverAI.Diagnostics.Repair;
 using IXDABEX.DriverAI.Security;
+using IXDABEX.DriverAI.Tests.DriverEngine;
 
 namespace IXDABEX.DriverAI.Tests.Diagnostics;
 
@@ -55,20 +55,10 @@ public sealed class RepairExecutorTests : IDisposable
     private async Task<List<string>> AuditActions() =>
         (await _audit.ReadRecentAsync(50)).OrderBy(e => e.Id).Select(e => $"{e.Action}:{e.Result}").ToList();
 
-    private static string RepoRoot([CallerFilePath] string source = "")
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "IXDABEX.DriverAI.sln"))) return d.FullName;
-        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
-    }
-
     [Fact]
     public async Task Scan_hardware_runs_pnputil_and_is_audited()
     {
-        var stubs = Path.Combine(RepoRoot(), "stubs");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.Split(Path.PathSeparator).Contains(stubs))
-            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        PnpStub.OnPath();
 
         var result = await _executor.ExecuteAsync(RepairCatalog.Find("pnp-scan-hardware")!, NoParameters, "tester", default);
 

@@ -119,7 +119,7 @@ public sealed class DownloadAndInstallTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(zip)!);
         using var z = ZipFile.Open(zip, ZipArchiveMode.Create);
         foreach (var e in entries)
-            using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("[Version]\nDriverVer = 05/18/2024,23.60.0.10\n");
+            using (var w = new StreamWriter(z.CreateEntry(e).Open())) w.Write("[Version]\nClass = Net\nProvider = IXDABEX\nDriverVer = 05/18/2024,23.60.0.10\n");
         return zip;
     }
 

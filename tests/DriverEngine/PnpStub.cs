@@ -1,9 +1,9 @@
 namespace IXDABEX.DriverAI.Tests.DriverEngine;
 
-/// <summary>Puts the repository's stubs/ (the pnputil stand-in) first on this test process's PATH.</summary>
+/// <summary>Puts the repository's stubs/ (the pnputil stand-in) first on this test process's PATH and returns the repository root.</summary>
 internal static class PnpStub
 {
-    public static void OnPath()
+    public static string OnPath()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
         while (d is not null && !File.Exists(Path.Combine(d.FullName, "IXDABEX.DriverAI.sln"))) d = d.Parent;
@@ -11,5 +11,6 @@ internal static class PnpStub
         var path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.Split(Path.PathSeparator).Contains(stubs))
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        return d.FullName;
     }
 }

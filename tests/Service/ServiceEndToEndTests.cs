@@ -1,10 +1,10 @@
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using IXDABEX.DriverAI.Core.Data;
 using IXDABEX.DriverAI.Core.Ipc;
+using IXDABEX.DriverAI.Tests.DriverEngine;
 
 namespace IXDABEX.DriverAI.Tests.Service;
 
@@ -24,10 +24,8 @@ public sealed class ServiceEndToEndTests : IDisposable
 
     public ServiceEndToEndTests()
     {
-        var root = RepoRoot();
         var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        psi.ArgumentList.Add(ServiceDll(root));
-        psi.Environment["PATH"] = Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+        psi.ArgumentList.Add(ServiceDll(PnpStub.OnPath()));
         _service = Process.Start(psi)!;
         _service.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _service.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
@@ -56,7 +54,7 @@ public sealed class ServiceEndToEndTests : IDisposable
     }
 
     [Fact]
-    public async Task Service_answers_status_and_makes_a_verified_backup()
+    public async Task Service_answers_status_restarts_only_listed_devices_and_makes_a_verified_backup()
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
         while (!await _client.IsAvailableAsync(cts.Token))
@@ -70,6 +68,12 @@ public sealed class ServiceEndToEndTests : IDisposable
         Assert.NotNull(status.Data!["version"]);
         Assert.IsType<JsonArray>(status.Data["operations"]);
         if (!OperatingSystem.IsWindows()) Assert.Null(status.Data["systemProtection"]);
+
+        // The stand-in restarts only the devices listed in stubs/devices.txt.
+        var restart = await _client.SendAsync(ServiceCommands.RestartDevice, new JsonObject { ["instanceId"] = @"PCI\VEN_8086&DEV_2725&SUBSYS_00248086\3&11583659&0&A3" }, cts.Token);
+        Assert.True(restart.Success, restart.Message);
+        var missing = await _client.SendAsync(ServiceCommands.RestartDevice, new JsonObject { ["instanceId"] = @"PCI\VEN_10DE&DEV_1F08\4&1" }, cts.Token);
+        Assert.Equal((false, "PnPUtil código 2"), (missing.Success, missing.Message));
 
         var queued = await _client.SendAsync(ServiceCommands.BackupAllDrivers, null, cts.Token);
         Assert.True(queued.Success, queued.Message);
@@ -108,13 +112,6 @@ public sealed class ServiceEndToEndTests : IDisposable
     }
 
     private string Output() { lock (_output) return _output.ToString(); }
-
-    internal static string RepoRoot([CallerFilePath] string source = "")
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d is not null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "IXDABEX.DriverAI.sln"))) return d.FullName;
-        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
-    }
 
     private static string ServiceDll(string root)
     {
