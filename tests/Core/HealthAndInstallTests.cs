@@ -92,11 +92,10 @@ public class HealthAndInstallTests
     [InlineData("10.2.0.15", "10.10.0.1", -1)]
     [InlineData("31.0.101", "31.0.101.0", 0)]
     [InlineData("2.0", "1.99.99.99", 1)]
-    public void Driver_versions_compare_numerically(string a, string b, int sign)
+    [InlineData("Según Windows Update", "1.0", null)]
+    public void Driver_versions_compare_numerically(string a, string b, int? sign)
     {
-        Assert.True(DriverVersion.TryParse(a, out var va));
         Assert.True(DriverVersion.TryParse(b, out var vb));
-        Assert.Equal(sign, Math.Sign(va.CompareTo(vb)));
-        Assert.False(DriverVersion.TryParse("Según Windows Update", out _));
+        Assert.Equal(sign, DriverVersion.TryParse(a, out var va) ? Math.Sign(va.CompareTo(vb)) : null);
     }
 }

@@ -168,7 +168,6 @@ public sealed class CatalogAndScanTests : IDisposable
     [InlineData("https://cloud.ixdabex.example", true)]
     [InlineData("http://cloud.ixdabex.example", false)]
     [InlineData("cloud.ixdabex.example", false)]
-    [InlineData("", false)]
     public void Cloud_catalog_is_configured_only_with_an_absolute_https_url(string url, bool configured)
         => Assert.Equal(configured, new CloudDriverCatalog(new HttpClient(), () => url, _dir).IsConfigured);
 

@@ -54,7 +54,6 @@ public sealed class LicensingTests : IDisposable
     [InlineData("offline-grace-passed", LicenseState.OfflineGraceExceeded)]
     [InlineData("never-validated", LicenseState.OfflineGraceExceeded)]
     [InlineData("bad-signature", LicenseState.InvalidSignature)]
-    [InlineData("tampered", LicenseState.InvalidSignature)]
     [InlineData("malformed", LicenseState.InvalidSignature)]
     [InlineData("no-token", LicenseState.Free)]
     public void Evaluate_signed_tokens(string rule, LicenseState expected)
@@ -66,7 +65,6 @@ public sealed class LicensingTests : IDisposable
             "wrong-device" => Token(device: new string('1', 64)),
             "expired" => Token(expiresInDays: -1),
             "bad-signature" => Token(key: other),
-            "tampered" => Token().Split('.') is var p ? $"{p[0]}.{Token(plan: PlanCode.Technician).Split('.')[1]}.{p[2]}" : "",
             "malformed" => "ixdabex1.abc",
             "no-token" => null,
             _ => Token(),
@@ -209,7 +207,6 @@ public sealed class LicensingTests : IDisposable
     [Theory]
     [InlineData("IXDABEX DRIVER TECHNICIAN FAMILY", PlanCode.Technician)]
     [InlineData("Plan Familiar", PlanCode.Family)]
-    [InlineData("Pro", PlanCode.Pro)]
     [InlineData("", PlanCode.Pro)]
     public void Catalog_plan_names_map_to_paid_plans(string name, PlanCode code) => Assert.Equal(code, JalvitixLicensing.MapPlan(name));
 

@@ -26,8 +26,6 @@ public readonly record struct DriverVersion(int Major, int Minor, int Build, int
 
     public static bool operator <(DriverVersion a, DriverVersion b) => a.CompareTo(b) < 0;
     public static bool operator >(DriverVersion a, DriverVersion b) => a.CompareTo(b) > 0;
-    public static bool operator <=(DriverVersion a, DriverVersion b) => a.CompareTo(b) <= 0;
-    public static bool operator >=(DriverVersion a, DriverVersion b) => a.CompareTo(b) >= 0;
 
     public override string ToString() => $"{Major}.{Minor}.{Build}.{Revision}";
 }

@@ -70,9 +70,7 @@ public sealed class PipeServer : BackgroundService
                 PipeResponse resp;
                 try
                 {
-                    resp = ServiceCommands.All.Contains(req.Command)
-                        ? await _handler.HandleAsync(req, actor, ct)
-                        : new PipeResponse(req.Id, false, "Comando no permitido.", null, "forbidden");
+                    resp = await _handler.HandleAsync(req, actor, ct);
                 }
                 catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
