@@ -46,7 +46,7 @@ public sealed class NeuralCore
         var agent = AgentRegistry.Get(AgentRegistry.Route(userMessage));
         var cfg = _config();
 
-        // Consent is required even with an endpoint set; in that case the status shows Ready.
+        // Consent is required even with an endpoint set; in that case the status shows Available.
         if (cfg.Endpoint is null || !cfg.CloudConsent)
         {
             // No configured, consented endpoint: deterministic local rules.
@@ -98,14 +98,13 @@ public sealed class NeuralCore
             SetStatus(AssistantStatus.Available);
             // The plans that the user approved are taken here and their procedures handed on, so
             // the panel offers them and runs them through the service.
-            var approved = _tools.ApprovedPlans.Select(p => p.PlanId).ToList()
-                .SelectMany(id => _tools.TakeApproved(id)!.ProcedureIds).ToList();
+            var approved = _tools.ApprovedPlans.ToList().SelectMany(p => _tools.TakeApproved(p.PlanId)!.ProcedureIds).ToList();
             return new AssistantReply(turn.Text ?? "No se obtuvo respuesta del modelo.", agent.Kind, false, approved);
         }
         catch (AiServiceException ex)
         {
-            // The exception's Connecting status becomes Ready, so a failed request never leaves
-            // the indicator stuck at Connecting while the local answer is shown.
+            // The exception's Processing status becomes Available, so a failed request never leaves
+            // the indicator stuck at Processing while the local answer is shown.
             SetStatus(ex.Status == AssistantStatus.Processing ? AssistantStatus.Available : ex.Status);
             var fallback = await _local.AnswerAsync(userMessage, ct).ConfigureAwait(false);
             return fallback with

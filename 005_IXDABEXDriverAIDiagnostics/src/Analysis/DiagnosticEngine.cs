@@ -186,7 +186,7 @@ public static class DiagnosticEngine
     // ---------------------------------------------------------- red ------
     private static void Network(DiagnosticContext ctx, List<DiagnosticFinding> f, DeviceCategory cat)
     {
-        // Every category other than NetworkWifi is labelled Ethernet.
+        // Every category other than WiFi is labelled Ethernet.
         var name = cat == DeviceCategory.WiFi ? "Wi-Fi" : "Ethernet";
         // Unlike the audio check, only adapters still present are counted here.
         var devices = ctx.Devices.Where(d => d.Category == cat && d.Present).ToList();
@@ -284,7 +284,7 @@ public static class DiagnosticEngine
         var tdr = ctx.Events.Where(e =>
             (e.Provider == "Display" && e.EventId == 4101)
             || (e.Provider is "nvlddmkm" or "amdkmdag" && e.EventId is 13 or 14 or 153)).ToList();
-        // A single TDR event is enough for a finding. It is graded Verified with High confidence
+        // A single TDR event is enough for a finding. It is graded Confirmed with High confidence
         // because Windows logs the recovery itself.
         if (tdr.Count > 0)
             f.Add(new DiagnosticFinding

@@ -68,7 +68,7 @@ public sealed class AssistantConfigProvider
     }
 
     /// <summary>
-    /// ConfiguredNoKey also covers a bad or non-https URL, not only a missing key.
+    /// NotConfigured also covers a bad or non-https URL, not only a missing key.
     /// </summary>
     public AssistantStatus ConfiguredStatus()
         => Get().Endpoint is null ? AssistantStatus.NotConfigured : AssistantStatus.Available;
