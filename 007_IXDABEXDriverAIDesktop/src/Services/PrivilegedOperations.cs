@@ -4,6 +4,7 @@ using IXDABEX.DriverAI.Core.Data;
 using IXDABEX.DriverAI.Core.Install;
 using IXDABEX.DriverAI.Core.Ipc;
 using IXDABEX.DriverAI.Core.Models;
+using IXDABEX.DriverAI.Diagnostics.Repair;
 using IXDABEX.DriverAI.DriverEngine;
 
 namespace IXDABEX.DriverAI.Desktop.Services;
@@ -85,8 +86,12 @@ public sealed class PrivilegedOperations
             InstallReport? report = null;
             if (jobId is not null && state == "Succeeded" && result?.StartsWith('{') == true)
                 report = JsonSerializer.Deserialize<InstallReport>(result, Json.Options);
-            var ok = state == "Succeeded" && (jobId is null || report?.Success == true);
-            var message = report?.Message ?? result ?? state ?? "";
+            // A repair's result is the executor's RepairExecutionResult; it succeeded only if that says so.
+            RepairExecutionResult? repair = null;
+            if (command == "repair.run" && state == "Succeeded" && result?.StartsWith('{') == true)
+                repair = JsonSerializer.Deserialize<RepairExecutionResult>(result, Json.Options);
+            var ok = state == "Succeeded" && (jobId is null || report?.Success == true) && (command != "repair.run" || repair?.Success == true);
+            var message = report?.Message ?? (repair is null ? null : string.Join('\n', repair.Log)) ?? result ?? state ?? "";
             _state.Notifications.Post(ok ? NotificationSeverity.Success : NotificationSeverity.Warning, Title(command), message, null);
             if (jobId is { } id)
                 _jobs.Upsert(id, null, device, (report?.State ?? InstallState.Failed).ToString(), report?.BackupId, ok ? null : message);
