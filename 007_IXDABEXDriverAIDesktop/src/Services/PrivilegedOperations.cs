@@ -82,14 +82,11 @@ public sealed class PrivilegedOperations
             if (state is "Queued" or "Running") continue;
 
             var result = entry["result"]?.GetValue<string>();
-            // An install's result is its report; a download that failed leaves a plain message.
-            InstallReport? report = null;
-            if (jobId is not null && state == "Succeeded" && result?.StartsWith('{') == true)
-                report = JsonSerializer.Deserialize<InstallReport>(result, Json.Options);
-            // A repair's result is the executor's RepairExecutionResult; it succeeded only if that says so.
-            RepairExecutionResult? repair = null;
-            if (command == "repair.run" && state == "Succeeded" && result?.StartsWith('{') == true)
-                repair = JsonSerializer.Deserialize<RepairExecutionResult>(result, Json.Options);
+            // A finished install's result is its InstallReport and a repair's its RepairExecutionResult;
+            // each succeeded only if that says so. A download that failed leaves a plain message.
+            var json = state == "Succeeded" && result?.StartsWith('{') == true;
+            var report = json && jobId is not null ? JsonSerializer.Deserialize<InstallReport>(result!, Json.Options) : null;
+            var repair = json && command == "repair.run" ? JsonSerializer.Deserialize<RepairExecutionResult>(result!, Json.Options) : null;
             var ok = state == "Succeeded" && (jobId is null || report?.Success == true) && (command != "repair.run" || repair?.Success == true);
             var message = report?.Message ?? (repair is null ? null : string.Join('\n', repair.Log)) ?? result ?? state ?? "";
             _state.Notifications.Post(ok ? NotificationSeverity.Success : NotificationSeverity.Warning, Title(command), message, null);
