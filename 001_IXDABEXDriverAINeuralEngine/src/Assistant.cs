@@ -27,12 +27,13 @@ public sealed class LocalRulesEngine
 
         // The first match wins, so order decides ties: "audio del microfono" is Audio, and
         // "adaptador usb bluetooth" is Bluetooth. Keywords are stems or fragments matched as
-        // ordinal substrings, so "inalambric" covers both endings. They must be in the same form
+        // ordinal substrings, so "inalambric" covers both endings; with "bluetooth" beside it, as in
+        // "raton inalambrico bluetooth", it is Bluetooth. They must be in the same form
         // Normalize gives the message.
         DiagnosticTopic? topic =
             Has("sonido", "audio", "altavoz", "auricular") ? DiagnosticTopic.Audio :
             Has("microfono") ? DiagnosticTopic.Microphone :
-            Has("wifi", "wi fi", "inalambric") ? DiagnosticTopic.WiFi :
+            Has("wifi", "wi fi") || (Has("inalambric") && !Has("bluetooth")) ? DiagnosticTopic.WiFi :
             Has("ethernet", "cable de red") ? DiagnosticTopic.Ethernet :
             Has("pantalla azul", "bsod", "bugcheck", "se reinicia solo") ? DiagnosticTopic.BlueScreen :
             Has("bluetooth") ? DiagnosticTopic.Bluetooth :

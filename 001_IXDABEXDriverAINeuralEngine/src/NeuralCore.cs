@@ -93,8 +93,9 @@ public sealed class NeuralCore
             }
 
             // Saved only on success, so a failed exchange leaves the earlier conversation link
-            // unchanged.
-            _previousResponseId = turn.ResponseId;
+            // unchanged. A turn still waiting for tool outputs (the cap was hit) is not saved
+            // either, since the next request could not continue from it.
+            if (turn.Calls.Count == 0) _previousResponseId = turn.ResponseId;
             SetStatus(AssistantStatus.Available);
             // The plans that the user approved are taken here and their procedures handed on, so
             // the panel offers them and runs them through the service.

@@ -74,34 +74,40 @@ public static class OfflineBundle
         string workDir, CancellationToken ct = default)
     {
         var dest = Path.Combine(workDir, "bundle-" + Guid.NewGuid().ToString("N"));
+        // A rejected bundle's extracted files are removed here, since its Dir is null.
+        (OfflineBundleManifest?, string, string?) Reject(string error)
+        {
+            if (Directory.Exists(dest)) Directory.Delete(dest, recursive: true);
+            return (null, null!, error);
+        }
         // Only InvalidDataException becomes a rejection message; other extraction failures reach
         // the caller.
         try { SafeArchiveExtractor.Extract(zipPath, dest, new ExtractionLimits(500, 4096L * 1024 * 1024, 2048L * 1024 * 1024, 50)); }
-        catch (InvalidDataException ex) { return (null, null!, "Paquete rechazado: " + ex.Message); }
+        catch (InvalidDataException ex) { return Reject("Paquete rechazado: " + ex.Message); }
 
         var manifestFile = Path.Combine(dest, "ixdabex-offline-manifest.json");
-        if (!File.Exists(manifestFile)) return (null, null!, "Falta el manifiesto del paquete.");
+        if (!File.Exists(manifestFile)) return Reject("Falta el manifiesto del paquete.");
         OfflineBundleManifest? m;
         try { m = JsonSerializer.Deserialize<OfflineBundleManifest>(await File.ReadAllTextAsync(manifestFile, ct).ConfigureAwait(false), Json.Options); }
-        catch (JsonException) { return (null, null!, "Manifiesto no válido."); }
-        if (m is null || m.SchemaVersion != 1) return (null, null!, "Versión de manifiesto no admitida.");
+        catch (JsonException) { return Reject("Manifiesto no válido."); }
+        if (m is null || m.SchemaVersion != 1) return Reject("Versión de manifiesto no admitida.");
         var root = Path.GetFullPath(dest) + Path.DirectorySeparatorChar;
         foreach (var e in m.Files)
         {
             string path;
             try { path = SafeArchiveExtractor.ResolveSafePath(root, e.Path); }
-            catch (InvalidDataException) { return (null, null!, "Ruta no válida: " + e.Path); }
+            catch (InvalidDataException) { return Reject("Ruta no válida: " + e.Path); }
             // Size is checked before hashing, so a file of the wrong length is never read in full.
             if (!File.Exists(path) || new FileInfo(path).Length != e.Size)
-                return (null, null!, "Archivo ausente o con tamaño distinto: " + e.Path);
+                return Reject("Archivo ausente o con tamaño distinto: " + e.Path);
             if (!await HashGuard.VerifyFileAsync(path, e.Sha256, ct).ConfigureAwait(false))
-                return (null, null!, "Hash distinto: " + e.Path);
+                return Reject("Hash distinto: " + e.Path);
             // Los archivos del paquete deben corresponder a candidatos declarados, no a anexos colados.
             var declared = m.Candidates.FirstOrDefault(c => c.Id == e.CandidateId);
             // A listed file whose hash differs from its candidate's catalog hash is refused even
             // when it matches its own entry.
             if (declared is null || !string.Equals(declared.Sha256, e.Sha256, StringComparison.OrdinalIgnoreCase))
-                return (null, null!, "El archivo " + e.Path + " no corresponde a un candidato declarado.");
+                return Reject("El archivo " + e.Path + " no corresponde a un candidato declarado.");
         }
         // Ningún archivo fuera del manifiesto: nada cae entre fronteras de confianza distintas.
         var declared2 = new HashSet<string>(m.Files.Select(f => f.Path).Append("ixdabex-offline-manifest.json"), StringComparer.OrdinalIgnoreCase);
@@ -109,8 +115,9 @@ public static class OfflineBundle
         // the manifest itself or a listed entry; the first extra file rejects the whole bundle.
         var stray = Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories)
             .Select(f => Path.GetRelativePath(dest, f).Replace('\\', '/')).FirstOrDefault(p => !declared2.Contains(p));
-        if (stray is not null) return (null, null!, "Archivo no declarado en el paquete: " + stray);
-        // Dir is null on every error return; only success hands back the extracted folder.
+        if (stray is not null) return Reject("Archivo no declarado en el paquete: " + stray);
+        // Dir is null on every error return, whose extracted files are removed; only success
+        // hands back the extracted folder.
         return (m, dest, null);
     }
 }

@@ -158,8 +158,8 @@ public sealed partial class WmiHardwareInventory : IHardwareInventory
     {
         var searcher = new ManagementObjectSearcher("root\\CIMV2", wql);
 
-        // The searcher is disposed only when enumeration finishes or the caller disposes the
-        // enumerator. Only a failing Get is swallowed; errors raised while iterating still
+        // The searcher and its result collection are disposed only when enumeration finishes or
+        // the caller disposes the enumerator. Only a failing Get is swallowed; errors raised while iterating still
         // propagate.
         using (searcher)
         {
@@ -167,7 +167,8 @@ public sealed partial class WmiHardwareInventory : IHardwareInventory
             try { coll = searcher.Get(); }
             catch (ManagementException) { yield break; }
 
-            foreach (var item in coll) yield return item;
+            using (coll)
+                foreach (var item in coll) yield return item;
         }
     }
 

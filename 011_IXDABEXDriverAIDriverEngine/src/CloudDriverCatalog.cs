@@ -27,10 +27,11 @@ public sealed partial class CloudDriverCatalog : IDriverCatalog
     {
         var payload = new { hardwareIds = hardwareIds, osBuild = system.OsBuild, architecture = system.Architecture };
         // Error statuses also fall back, because EnsureSuccessStatusCode throws
-        // HttpRequestException. Without a cache file, the exception propagates.
+        // HttpRequestException, and so does a timeout that the caller did not cancel. Without a
+        // cache file, the exception propagates.
         try
         {
-            using var resp = await _http.PostAsJsonAsync(new Uri(new Uri(_baseUrl()), "/api/v1/catalog/resolve"), payload, Json.Options, ct).ConfigureAwait(false);
+            using var resp = await _http.PostAsJsonAsync(new Uri(_baseUrl().TrimEnd('/') + "/api/v1/catalog/resolve"), payload, Json.Options, ct).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
             var items = await resp.Content.ReadFromJsonAsync<List<DriverCandidate>>(Json.Options, ct).ConfigureAwait(false)
                         ?? new List<DriverCandidate>();
@@ -39,7 +40,8 @@ public sealed partial class CloudDriverCatalog : IDriverCatalog
             await File.WriteAllTextAsync(_cacheFile, System.Text.Json.JsonSerializer.Serialize(items, Json.Options), ct).ConfigureAwait(false);
             return items;
         }
-        catch (HttpRequestException) when (File.Exists(_cacheFile))
+        catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
+                                   && File.Exists(_cacheFile))
         {
             var cached = System.Text.Json.JsonSerializer.Deserialize<List<DriverCandidate>>(await File.ReadAllTextAsync(_cacheFile, ct).ConfigureAwait(false), Json.Options) ?? new();
             var set = hardwareIds.ToHashSet(StringComparer.OrdinalIgnoreCase);

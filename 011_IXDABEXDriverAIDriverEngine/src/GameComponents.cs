@@ -136,9 +136,10 @@ public static class GameComponents
             RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi)!;
-        // Stdout is read while the process runs, so a child that writes a lot does not stall on a
-        // full pipe before WaitForExit returns.
+        // Stdout and stderr are read while the process runs, so a child that writes a lot does not
+        // stall on a full pipe before WaitForExit returns.
         var lectura = p.StandardOutput.ReadToEndAsync();
+        _ = p.StandardError.ReadToEndAsync();
         if (!p.WaitForExit(TimeSpan.FromMinutes(minutes)))
         {
             // Kill(true) also ends child processes. The process may exit between the timeout and
@@ -176,7 +177,8 @@ public static class GameComponents
     {
         if (!OperatingSystem.IsWindows()) return null;
         // A missing key or a value that is not an int gives null, and null never equals 1.
-        return Registry.LocalMachine.OpenSubKey(path)?.GetValue(value) as int?;
+        using var key = Registry.LocalMachine.OpenSubKey(path);
+        return key?.GetValue(value) as int?;
     }
 
     /// <summary>

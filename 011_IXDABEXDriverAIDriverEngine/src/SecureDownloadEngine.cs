@@ -184,12 +184,13 @@ public sealed class SecureDownloadEngine
         int n;
         while ((n = await src.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
         {
+            // Hard guard: never accept more bytes than expected (hostile server streaming endlessly).
+            // It runs before the write, so the part file never holds more than expected.
+            if (received + n > _options.MaxFileBytes || (req.ExpectedSize is > 0 && received + n > req.ExpectedSize))
+                throw new IOException("Se recibieron más datos de los esperados.");
             await dst.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
             received += n;
             windowBytes += n;
-            // Hard guard: never accept more bytes than expected (hostile server streaming endlessly).
-            if (received > _options.MaxFileBytes || (req.ExpectedSize is > 0 && received > req.ExpectedSize))
-                throw new IOException("Se recibieron más datos de los esperados.");
             // Real throttling: if this window went faster than the cap, wait off the remainder.
             if (_options.BandwidthLimitBytesPerSecond is > 0)
             {

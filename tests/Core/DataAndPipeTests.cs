@@ -64,8 +64,10 @@ public sealed class DataAndPipeTests : IDisposable
         Assert.Equal(DeviceCategory.Camera, item.Device.Category);
 
         var backups = new BackupRepository(_db);
-        backups.Save(new BackupRecord("b1", DateTimeOffset.UtcNow, "all", _dir, null, 1, 10, DateTimeOffset.UtcNow, null), [("a.inf", "00", 10)]);
-        Assert.NotNull(backups.LastVerifiedDriverBackup());
+        var full = DateTimeOffset.UtcNow.AddDays(-3);
+        backups.Save(new BackupRecord("b1", full, "drivers", _dir, null, 1, 10, full, null), [("a.inf", "00", 10)]);
+        backups.Save(new BackupRecord("b2", full.AddDays(1), "device", _dir, null, 1, 10, full.AddDays(1), "USB\\VID_1"), [("b.inf", "00", 10)]);
+        Assert.Equal(full, backups.LastVerifiedDriverBackup());
 
         var jobs = new InstallJobRepository(_db);
         var id = Guid.NewGuid();

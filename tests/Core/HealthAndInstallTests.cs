@@ -49,6 +49,14 @@ public class HealthAndInstallTests
         Assert.Equal(80, basic.Score);
         Assert.Equal(HealthState.Good, basic.State);
         Assert.Equal(20, basic.Components.Single(c => c.Name == HealthScoreCalculator.FullVerificationName).Deduction);
+
+        var stale = HealthScoreCalculator.Calculate(new HealthInputs
+        {
+            Analyzed = true, MissingDrivers = 0, DevicesWithErrors = 0, Conflicts = 0, UnsignedDrivers = 0, OutdatedRecommended = 0,
+            BackupStatusKnown = true, LastDriverBackup = Now.AddDays(-40),
+        }, Now);
+        Assert.Equal(95, stale.Score);
+        Assert.False(stale.Partial);
     }
 
     [Fact]
@@ -74,7 +82,7 @@ public class HealthAndInstallTests
     public void Redactor_removes_personal_data_and_secrets()
     {
         var text = PrivacyRedactor.Redact(
-            @"C:\Users\maria\log.txt mail ana@example.com token=abc123 sk-ABCDEFGHIJKLMNOPQRS ip 192.168.1.20 mac 00:1A:2B:3C:4D:5E host PC-MARIA",
+            @"C:\Users\maria\log.txt Authorization: Bearer opaque42xyz mail ana@example.com token=abc123 sk-ABCDEFGHIJKLMNOPQRS ip 192.168.1.20 mac 00:1A:2B:3C:4D:5E host PC-MARIA",
             ["PC-MARIA"]);
 
         Assert.Contains(@"C:\Users\[USUARIO]", text);
@@ -85,6 +93,7 @@ public class HealthAndInstallTests
         Assert.Contains("[MAC]", text);
         Assert.Contains("[REDACTADO]", text);
         Assert.DoesNotContain("maria", text);
+        Assert.DoesNotContain("opaque42xyz", text);
         Assert.Equal("", PrivacyRedactor.Redact(null));
     }
 

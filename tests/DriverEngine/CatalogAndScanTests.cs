@@ -145,7 +145,9 @@ public sealed class CatalogAndScanTests : IDisposable
     public async Task Cloud_catalog_answers_over_http_then_from_its_cache_when_the_request_fails()
     {
         var online = true;
-        var handler = new Handler(req => !online ? null : new HttpResponseMessage(HttpStatusCode.OK)
+        var timedOut = false;
+        var handler = new Handler(req => timedOut ? throw new TaskCanceledException("timeout", new TimeoutException())
+            : !online ? null : new HttpResponseMessage(HttpStatusCode.OK)
         {
             Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(new[] { Cloud("ax210-23.60", "23.60.0.10") },
                 Json.Options), Encoding.UTF8, "application/json"),
@@ -155,9 +157,15 @@ public sealed class CatalogAndScanTests : IDisposable
         var live = await catalog.ResolveAsync([WifiHwid, WifiChip], Sys, default);
         Assert.Equal("ax210-23.60", Assert.Single(live).Id);
         Assert.Equal("POST https://cloud.ixdabex.example/api/v1/catalog/resolve", handler.Requests[0]);
+        await new CloudDriverCatalog(new HttpClient(handler), () => "https://cloud.ixdabex.example/driver", Path.Combine(_dir, "cache"))
+            .ResolveAsync([WifiHwid], Sys, default);
+        Assert.Equal("POST https://cloud.ixdabex.example/driver/api/v1/catalog/resolve", handler.Requests[1]);
 
         online = false;
         Assert.Single(await catalog.ResolveAsync([WifiHwid], Sys, default));
+        timedOut = true;
+        Assert.Single(await catalog.ResolveAsync([WifiHwid], Sys, default));
+        timedOut = false;
         Assert.Empty(await catalog.ResolveAsync([@"USB\VID_0000&PID_0000"], Sys, default));
 
         var noCache = new CloudDriverCatalog(new HttpClient(handler), () => "https://cloud.ixdabex.example", Path.Combine(_dir, "empty"));

@@ -72,6 +72,10 @@ public sealed class DownloadAndInstallTests : IDisposable
         Assert.Contains("hash SHA-256 no coincide", bad.Message);
         Assert.False(Directory.Exists(Path.Combine(engine.VerifiedDirectory, "pkg-2")));
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(_dir, "dl", "partial")));
+
+        var surplus = await engine.DownloadAsync(new DownloadRequest("pkg-3", url, HashGuard.ComputeSha256(Package), Package.Length - 4, "pkg.zip"), null, default);
+        Assert.False(surplus.Success);
+        Assert.True(new FileInfo(Path.Combine(_dir, "dl", "partial", "pkg-3.part")).Length <= Package.Length - 4);
     }
 
     [Theory]

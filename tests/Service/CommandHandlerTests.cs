@@ -68,6 +68,17 @@ public sealed class CommandHandlerTests : IAsyncLifetime
         Assert.False(_queue.Cancel(done));
     }
 
+    [Fact]
+    public async Task A_queued_restore_that_fails_is_recorded_as_failed()
+    {
+        var r = await _handler.HandleAsync(new PipeRequest(Guid.NewGuid(), "backup.restore", new JsonObject { ["backupId"] = "sin-respaldo" }), "t", default);
+        var id = Guid.Parse(r.Data!.GetValue<string>());
+
+        await WaitUntil(() => State(id) is "Succeeded" or "Failed");
+        Assert.Equal("Failed", State(id));
+        Assert.StartsWith("El respaldo no supera la verificación de integridad", _queue.Snapshot.Single(o => o.Id == id).Result);
+    }
+
     [Theory]
     [InlineData("repair.run", """{"procedureId":"no-such-procedure"}""", "Procedimiento no registrado.")]
     [InlineData("repair.run", """{"procedureId":"pnp-restart-device","instanceId":"..\\x"}""", "Device Instance ID no válido.")]

@@ -121,8 +121,8 @@ public static class DiagnosticEngine
     // ------------------------------------------------------------ audio ---
     private static void Audio(DiagnosticContext ctx, List<DiagnosticFinding> f, bool mic)
     {
-        // This keeps every Audio or Microphone device without checking the Present flag.
-        var present = ctx.Devices.Where(d => d.Category is DeviceCategory.Audio or DeviceCategory.Microphone).ToList();
+        // Only present Audio or Microphone devices count; disconnected or removed ones are left out.
+        var present = ctx.Devices.Where(d => d.Category is DeviceCategory.Audio or DeviceCategory.Microphone && d.Present).ToList();
         // The no-devices finding needs a readable inventory. If the inventory is unknown, this is
         // left to the limit added earlier.
         if (ctx.DevicesKnown && present.Count == 0)

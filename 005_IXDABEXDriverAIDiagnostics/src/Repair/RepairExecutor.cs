@@ -233,6 +233,8 @@ public sealed class RepairExecutor
         catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException
                                        or System.ServiceProcess.TimeoutException)
         {
+            // The spooler is started again, so a failed deletion does not leave printing stopped.
+            RestartService("Spooler", restart: false);
             return (false, ex.Message, false);
         }
     }

@@ -53,7 +53,7 @@ public sealed class AssistantConfigProvider
             if (Uri.TryCreate(settings.BackendBaseUrl, UriKind.Absolute, out var backendInput)
                 && backendInput.Scheme == Uri.UriSchemeHttps)
             {
-                var backendUri = new Uri(backendInput, "/api/v1/assistant/message");
+                var backendUri = new Uri(backendInput.AbsoluteUri.TrimEnd('/') + "/api/v1/assistant/message");
                 // Neither the token nor the model is checked in this posture, so either may be
                 // null or blank here.
                 endpoint = new AiEndpoint(

@@ -34,7 +34,7 @@ public sealed class PerformanceMonitorService
         state.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(AppState.IsWindowVisible)) return;
-            if (state.IsWindowVisible) _timer.Start();
+            if (state.IsWindowVisible && _sampler.IsSupported) _timer.Start();
             else _timer.Stop();
         };
     }

@@ -333,7 +333,10 @@ public sealed partial class DashboardViewModel : PageViewModel
 
     private async Task SetGamingAsync(bool v)
     {
-        await _settings.SetGamingModeAsync(v);
+        // A setting that cannot be saved is told, and the toggle goes back to the stored value.
+        try { await _settings.SetGamingModeAsync(v); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        { State.Notifications.Post(NotificationSeverity.Warning, "Modo Gaming", ex.Message, null); }
         OnPropertyChanged(nameof(GamingMode));
     }
 

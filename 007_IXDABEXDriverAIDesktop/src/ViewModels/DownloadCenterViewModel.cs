@@ -90,9 +90,10 @@ public sealed partial class DownloadCenterViewModel : PageViewModel
         }
 
         var dest = dialogs.PickSaveFile("Texto (*.txt)|*.txt", $"ixdabex-vault-{DateTime.Now:yyyyMMdd}.txt");
-        // An existing file is skipped with no message and is never overwritten.
+        // An existing file is never overwritten, and the user is told so.
         if (dest is null || File.Exists(dest))
         {
+            if (dest is not null) dialogs.Info("Exportar", "El archivo ya existe; no se sobrescribe.");
             return;
         }
 

@@ -61,25 +61,29 @@ public sealed partial class GamingViewModel : PageViewModel
     private async Task Measure()
     {
         IsBusy = true;
-        Measurement = "Midiendo durante 30 s…";
-        var samples = new List<PerformanceSample>();
-        // 15 samples taken two seconds apart give the 30 seconds announced above. The delay also
-        // runs after the last sample.
-        for (var i = 0; i < 15; i++)
+        try
         {
-            // Sampling runs on the thread pool so the UI stays responsive.
-            samples.Add(await Task.Run(_sampler.Sample));
-            await Task.Delay(2000);
+            Measurement = "Midiendo durante 30 s…";
+            var samples = new List<PerformanceSample>();
+            // 15 samples taken two seconds apart give the 30 seconds announced above. The delay also
+            // runs after the last sample.
+            for (var i = 0; i < 15; i++)
+            {
+                // Sampling runs on the thread pool so the UI stays responsive.
+                samples.Add(await Task.Run(_sampler.Sample));
+                await Task.Delay(2000);
+            }
+            var summary = PerformanceAnalysis.Summarize(samples);
+            Measurement = $"CPU media {summary.AvgCpu?.ToString("0.#") ?? "—"} % · GPU media {summary.AvgGpu?.ToString("0.#") ?? "—"} % · RAM media {summary.AvgMemory?.ToString("0.#") ?? "—"} % ({summary.Samples} muestras)";
+            Hypotheses.Clear();
+            foreach (var h in PerformanceAnalysis.BottleneckHypotheses(summary)) Hypotheses.Add(h);
+            // The first measurement becomes the baseline. The second is compared against it and clears
+            // it, so measurements pair up as before and after.
+            if (_before is null) _before = summary;
+            else { Comparison = PerformanceAnalysis.CompareBeforeAfter(_before, summary); _before = null; }
         }
-        var summary = PerformanceAnalysis.Summarize(samples);
-        Measurement = $"CPU media {summary.AvgCpu?.ToString("0.#") ?? "—"} % · GPU media {summary.AvgGpu?.ToString("0.#") ?? "—"} % · RAM media {summary.AvgMemory?.ToString("0.#") ?? "—"} % ({summary.Samples} muestras)";
-        Hypotheses.Clear();
-        foreach (var h in PerformanceAnalysis.BottleneckHypotheses(summary)) Hypotheses.Add(h);
-        // The first measurement becomes the baseline. The second is compared against it and clears
-        // it, so measurements pair up as before and after.
-        if (_before is null) _before = summary;
-        else { Comparison = PerformanceAnalysis.CompareBeforeAfter(_before, summary); _before = null; }
-        IsBusy = false;
+        // Reset in finally, so a failed measurement does not leave the page busy.
+        finally { IsBusy = false; }
     }
 
     [RelayCommand]

@@ -66,19 +66,20 @@ public sealed partial class MyDevicesViewModel : PageViewModel
             using var http = new HttpClient();
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
             var devices = await http.GetFromJsonAsync<List<AccountDevice>>(
-                new Uri(baseUrl, "/api/v1/devices"), Json.Options);
+                new Uri(baseUrl.AbsoluteUri.TrimEnd('/') + "/api/v1/devices"), Json.Options);
             foreach (var d in devices ?? [])
                 Devices.Add(d);
             StatusMessage = $"{Devices.Count} equipos vinculados.";
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             StatusMessage = $"No se pudo contactar con el backend: {ex.Message}";
         }
     }
 
     /// <summary>
-    /// The task is discarded, so navigation does not wait for the list to load.
+    /// Runs through the command, so navigation does not wait for the list to load and no second
+    /// refresh starts while one still runs.
     /// </summary>
-    public override void OnNavigatedTo(object? parameter) => _ = Refresh();
+    public override void OnNavigatedTo(object? parameter) { if (!RefreshCommand.IsRunning) RefreshCommand.Execute(null); }
 }

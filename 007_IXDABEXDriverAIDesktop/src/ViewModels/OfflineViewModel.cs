@@ -45,9 +45,9 @@ public sealed partial class OfflineViewModel : PageViewModel
     {
         if (!_hw.IsSupported) { Log.Insert(0, "El escaneo requiere Windows."); return; }
         var path = _dialogs.PickSaveFile("Inventario IXDABEX (*.json)|*.json", $"ixdabex-inventario-{DateTime.Now:yyyyMMdd-HHmm}.json");
-        // A cancelled dialog or an existing file ends the command silently; an earlier export is
-        // never overwritten.
-        if (path is null || File.Exists(path)) { return; }
+        // A cancelled dialog or an existing file ends the command; an earlier export is never
+        // overwritten, and the log says so.
+        if (path is null || File.Exists(path)) { if (path is not null) Log.Insert(0, "El archivo ya existe; no se sobrescribe."); return; }
         var sys = await _hw.GetSystemProfileAsync();
         var devices = await _hw.GetDevicesAsync();
         var inv = OfflineInventory.From(sys, devices);
@@ -67,6 +67,8 @@ public sealed partial class OfflineViewModel : PageViewModel
         // Stored before the catalog check, so the device list is kept even when resolution cannot
         // run.
         _imported = inv;
+        // The previous inventory's candidates go with it, so a bundle never mixes two PCs.
+        _resolved = Array.Empty<DriverCandidate>();
         Log.Insert(0, $"Inventario {inv.InventoryId} verificado: {inv.Devices.Count} dispositivos, compilación {inv.OsBuild}, {inv.Architecture}.");
 
         if (!_catalog.IsConfigured) { Log.Insert(0, "Catálogo no configurado: " + _catalog.Status); return; }
@@ -92,7 +94,7 @@ public sealed partial class OfflineViewModel : PageViewModel
         using var http = new HttpClient();
         var engine = new SecureDownloadEngine(http, Path.Combine(AppPaths.Offline, "downloads"));
         var ok = new List<(DriverCandidate, string)>();
-        foreach (var c in _resolved.Where(c => c.DownloadUrl is not null && c.RedistributionAllowed || c.DownloadUrl is not null))
+        foreach (var c in _resolved.Where(c => c.DownloadUrl is not null && c.RedistributionAllowed))
         {
             var outcome = await engine.DownloadAsync(new DownloadRequest(c.Id, new Uri(c.DownloadUrl!), c.Sha256 ?? "", c.SizeBytes, c.Id + ".zip"));
             Log.Insert(0, c.Id + ": " + outcome.Message);

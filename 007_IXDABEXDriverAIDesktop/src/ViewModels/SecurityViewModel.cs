@@ -64,9 +64,11 @@ public sealed partial class SecurityViewModel : PageViewModel
         Protections.Add(new("Firmware Lock", "BIOS/firmware fuera de actualizaciones automáticas.", true, "Activo"));
         Protections.Add(new("AI Safety Gate", "La IA no ejecuta comandos; solo propone planes con autorización.", true, "Ejecutor determinista con lista permitida"));
 
-        // The log shows at most the 100 most recent entries, added only after the read completes.
+        // The log shows at most the 100 most recent entries. It is cleared and filled only after
+        // the read completes, so two visits that overlap never list an entry twice.
+        var recent = await audit.ReadRecentAsync(100);
         Audit.Clear();
-        foreach (var e in await audit.ReadRecentAsync(100))
+        foreach (var e in recent)
         {
             Audit.Add(e);
         }

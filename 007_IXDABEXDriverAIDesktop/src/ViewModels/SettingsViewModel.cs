@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Data.Sqlite;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using IXDABEX.DriverAI.Core.Data;
 using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.Core.Settings;
 using IXDABEX.DriverAI.Desktop.Services;
@@ -125,7 +127,7 @@ public sealed partial class SettingsViewModel : PageViewModel
             var models = await _ai.ListModelsAsync(new Uri(Edit.OpenAiBaseUrl.TrimEnd('/') + "/models"), key);
             ModelsText = string.Join(", ", models);
         }
-        catch (HttpRequestException ex) { ModelsText = "No se pudo obtener la lista: " + ex.Message; }
+        catch (Exception ex) when (ex is HttpRequestException or UriFormatException) { ModelsText = "No se pudo obtener la lista: " + ex.Message; }
     }
 
     [RelayCommand]
@@ -137,10 +139,12 @@ public sealed partial class SettingsViewModel : PageViewModel
         // The name has minute resolution, so a second export within the same minute does nothing
         // and shows no message.
         if (File.Exists(file)) return;
-        // Pooled connections are released first, so the recent data leaves the -wal file for the
-        // database that is copied.
+        // Pooled connections are released first. The copy is made with SQLite's backup, which
+        // reads the commits still in the -wal file as well.
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        File.Copy(AppPaths.Database, file);
+        using (var source = IxdabexDatabase.ForFile(AppPaths.Database).Open())
+        using (var target = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString()))
+            source.BackupDatabase(target);
         _dialogs.Info("Exportar datos", "Base de datos local exportada a " + file + ". No incluye secretos (protegidos con DPAPI).");
     }
 

@@ -43,11 +43,19 @@ public sealed partial class TechnicianViewModel : PageViewModel
         IsBusy = true;
         // Cleared before the query, so the list stays empty while devices load.
         Devices.Clear();
-        var devices = await _hw.GetDevicesAsync();
-        // Devices with a problem are listed first, then grouped by class name.
-        foreach (var d in devices.OrderByDescending(d => d.HasProblem).ThenBy(d => d.ClassName)) { Devices.Add(d); }
-        IsBusy = false;
-        StatusMessage = $"{Devices.Count} dispositivos PnP.";
+        try
+        {
+            var devices = await _hw.GetDevicesAsync();
+            // Devices with a problem are listed first, then grouped by class name.
+            foreach (var d in devices.OrderByDescending(d => d.HasProblem).ThenBy(d => d.ClassName)) { Devices.Add(d); }
+            StatusMessage = $"{Devices.Count} dispositivos PnP.";
+        }
+        catch (Exception ex) when (ex is System.Management.ManagementException or UnauthorizedAccessException or PlatformNotSupportedException)
+        {
+            StatusMessage = "No se pudo leer el hardware: " + ex.Message;
+        }
+        // Reset in finally, so a failed load does not leave the page busy.
+        finally { IsBusy = false; }
     }
 
     [RelayCommand]
@@ -78,8 +86,9 @@ public sealed partial class TechnicianViewModel : PageViewModel
     private void ExportCsv()
     {
         var path = _dialogs.PickSaveFile("CSV (*.csv)|*.csv", $"ixdabex-dispositivos-{DateTime.Now:yyyyMMdd-HHmm}.csv");
-        // A cancel or an existing file ends without writing; files are never overwritten.
-        if (path is null || File.Exists(path)) { return; }
+        // A cancel or an existing file ends without writing; files are never overwritten, and the
+        // user is told so.
+        if (path is null || File.Exists(path)) { if (path is not null) _dialogs.Info("Exportar", "El archivo ya existe; no se sobrescribe."); return; }
         var sb = new StringBuilder("nombre;clase;fabricante;instanceId;hardwareId;problema;inf;version;proveedor;firmado\n");
         foreach (var d in Devices)
         {
@@ -93,9 +102,10 @@ public sealed partial class TechnicianViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Loads only on the first visit; the load task is not awaited.
+    /// Loads only on the first visit, and not again while a load still runs; the load task is not
+    /// awaited.
     /// </summary>
-    public override void OnNavigatedTo(object? parameter) { if (Devices.Count == 0) { _ = Load(); } }
+    public override void OnNavigatedTo(object? parameter) { if (Devices.Count == 0 && !IsBusy) { _ = Load(); } }
 
     partial void OnSelectedChanged(DeviceInfo? value) => OnPropertyChanged(nameof(SelectedDetails));
 }

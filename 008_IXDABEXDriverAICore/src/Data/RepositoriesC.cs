@@ -85,9 +85,9 @@ public sealed class BackupRepository
         return list;
     }
 
-    /// <summary>Latest verified Driver backup of any kind.</summary>
+    /// <summary>Latest verified backup of all drivers (kind "drivers").</summary>
     public DateTimeOffset? LastVerifiedDriverBackup()
-        => List().Where(b => b.VerifiedAt is not null).Select(b => (DateTimeOffset?)b.CreatedAt).FirstOrDefault();
+        => List().Where(b => b.VerifiedAt is not null && b.Kind == "drivers").Select(b => (DateTimeOffset?)b.CreatedAt).FirstOrDefault();
 }
 
 public sealed class InstallJobRepository

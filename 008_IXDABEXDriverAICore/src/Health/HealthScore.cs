@@ -52,9 +52,10 @@ public static class HealthScoreCalculator
                 "5 puntos por driver sin firma digital válida"),
             Count("Drivers por actualizar", i.OutdatedRecommended, 4, 20,
                 "4 puntos por driver con una versión más nueva recomendada"),
+            Backup(i, now),
         };
 
-        // The caps add up to 50 + 40 + 18 + 15 + 20 = 143, so the sum can pass 100, and the clamp
+        // The caps add up to 50 + 40 + 18 + 15 + 20 + 5 = 148, so the sum can pass 100, and the clamp
         // keeps the score at 0 or above.
         var score = Math.Clamp(100 - components.Sum(c => c.Deduction), 0, 100);
 

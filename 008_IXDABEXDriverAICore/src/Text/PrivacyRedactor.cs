@@ -64,8 +64,9 @@ public static partial class PrivacyRedactor
 
     /// <summary>
     /// \S+ takes everything up to the next whitespace, so trailing punctuation is redacted too.
+    /// "Bearer" also takes its token after plain whitespace, as in an Authorization header.
     /// </summary>
-    [GeneratedRegex(@"(?i)\b(bearer|token|password|pwd|secret|apikey|api_key)\s*[:=]\s*\S+", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"(?i)\b(bearer|token|password|pwd|secret|apikey|api_key)(?:\s*[:=]\s*|(?<=bearer)\s+)\S+", RegexOptions.CultureInvariant)]
     private static partial Regex Secret();
 
     [GeneratedRegex(@"\beyJ[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+", RegexOptions.CultureInvariant)]

@@ -74,7 +74,8 @@ public sealed class CommandHandler : IRepairHostActions
                     var id = await _queue.EnqueueAsync("backup.all", actor, async t =>
                     {
                         var res = await _backups.BackupAllAsync(t);
-                        return res.detail;
+                        // A backup that failed fails its operation, so it is not reported as done.
+                        return res.ok ? res.detail : throw new InvalidOperationException(res.detail);
                     }, ct);
                     return Ok(req, "Respaldo en cola.", JsonValue.Create(id.ToString()));
                 }
@@ -92,7 +93,7 @@ public sealed class CommandHandler : IRepairHostActions
                     var restoreOpId = await _queue.EnqueueAsync("backup.restore", actor, async t =>
                     {
                         var r = await _backups.RestoreAsync(id, t);
-                        return r.Message;
+                        return r.Success ? r.Message : throw new InvalidOperationException(r.Message);
                     }, ct);
                     return Ok(req, "Restauración en cola.", JsonValue.Create(restoreOpId.ToString()));
                 }
@@ -101,7 +102,7 @@ public sealed class CommandHandler : IRepairHostActions
                     var iid = p["instanceId"]?.GetValue<string>();
                     if (!InputValidation.IsDeviceInstanceId(iid)) return Fail(req, "Device Instance ID no válido.");
                     var r = await _pnp.RestartDeviceAsync(iid, ct);
-                    await _audit.WriteAsync(actor, "device.restart", iid, r.ExitCode == 0 ? "ok" : "failed", r.StdOut, ct);
+                    await _audit.WriteAsync(actor, "device.restart", iid, r.ExitCode == 0 || r.ExitCode == 3010 ? "ok" : "failed", r.StdOut, ct);
                     return new PipeResponse(req.Id, r.ExitCode == 0 || r.ExitCode == 3010,
                         r.ExitCode == 3010 ? "Reiniciado; Windows requiere reinicio." : $"PnPUtil código {r.ExitCode}");
                 }
@@ -192,12 +193,15 @@ public sealed class CommandHandler : IRepairHostActions
                 candidate.Id, new Uri(candidate.DownloadUrl), candidate.Sha256 ?? "", candidate.SizeBytes, candidate.Id + ".zip"), null, t);
             if (!dl.Success) return dl.Message;
 
-            if (p["createRestorePoint"]?.GetValue<bool>() == true)
-                _restorePoints.Create("IXDABEX: antes de instalar " + candidate.Id);
+            var restorePoint = p["createRestorePoint"]?.GetValue<bool>() == true
+                ? _restorePoints.Create("IXDABEX: antes de instalar " + candidate.Id) : null;
 
             var engine = new DriverInstallEngine(_pnp, _backups, new WmiProbe(_inventory), _audit, _jobs,
                 _paths.Staging, download.VerifiedDirectory);
             var report = await engine.InstallAsync(new InstallRequest(jobId, device, candidate, compat, dl.FilePath!, true), null, t);
+            // A requested restore point that could not be made is told in the report's message.
+            if (restorePoint is { Success: false })
+                report = report with { Message = $"{report.Message} Punto de restauración no creado: {restorePoint.Message}" };
             return JsonSerializer.Serialize(report, Json.Options);
         }, ct);
         return Ok(req, "Instalación en cola.", JsonSerializer.SerializeToNode(new { operationId = opId, jobId }, Json.Options));
