@@ -38,8 +38,8 @@ public partial class App : Application
         if (e.Args.Contains("--wu-install", StringComparer.Ordinal))
         {
             // The helper's return value becomes the process exit code, and any exception becomes
-            // exit code 1, a failure. This branch returns before the error handler, the database and the
-            // services exist.
+            // exit code 1, a failure. This branch returns before the error handler, the database
+            // and the services exist.
             try { Shutdown(WindowsUpdateInstallService.RunElevated(e.Args)); }
             catch { Shutdown(1); }
             return;

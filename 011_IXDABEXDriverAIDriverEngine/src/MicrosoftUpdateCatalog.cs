@@ -62,7 +62,9 @@ public sealed partial class MicrosoftUpdateCatalog : IDriverCatalog
             _status = $"Catálogo de Microsoft Update consultado: {items.Count} drivers para {chips.Count} chips";
             return items;
         }
-        catch (HttpRequestException ex) when (File.Exists(_cacheFile))
+        // A timeout that the caller did not cancel falls back to the cache as well.
+        catch (Exception ex) when ((ex is HttpRequestException || ex is TaskCanceledException && !ct.IsCancellationRequested)
+                                   && File.Exists(_cacheFile))
         {
             var cached = JsonSerializer.Deserialize<List<DriverCandidate>>(await File.ReadAllTextAsync(_cacheFile, ct).ConfigureAwait(false), Json.Options) ?? new();
             var set = chips.ToHashSet(StringComparer.OrdinalIgnoreCase);

@@ -224,7 +224,9 @@ public sealed class CatalogAndScanTests : IDisposable
     public async Task Microsoft_catalog_turns_driver_rows_into_catalog_candidates_and_falls_back_to_its_cache()
     {
         var online = true;
-        var handler = new Handler(_ => online ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(CatalogPage("Drivers (Networking)")) } : null);
+        var timedOut = false;
+        var handler = new Handler(_ => timedOut ? throw new TaskCanceledException("timeout", new TimeoutException())
+            : online ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(CatalogPage("Drivers (Networking)")) } : null);
         var catalog = new MicrosoftUpdateCatalog(new HttpClient(handler), () => true, Path.Combine(_dir, "ms", "ms-catalog.json"));
 
         var found = await catalog.ResolveAsync([WifiHwid, .. Wifi.CompatibleIds, @"ROOT\IXDABEX"], Sys, default);
@@ -245,6 +247,8 @@ public sealed class CatalogAndScanTests : IDisposable
         online = false;
         Assert.Equal(c.Id, Assert.Single(await catalog.ResolveAsync([WifiChip], Sys, default)).Id);
         Assert.Contains("sin respuesta", catalog.Status);
+        timedOut = true;
+        Assert.Single(await catalog.ResolveAsync([WifiChip], Sys, default));
     }
 
     [Fact]
