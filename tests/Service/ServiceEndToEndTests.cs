@@ -117,7 +117,7 @@ public sealed class ServiceEndToEndTests : IDisposable
     {
         var next = Path.Combine(AppContext.BaseDirectory, "IXDABEX.DriverAI.WindowsService.dll");
         if (File.Exists(Path.ChangeExtension(next, ".runtimeconfig.json"))) return next;
-        return Directory.EnumerateFiles(Path.Combine(root, "009_WindowsService", "bin"), "IXDABEX.DriverAI.WindowsService.dll",
+        return Directory.EnumerateFiles(Path.Combine(root, "IXDABEX.DriverAI.WindowsService", "bin"), "IXDABEX.DriverAI.WindowsService.dll",
             SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 }
