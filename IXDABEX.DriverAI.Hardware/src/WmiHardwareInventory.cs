@@ -8,7 +8,7 @@ using IXDABEX.DriverAI.Core.Models;
 namespace IXDABEX.DriverAI.Hardware;
 
 /// <summary>
-/// Fase 1: inventario de hardware y drivers sobre WMI/CIM.
+/// Inventario de hardware y drivers sobre WMI/CIM.
 /// Todas las consultas se ejecutan fuera del hilo principal; en cualquier plataforma
 /// distinta de Windows el servicio reporta que no está disponible.
 /// </summary>
