@@ -72,12 +72,12 @@ public static class GhostDevices
             if (!includeProtected && ProtectedClasses.Contains(cls)) continue;
             // Falls back from friendly name to description to instance ID. Prop never returns ""
             // and IDs are non-empty, so name is never null or empty.
-            string name = Prop(devInst, CM_DRP_FRIENDLYNAME) ?? Prop(devInst, CM_DRP_DEVICEDESC) ?? id!;
+            string name = Prop(devInst, CM_DRP_FRIENDLYNAME) ?? Prop(devInst, CM_DRP_DEVICEDESC) ?? id;
             // keep only the text after the last ';' (indirect-string prefix)
             int semi = name.LastIndexOf(';');
             // "@x.inf,%k%;USB Disk" becomes "USB Disk". A name without ';' is kept whole.
             if (semi >= 0) name = name[(semi + 1)..];
-            result.Add(new GhostDevice(id!, name, cls));
+            result.Add(new GhostDevice(id, name, cls));
         }
         return result;
     }
