@@ -33,7 +33,7 @@ public static class HashGuard
     /// <summary>Hash SHA-256 (minúsculas) de un buffer.</summary>
     public static string ComputeSha256(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 
-    /// <summary>Comparación de hashes hex en TIEMPO CONSTANTE (SE-07: nunca ==/Equals para secretos).</summary>
+    /// <summary>Comparación de hashes hex en TIEMPO CONSTANTE (nunca ==/Equals para secretos).</summary>
     public static bool FixedTimeEqualsHex(string? a, string? b)
     {
         // Malformed input returns false before FromHexString could throw. Comparing the decoded

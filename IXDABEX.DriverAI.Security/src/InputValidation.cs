@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace IXDABEX.DriverAI.Security;
 
-/// <summary>Validación estricta de entradas externas antes de cualquier consulta o proceso (SE-05).</summary>
+/// <summary>Validación estricta de entradas externas antes de cualquier consulta o proceso.</summary>
 public static partial class InputValidation
 {
     /// <summary>
