@@ -159,10 +159,9 @@ public sealed class CompatibilityGuard
         {
             // Para Windows Update la "versión del paquete" es el número interno de revisión, que no tiene relación
             // con la versión del fabricante y no sirve para comparar. Se comparan las fechas cuando ambas se conocen.
-            var f = c.Date is not { } cf || device.Driver?.Date is not { } cd2 || cf >= cd2;
+            newer = c.Date is not { } candidateDate || device.Driver?.Date is not { } installedDate || candidateDate >= installedDate;
             // A missing date on either side, or equal dates, counts as newer.
-            newer = f;
-            Add("Versión", f ? CompatibilityClass.Recommended : CompatibilityClass.Optional, f
+            Add("Versión", newer ? CompatibilityClass.Recommended : CompatibilityClass.Optional, newer
                 ? "Windows Update lo ofrece como mejora para este dispositivo."
                 : "Windows Update lo ofrece, pero su fecha no es posterior a la del instalado.");
         }
@@ -257,11 +256,10 @@ public sealed class CompatibilityGuard
         // stricter one replaces the verdict, appends the rationale as an extra check and keeps
         // every other field.
         if (aiSuggestion <= deterministic.Classification) return deterministic;
-        var merged = deterministic with
+        return deterministic with
         {
             Classification = aiSuggestion,
             Checks = [.. deterministic.Checks, new CompatibilityCheck("Revisión IA", aiSuggestion, rationale)]
         };
-        return merged;
     }
 }
