@@ -6,7 +6,7 @@ using System.Windows.Media.Animation;
 namespace IXDABEX.DriverAI.Desktop.Behaviors;
 
 /// <summary>
-/// Attached-property animations for the v11 premium dashboard: a smooth,
+/// Attached-property animations for the premium dashboard: a smooth,
 /// property-driven icon spin and a gentle icon pulse. These never animate
 /// layout, only a transform/opacity on an element that opts in.
 ///
