@@ -205,8 +205,8 @@ public partial class App : Application
             // Microsoft Update Catalog source, behind its setting.
             var msCatalog = new MicrosoftUpdateCatalog(sp.GetRequiredService<HttpClient>(),
                 () => state.Settings.MicrosoftCatalogEnabled, Path.Combine(AppPaths.Cache, "ms-catalog.json"));
-            var wur = sp.GetRequiredService<WindowsUpdateDriverCatalog>();
-            return new CompositeDriverCatalog(new IDriverCatalog[] { sp.GetRequiredService<LocalDriverCatalog>(), cloud, wur, msCatalog });
+            var windowsUpdate = sp.GetRequiredService<WindowsUpdateDriverCatalog>();
+            return new CompositeDriverCatalog(new IDriverCatalog[] { sp.GetRequiredService<LocalDriverCatalog>(), cloud, windowsUpdate, msCatalog });
         });
         services.AddSingleton<NeuralScanEngine>();
 
