@@ -78,7 +78,7 @@ public static class Loc
             {
                 _exact[es] = dest;
                 // Prefijos "clave/valor-forma": «Plan activo: X» → «Active plan: X».
-                if ((es.EndsWith(": ", StringComparison.Ordinal) || es.EndsWith("· ", StringComparison.Ordinal)))
+                if (es.EndsWith(": ", StringComparison.Ordinal) || es.EndsWith("· ", StringComparison.Ordinal))
                     _prefixes.Add((es, dest));
             }
         }
