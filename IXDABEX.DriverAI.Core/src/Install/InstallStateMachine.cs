@@ -5,7 +5,7 @@ public sealed record InstallTransition(
     InstallState From, InstallState To, DateTimeOffset At, string? Reason);
 
 /// <summary>
-/// Máquina de estados de instalación (Fase 5, Sección 10.8). Es una máquina de
+/// Máquina de estados de instalación. Es una máquina de
 /// estados <b>pura</b>: no ejecuta nada sobre el sistema, solo verifica el
 /// avance. Las transiciones ilegales no se permiten.
 /// </summary>

@@ -16,7 +16,7 @@ public sealed record PipeResponse(
     string? Code = null);
 
 /// <summary>
-/// Protocolo de trama para el canal UI↔Servicio (Fase 5): cada mensaje se
+/// Protocolo de trama para el canal UI↔Servicio: cada mensaje se
 /// serializa a UTF-8 JSON y se envía precedido de 4 bytes little-endian con
 /// su longitud. Esto delimita correctamente los mensajes en una conexión
 /// persistente (con ReadLine un cliente podría percibir recepción parcial
@@ -90,7 +90,7 @@ public sealed class IxdabexServiceClient
 
         try
         {
-#pragma warning disable CA1416 // Named Pipes solo Windows (servicio Windows-only, ADR-008)
+#pragma warning disable CA1416 // Named Pipes solo Windows (servicio Windows-only)
             // With Identification level the server can identify the client but cannot impersonate
             // it.
             await using var pipe = new NamedPipeClientStream(
