@@ -131,7 +131,7 @@ public sealed class IxdabexServiceClient
     {
         // A short timeout keeps the probe quick. "ping" must be in ServiceCommands.All, otherwise
         // this always returns false.
-        var r = await SendAsync("ping", null, ct, TimeSpan.FromMilliseconds(800)).ConfigureAwait(false);
+        var r = await SendAsync(ServiceCommands.Ping, null, ct, TimeSpan.FromMilliseconds(800)).ConfigureAwait(false);
         return r.Success;
     }
 }
