@@ -1,7 +1,6 @@
 namespace IXDABEX.DriverAI.Core.Models;
 
 using System.Collections.Generic;
-using IXDABEX.DriverAI.Core.Models;
 
 public sealed record CompatibilityResult
 {
