@@ -140,7 +140,7 @@ public sealed class InstallJobRepository
     /// <summary>
     /// SQLite treats a negative LIMIT as no limit. A max of 0 returns an empty list.
     /// </summary>
-    public IReadOnlyList<(string Id, string? Package, string Device, string Phase, DateTimeOffset StartedAt, DateTimeOffset Finished, string? Error)> List(int max)
+    public IReadOnlyList<(string Id, string? Package, string Device, string Phase, DateTimeOffset StartedAt, DateTimeOffset UpdatedAt, string? Error)> List(int max)
     {
         using var c = _db.Open();
         using var cmd = c.CreateCommand();

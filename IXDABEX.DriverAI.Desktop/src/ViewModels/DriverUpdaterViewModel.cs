@@ -332,7 +332,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
         Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
     public IReadOnlyList<string> RecentJobs =>
-        _jobs.List(10).Select(j => $"{j.Finished.LocalDateTime:g} · {j.Package} · {j.Phase}{(j.Error is null ? "" : " · " + j.Error)}").ToList();
+        _jobs.List(10).Select(j => $"{j.UpdatedAt.LocalDateTime:g} · {j.Package} · {j.Phase}{(j.Error is null ? "" : " · " + j.Error)}").ToList();
     public override void OnNavigatedTo(object? parameter)
     {
         // A non-string parameter leaves the selection alone. An unknown id clears it.
