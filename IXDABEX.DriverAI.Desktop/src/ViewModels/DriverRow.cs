@@ -65,7 +65,7 @@ public sealed partial class DriverRow : ObservableObject
     };
     public string Benefit => Item.BestCandidate?.ExpectedBenefit ?? "—";
     /// <summary>
-    /// Checks at Warn or any higher outcome count as risks. "—" means there is no compatibility
+    /// Checks at Caution or any higher outcome count as risks. "—" means there is no compatibility
     /// result, which differs from "Ninguno detectado".
     /// </summary>
     public string Risks => Item.Compatibility is { } r
