@@ -186,10 +186,10 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
         Selected = row;
         var dev = row.Item.Device;
         var cand = row.Item.BestCandidate;
-        string ins = $"Dispositivo: {dev.Name}\nHardware ID: {dev.HardwareIds.FirstOrDefault() ?? "—"}\n\n" +
+        string installedText = $"Dispositivo: {dev.Name}\nHardware ID: {dev.HardwareIds.FirstOrDefault() ?? "—"}\n\n" +
                      $"INSTALADO\n  Versión: {dev.Driver?.Version ?? "—"}\n  Fecha: {dev.Driver?.Date?.ToString("d") ?? "—"}\n" +
                      $"  Proveedor: {dev.Driver?.Provider ?? "—"}\n  INF: {dev.Driver?.InfName ?? "—"}\n  Firma: {dev.Driver?.Signer ?? (dev.Driver?.IsSigned == true ? "Firmado" : "—")}\n\n";
-        string can = cand is null
+        string candidateText = cand is null
             ? "CANDIDATO\n  No hay candidatos del catálogo autorizado."
             : $"CANDIDATO\n  Versión: {cand.Version}\n  Fecha: {cand.Date?.ToString("d") ?? "—"}\n" +
               $"  Fuente: {cand.Source}\n  Firma: {(cand.WhqlSigned ? "WHQL" : cand.Signer)}\n" +
@@ -197,7 +197,7 @@ public sealed partial class DriverUpdaterViewModel : PageViewModel
               "COMPROBACIONES DEL COMPATIBILITY GUARD\n" +
               string.Join("\n", row.Item.Compatibility?.Checks.Select(x => $"  [{x.Outcome}] {x.Name}: {x.Detail}") ?? Array.Empty<string>()) +
               "\n\nUna versión más reciente no se considera automáticamente mejor.";
-        string msg = ins + can;
+        string msg = installedText + candidateText;
         if (cand is null)
             msg += "\n\nNo hay driver disponible en Windows Update para este dispositivo. " +
                    "Usa «Buscar en Microsoft Update Catalog» (biblioteca pública de Microsoft) " +
