@@ -67,14 +67,14 @@ public sealed partial class DashboardViewModel : PageViewModel
     public string FixingText => _fix.BusyText;
     public string FreeLimitText => _fix.FreeLimitText;
 
-    private bool Known => State.LastScan is not null;
+    private bool HasScan => State.LastScan is not null;
 
     public string Headline
     {
         get
         {
             if (State.IsScanning) return "Analizando tus drivers…";
-            if (!Known) return "Analiza tus drivers";
+            if (!HasScan) return "Analiza tus drivers";
             var total = _fix.TotalIssues;
             return total == 0 ? "Todo en orden" : $"Encontramos {total} problema{(total == 1 ? "" : "s")}";
         }
@@ -85,12 +85,12 @@ public sealed partial class DashboardViewModel : PageViewModel
         get
         {
             if (State.IsScanning) return State.ScanMessage;
-            if (!Known) return "Pulsa el círculo para buscar drivers viejos, dispositivos que fallan y componentes de juegos que faltan.";
+            if (!HasScan) return "Pulsa el círculo para buscar drivers viejos, dispositivos que fallan y componentes de juegos que faltan.";
             return $"Último análisis: {LastScanText.ToLowerInvariant()} · {State.LastScan!.Items.Count} dispositivos revisados";
         }
     }
 
-    public bool CanFixAll => Known && !State.IsScanning && _fix.TotalIssues > 0 && !_fix.IsBusy;
+    public bool CanFixAll => HasScan && !State.IsScanning && _fix.TotalIssues > 0 && !_fix.IsBusy;
 
     public string FixAllText
     {
@@ -106,7 +106,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     {
         get
         {
-            if (!Known) return Array.Empty<IssueRow>();
+            if (!HasScan) return Array.Empty<IssueRow>();
             var badge = _gate.Has(Feature.AdvancedDiagnostics) ? "" : FeatureGate.BadgeFor(Feature.AdvancedDiagnostics);
             var outdated = _fix.OutdatedDrivers.Count;
             var broken = _fix.BrokenDevices.Count;
