@@ -279,11 +279,11 @@ public sealed partial class DashboardViewModel : PageViewModel
             var items = State.LastScan.Items.Where(i => !i.Excluded).ToList();
             int problems = items.Count(i => i.Device.IsMissingDriver || i.Device.HasProblem
                 || (i.IsOutdated && i.Compatibility is { } c && c.Classification == CompatibilityClass.Recommended));
-            int V(string name) => State.Health.Components.FirstOrDefault(n => n.Name == name) is { Known: true } c
+            int ComponentValue(string name) => State.Health.Components.FirstOrDefault(n => n.Name == name) is { Known: true } c
                 && int.TryParse(c.Value, out var v) ? v : 0;
-            int missing = V("Drivers que faltan");
-            int broken = V("Drivers con error") + V("Conflictos de drivers");
-            int outdated = V("Drivers por actualizar");
+            int missing = ComponentValue("Drivers que faltan");
+            int broken = ComponentValue("Drivers con error") + ComponentValue("Conflictos de drivers");
+            int outdated = ComponentValue("Drivers por actualizar");
             var lines = new List<HealthLine>
             {
                 new($"Drivers correctos: {items.Count - problems} de {items.Count}", problems == 0),
