@@ -194,7 +194,7 @@ public sealed partial class DashboardViewModel : PageViewModel
 
     public string RingLabel => State.IsScanning
         ? StageLabel(State.ScanStage)
-        : State.LastScan is null ? "Analiza con IA" : "Analiza con IA";
+        : "Analiza con IA";
 
     public string RingSubLabel => State.IsScanning
         ? State.ScanPercent is { } p ? $"{p:0}%" : State.ScanMessage
