@@ -67,14 +67,14 @@ public sealed partial class DashboardViewModel : PageViewModel
     public string FixingText => _fix.BusyText;
     public string FreeLimitText => _fix.FreeLimitText;
 
-    private bool Known => State.LastScan is not null;
+    private bool HasScan => State.LastScan is not null;
 
     public string Headline
     {
         get
         {
             if (State.IsScanning) return "Analizando tus drivers…";
-            if (!Known) return "Analiza tus drivers";
+            if (!HasScan) return "Analiza tus drivers";
             var total = _fix.TotalIssues;
             return total == 0 ? "Todo en orden" : $"Encontramos {total} problema{(total == 1 ? "" : "s")}";
         }
@@ -85,12 +85,12 @@ public sealed partial class DashboardViewModel : PageViewModel
         get
         {
             if (State.IsScanning) return State.ScanMessage;
-            if (!Known) return "Pulsa el círculo para buscar drivers viejos, dispositivos que fallan y componentes de juegos que faltan.";
+            if (!HasScan) return "Pulsa el círculo para buscar drivers viejos, dispositivos que fallan y componentes de juegos que faltan.";
             return $"Último análisis: {LastScanText.ToLowerInvariant()} · {State.LastScan!.Items.Count} dispositivos revisados";
         }
     }
 
-    public bool CanFixAll => Known && !State.IsScanning && _fix.TotalIssues > 0 && !_fix.IsBusy;
+    public bool CanFixAll => HasScan && !State.IsScanning && _fix.TotalIssues > 0 && !_fix.IsBusy;
 
     public string FixAllText
     {
@@ -106,7 +106,7 @@ public sealed partial class DashboardViewModel : PageViewModel
     {
         get
         {
-            if (!Known) return Array.Empty<IssueRow>();
+            if (!HasScan) return Array.Empty<IssueRow>();
             var badge = _gate.Has(Feature.AdvancedDiagnostics) ? "" : FeatureGate.BadgeFor(Feature.AdvancedDiagnostics);
             var outdated = _fix.OutdatedDrivers.Count;
             var broken = _fix.BrokenDevices.Count;
@@ -194,7 +194,7 @@ public sealed partial class DashboardViewModel : PageViewModel
 
     public string RingLabel => State.IsScanning
         ? StageLabel(State.ScanStage)
-        : State.LastScan is null ? "Analiza con IA" : "Analiza con IA";
+        : "Analiza con IA";
 
     public string RingSubLabel => State.IsScanning
         ? State.ScanPercent is { } p ? $"{p:0}%" : State.ScanMessage
@@ -279,11 +279,11 @@ public sealed partial class DashboardViewModel : PageViewModel
             var items = State.LastScan.Items.Where(i => !i.Excluded).ToList();
             int problems = items.Count(i => i.Device.IsMissingDriver || i.Device.HasProblem
                 || (i.IsOutdated && i.Compatibility is { } c && c.Classification == CompatibilityClass.Recommended));
-            int V(string name) => State.Health.Components.FirstOrDefault(n => n.Name == name) is { Known: true } c
+            int ComponentValue(string name) => State.Health.Components.FirstOrDefault(n => n.Name == name) is { Known: true } c
                 && int.TryParse(c.Value, out var v) ? v : 0;
-            int missing = V("Drivers que faltan");
-            int broken = V("Drivers con error") + V("Conflictos de drivers");
-            int outdated = V("Drivers por actualizar");
+            int missing = ComponentValue("Drivers que faltan");
+            int broken = ComponentValue("Drivers con error") + ComponentValue("Conflictos de drivers");
+            int outdated = ComponentValue("Drivers por actualizar");
             var lines = new List<HealthLine>
             {
                 new($"Drivers correctos: {items.Count - problems} de {items.Count}", problems == 0),
