@@ -9,7 +9,7 @@ using IXDABEX.DriverAI.NeuralEngine;
 namespace IXDABEX.DriverAI.Desktop.ViewModels;
 
 /// <summary>
-/// Bandeja de notificaciones y centro de salud (v0.25): avisos persistentes del ciclo de análisis
+/// Bandeja de notificaciones y centro de salud: avisos persistentes del ciclo de análisis
 /// (driver faltante/desactualizado, errores, etc.) + recomendaciones profesionales de
 /// <see cref="PcHealthAdvisor"/> sobre el último escaneo.
 /// </summary>
