@@ -44,7 +44,7 @@ public sealed partial class SettingsViewModel : PageViewModel
     private void Go(Route r) => _nav.Navigate(r, null);
 
     public IReadOnlyList<LanguageOption> Languages => Loc.Languages;
-    public bool HasApiKey => _secrets.IsSupported && _secrets.Exists("openai-api-key");
+    public bool HasApiKey => _secrets.IsSupported && _secrets.Exists(AssistantConfigProvider.OpenAiKeyName);
     public string LanguageNote => "El idioma nuevo se aplica al reiniciar IXDABEX DRIVER.";
 
     private void Load() => Edit = _state.Settings.Clone();
@@ -83,12 +83,12 @@ public sealed partial class SettingsViewModel : PageViewModel
         // Otherwise the typed value stays in the field.
         if (!string.IsNullOrWhiteSpace(ApiKeyInput) && _secrets.IsSupported)
         {
-            _secrets.Set("openai-api-key", ApiKeyInput.Trim());
+            _secrets.Set(AssistantConfigProvider.OpenAiKeyName, ApiKeyInput.Trim());
             ApiKeyInput = "";
         }
         if (!string.IsNullOrWhiteSpace(BackendTokenInput) && _secrets.IsSupported)
         {
-            _secrets.Set("ixdabex-backend-token", BackendTokenInput.Trim());
+            _secrets.Set(AssistantConfigProvider.BackendTokenName, BackendTokenInput.Trim());
             BackendTokenInput = "";
         }
 
@@ -113,14 +113,14 @@ public sealed partial class SettingsViewModel : PageViewModel
     [RelayCommand]
     private void DeleteApiKey()
     {
-        if (_secrets.IsSupported && _secrets.Exists("openai-api-key")) _secrets.Delete("openai-api-key");
+        if (_secrets.IsSupported && _secrets.Exists(AssistantConfigProvider.OpenAiKeyName)) _secrets.Delete(AssistantConfigProvider.OpenAiKeyName);
         OnPropertyChanged(nameof(HasApiKey));
     }
 
     [RelayCommand]
     private async Task ListModels()
     {
-        var key = _secrets.Get("openai-api-key");
+        var key = _secrets.Get(AssistantConfigProvider.OpenAiKeyName);
         if (key is null) { ModelsText = "Guarda primero una clave (solo para desarrollo; en producción se usa el backend IXDABEX)."; return; }
         try
         {
