@@ -139,7 +139,7 @@ public sealed partial class MoreAppsViewModel : PageViewModel
             // verified.
             var sha = S("sha256");
             list.Add(new IxdabexApp(slug,
-                name: System.Linq.Enumerable.FirstOrDefault(new[] { S("name"), S("title") }, s => s.Length > 0) ?? "",
+                name: new[] { S("name"), S("title") }.FirstOrDefault(s => s.Length > 0) ?? "",
                 tagline: Regex.Replace(S("tagline"), @"\*\*|__", ""), // markdown flags, not display text
                 category: S("category"), priceLabel: S("priceLabel"), image: art, url: page.ToString(),
                 download: download,
