@@ -100,7 +100,7 @@ public sealed partial class ToolsViewModel : PageViewModel
             Fix("Arreglar USB no reconocido", "Vuelve a detectar todo el hardware conectado.",
                 "Board", new[] { "usb-scan-hardware" }),
             new ToolCard("Arreglar mala resolución", "Instala el driver de gráficos si falta o está viejo; si no, abre la pantalla.",
-                "Monitor", "", () => FixResolutionAsync()),
+                "Monitor", "", FixResolutionAsync),
             new ToolCard("Arreglar errores de dispositivos" + Count(_fix.BrokenDevices.Count, "con error", "con error"),
                 "Instala el driver correcto o reinicia cada dispositivo que falla.",
                 "Warning", Badge(Feature.AdvancedDiagnostics), _fix.FixDeviceErrorsAsync),
