@@ -26,27 +26,27 @@ public static class GameComponents
         new("vc2005", "Visual C++ 2005",
             "Bibliotecas de C++ para juegos y programas antiguos (32 y 64 bits).",
             "Microsoft.VCRedist.2005.x86;Microsoft.VCRedist.2005.x64",
-            () => Uninstall("Visual C++ 2005 Redistributable")),
+            () => HasUninstallEntry("Visual C++ 2005 Redistributable")),
 
         new("vc2008", "Visual C++ 2008",
             "Bibliotecas de C++ (32 y 64 bits).",
             "Microsoft.VCRedist.2008.x86;Microsoft.VCRedist.2008.x64",
-            () => Uninstall("Visual C++ 2008 Redistributable - x86") && Uninstall("Visual C++ 2008 Redistributable - x64")),
+            () => HasUninstallEntry("Visual C++ 2008 Redistributable - x86") && HasUninstallEntry("Visual C++ 2008 Redistributable - x64")),
 
         new("vc2010", "Visual C++ 2010",
             "Bibliotecas de C++ (32 y 64 bits).",
             "Microsoft.VCRedist.2010.x86;Microsoft.VCRedist.2010.x64",
-            () => Uninstall("Visual C++ 2010  x86", "Visual C++ 2010 x86") && Uninstall("Visual C++ 2010  x64", "Visual C++ 2010 x64")),
+            () => HasUninstallEntry("Visual C++ 2010  x86", "Visual C++ 2010 x86") && HasUninstallEntry("Visual C++ 2010  x64", "Visual C++ 2010 x64")),
 
         new("vc2012", "Visual C++ 2012",
             "Bibliotecas de C++ (32 y 64 bits).",
             "Microsoft.VCRedist.2012.x86;Microsoft.VCRedist.2012.x64",
-            () => Uninstall("Visual C++ 2012 Redistributable (x86)") && Uninstall("Visual C++ 2012 Redistributable (x64)")),
+            () => HasUninstallEntry("Visual C++ 2012 Redistributable (x86)") && HasUninstallEntry("Visual C++ 2012 Redistributable (x64)")),
 
         new("vc2013", "Visual C++ 2013",
             "Bibliotecas de C++ (32 y 64 bits).",
             "Microsoft.VCRedist.2013.x86;Microsoft.VCRedist.2013.x64",
-            () => Uninstall("Visual C++ 2013 Redistributable (x86)") && Uninstall("Visual C++ 2013 Redistributable (x64)")),
+            () => HasUninstallEntry("Visual C++ 2013 Redistributable (x86)") && HasUninstallEntry("Visual C++ 2013 Redistributable (x64)")),
 
         new("vc2015", "Visual C++ 2015-2022",
             "Las bibliotecas de C++ actuales (32 y 64 bits): las usan casi todos los juegos nuevos.",
@@ -61,7 +61,7 @@ public static class GameComponents
         new("physx", "NVIDIA PhysX",
             "Física de juegos que usan PhysX (funciona también sin tarjeta NVIDIA).",
             "Nvidia.PhysX",
-            () => Uninstall("PhysX")),
+            () => HasUninstallEntry("PhysX")),
     ];
 
     private static List<string> _names = [];
@@ -192,7 +192,7 @@ public static class GameComponents
     private static List<string> ReadUninstallNames()
     {
         var n = new List<string>();
-        // Off Windows the list is empty, so every Uninstall check is false.
+        // Off Windows the list is empty, so every HasUninstallEntry check is false.
         if (!OperatingSystem.IsWindows()) return n;
         foreach (var raiz in new[]
         {
@@ -215,6 +215,6 @@ public static class GameComponents
     /// Case-insensitive substring match, true if any fragment appears in any name. Passing two
     /// fragments covers both spellings of the same entry.
     /// </summary>
-    private static bool Uninstall(params string[] fragments) =>
+    private static bool HasUninstallEntry(params string[] fragments) =>
         _names.Any(n => fragments.Any(f => n.Contains(f, StringComparison.OrdinalIgnoreCase)));
 }
