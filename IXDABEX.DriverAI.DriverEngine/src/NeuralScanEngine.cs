@@ -37,7 +37,7 @@ public sealed class NeuralScanEngine
             progress.Report(new ScanProgress(ScanStage.PreparingEngine, null, "Preparando motor"));
             if (!_inventory.IsSupported)
             {
-                // Unsupported inventory yields an Error outcome rather than an exception.
+                // Unsupported inventory yields a Failed outcome rather than an exception.
                 return Reject(scanId, started, "El inventario de hardware requiere Windows 10/11.");
             }
 
@@ -116,11 +116,11 @@ public sealed class NeuralScanEngine
             // Exclusions are ignored here. A device with no driver object is not counted as
             // unsigned.
             var blocked = items.Count(i => i.Device.HasProblem || i.Device.Driver is { IsSigned: false });
-            var safe = items.Count(i => i.IsOutdated && !i.Excluded);
+            var outdated = items.Count(i => i.IsOutdated && !i.Excluded);
             progress.Report(new ScanProgress(ScanStage.PreparingRecommendations, null, "Preparando recomendaciones"));
-            // Any blocked item outranks outdated ones: one problem device gives BlockedByPolicy
+            // Any blocked item outranks outdated ones: one problem device gives CompletedWithRisks
             // even if ten updates are available.
-            var outcome = blocked > 0 ? ScanOutcome.CompletedWithRisks : safe > 0 ? ScanOutcome.CompletedWithWarnings : ScanOutcome.CompletedClean;
+            var outcome = blocked > 0 ? ScanOutcome.CompletedWithRisks : outdated > 0 ? ScanOutcome.CompletedWithWarnings : ScanOutcome.CompletedClean;
 
             var result = new ScanResult
             {
