@@ -17,9 +17,6 @@ public sealed record DownloadProgress(string Id, long Received, long? Total, dou
 
 public sealed record DownloadOutcome(string Id, bool Success, string? FilePath, string? Message);
 
-/// <summary>Secure downloader for driver packages: HTTPS-only, resumable with HTTP Range (survives closing
-/// the app), SHA-256 + size verification before anything reaches the quarantine "verified" folder, bounded
-/// retries with backoff, cancellation, a concurrency limit and an optional bandwidth throttle.</summary>
 public sealed class DownloadOptions
 {
     public int MaxConcurrency { get; init; } = 2;
@@ -31,6 +28,9 @@ public sealed class DownloadOptions
     public bool AllowLoopbackHttpForTesting { get; init; } // tests against a local server only
 }
 
+/// <summary>Secure downloader for driver packages: HTTPS-only, resumable with HTTP Range (survives closing
+/// the app), SHA-256 + size verification before anything reaches the quarantine "verified" folder, bounded
+/// retries with backoff, cancellation, a concurrency limit and an optional bandwidth throttle.</summary>
 public sealed class SecureDownloadEngine
 {
     private readonly HttpClient _http;
