@@ -61,7 +61,7 @@ public static class OfflineBundle
                 Candidates = packages.Select(p => p.Candidate).ToList(),
                 Files = entries,
             };
-            await File.WriteAllTextAsync(Path.Combine(tmp, "ixdabex-offline-manifest.json"),
+            await File.WriteAllTextAsync(Path.Combine(tmp, OfflineBundleManifest.FileName),
                 JsonSerializer.Serialize(manifest, Json.Options), ct).ConfigureAwait(false);
             // Sin compresión: los paquetes ya van comprimidos y conserva los tamaños reales.
             ZipFile.CreateFromDirectory(tmp, outputZip, CompressionLevel.NoCompression, false);
@@ -85,7 +85,7 @@ public static class OfflineBundle
         try { SafeArchiveExtractor.Extract(zipPath, dest, new ExtractionLimits(500, 4096L * 1024 * 1024, 2048L * 1024 * 1024, 50)); }
         catch (InvalidDataException ex) { return Reject("Paquete rechazado: " + ex.Message); }
 
-        var manifestFile = Path.Combine(dest, "ixdabex-offline-manifest.json");
+        var manifestFile = Path.Combine(dest, OfflineBundleManifest.FileName);
         if (!File.Exists(manifestFile)) return Reject("Falta el manifiesto del paquete.");
         OfflineBundleManifest? m;
         try { m = JsonSerializer.Deserialize<OfflineBundleManifest>(await File.ReadAllTextAsync(manifestFile, ct).ConfigureAwait(false), Json.Options); }
@@ -110,7 +110,7 @@ public static class OfflineBundle
                 return Reject("El archivo " + e.Path + " no corresponde a un candidato declarado.");
         }
         // Ningún archivo fuera del manifiesto: nada cae entre fronteras de confianza distintas.
-        var declared2 = new HashSet<string>(m.Files.Select(f => f.Path).Append("ixdabex-offline-manifest.json"), StringComparer.OrdinalIgnoreCase);
+        var declared2 = new HashSet<string>(m.Files.Select(f => f.Path).Append(OfflineBundleManifest.FileName), StringComparer.OrdinalIgnoreCase);
         // Every extracted file, compared as a '/'-separated relative path ignoring case, must be
         // the manifest itself or a listed entry; the first extra file rejects the whole bundle.
         var stray = Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories)
