@@ -70,7 +70,7 @@ public static class OfflineBundle
         finally { Directory.Delete(tmp, recursive: true); }
     }
 
-    public static async Task<(OfflineBundleManifest? Managed, string Dir, string? Error)> ValidateAsync(string zipPath,
+    public static async Task<(OfflineBundleManifest? Manifest, string Dir, string? Error)> ValidateAsync(string zipPath,
         string workDir, CancellationToken ct = default)
     {
         var dest = Path.Combine(workDir, "bundle-" + Guid.NewGuid().ToString("N"));
@@ -110,11 +110,11 @@ public static class OfflineBundle
                 return Reject("El archivo " + e.Path + " no corresponde a un candidato declarado.");
         }
         // Ningún archivo fuera del manifiesto: nada cae entre fronteras de confianza distintas.
-        var declared2 = new HashSet<string>(m.Files.Select(f => f.Path).Append(OfflineBundleManifest.FileName), StringComparer.OrdinalIgnoreCase);
+        var declaredPaths = new HashSet<string>(m.Files.Select(f => f.Path).Append(OfflineBundleManifest.FileName), StringComparer.OrdinalIgnoreCase);
         // Every extracted file, compared as a '/'-separated relative path ignoring case, must be
         // the manifest itself or a listed entry; the first extra file rejects the whole bundle.
         var stray = Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories)
-            .Select(f => Path.GetRelativePath(dest, f).Replace('\\', '/')).FirstOrDefault(p => !declared2.Contains(p));
+            .Select(f => Path.GetRelativePath(dest, f).Replace('\\', '/')).FirstOrDefault(p => !declaredPaths.Contains(p));
         if (stray is not null) return Reject("Archivo no declarado en el paquete: " + stray);
         // Dir is null on every error return, whose extracted files are removed; only success
         // hands back the extracted folder.
