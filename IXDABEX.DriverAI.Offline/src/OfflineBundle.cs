@@ -13,7 +13,7 @@ public sealed record BundleEntry(string Path, string Sha256, long Size, string C
 public sealed record OfflineBundleManifest
 {
     /// <summary>
-    /// Defaults to 1 when absent from JSON, matching the only inventory schema version ImportAsync
+    /// Defaults to 1 when absent from JSON, matching the only manifest schema version ValidateAsync
     /// accepts.
     /// </summary>
     public int SchemaVersion { get; init; } = 1;
