@@ -13,7 +13,7 @@ public sealed record BundleEntry(string Path, string Sha256, long Size, string C
 public sealed record OfflineBundleManifest
 {
     /// <summary>
-    /// Defaults to 1 when absent from JSON, matching the only inventory schema version ImportAsync
+    /// Defaults to 1 when absent from JSON, matching the only manifest schema version ValidateAsync
     /// accepts.
     /// </summary>
     public int SchemaVersion { get; init; } = 1;
@@ -61,7 +61,7 @@ public static class OfflineBundle
                 Candidates = packages.Select(p => p.Candidate).ToList(),
                 Files = entries,
             };
-            await File.WriteAllTextAsync(Path.Combine(tmp, "ixdabex-offline-manifest.json"),
+            await File.WriteAllTextAsync(Path.Combine(tmp, OfflineBundleManifest.FileName),
                 JsonSerializer.Serialize(manifest, Json.Options), ct).ConfigureAwait(false);
             // Sin compresión: los paquetes ya van comprimidos y conserva los tamaños reales.
             ZipFile.CreateFromDirectory(tmp, outputZip, CompressionLevel.NoCompression, false);
@@ -70,7 +70,7 @@ public static class OfflineBundle
         finally { Directory.Delete(tmp, recursive: true); }
     }
 
-    public static async Task<(OfflineBundleManifest? Managed, string Dir, string? Error)> ValidateAsync(string zipPath,
+    public static async Task<(OfflineBundleManifest? Manifest, string Dir, string? Error)> ValidateAsync(string zipPath,
         string workDir, CancellationToken ct = default)
     {
         var dest = Path.Combine(workDir, "bundle-" + Guid.NewGuid().ToString("N"));
@@ -85,7 +85,7 @@ public static class OfflineBundle
         try { SafeArchiveExtractor.Extract(zipPath, dest, new ExtractionLimits(500, 4096L * 1024 * 1024, 2048L * 1024 * 1024, 50)); }
         catch (InvalidDataException ex) { return Reject("Paquete rechazado: " + ex.Message); }
 
-        var manifestFile = Path.Combine(dest, "ixdabex-offline-manifest.json");
+        var manifestFile = Path.Combine(dest, OfflineBundleManifest.FileName);
         if (!File.Exists(manifestFile)) return Reject("Falta el manifiesto del paquete.");
         OfflineBundleManifest? m;
         try { m = JsonSerializer.Deserialize<OfflineBundleManifest>(await File.ReadAllTextAsync(manifestFile, ct).ConfigureAwait(false), Json.Options); }
@@ -110,11 +110,11 @@ public static class OfflineBundle
                 return Reject("El archivo " + e.Path + " no corresponde a un candidato declarado.");
         }
         // Ningún archivo fuera del manifiesto: nada cae entre fronteras de confianza distintas.
-        var declared2 = new HashSet<string>(m.Files.Select(f => f.Path).Append("ixdabex-offline-manifest.json"), StringComparer.OrdinalIgnoreCase);
+        var declaredPaths = new HashSet<string>(m.Files.Select(f => f.Path).Append(OfflineBundleManifest.FileName), StringComparer.OrdinalIgnoreCase);
         // Every extracted file, compared as a '/'-separated relative path ignoring case, must be
         // the manifest itself or a listed entry; the first extra file rejects the whole bundle.
         var stray = Directory.EnumerateFiles(dest, "*", SearchOption.AllDirectories)
-            .Select(f => Path.GetRelativePath(dest, f).Replace('\\', '/')).FirstOrDefault(p => !declared2.Contains(p));
+            .Select(f => Path.GetRelativePath(dest, f).Replace('\\', '/')).FirstOrDefault(p => !declaredPaths.Contains(p));
         if (stray is not null) return Reject("Archivo no declarado en el paquete: " + stray);
         // Dir is null on every error return, whose extracted files are removed; only success
         // hands back the extracted folder.
