@@ -119,7 +119,7 @@ public sealed class DriverBackupService : IDriverBackupProvider
         foreach (var cat in Directory.EnumerateFiles(dir, "*.cat", SearchOption.AllDirectories))
         {
             var sig = SignatureVerifier.Verify(cat);
-            // Only NotSigned and Revoked block a restore. Every other signature state lets it
+            // Only Unsigned and Revoked block a restore. Every other signature state lets it
             // continue.
             if (sig.State is SignatureState.Unsigned or SignatureState.Revoked)
                 return OperationResult.Fail($"Firma no válida en {Path.GetFileName(cat)}: {sig.Detail}");
@@ -128,11 +128,11 @@ public sealed class DriverBackupService : IDriverBackupProvider
         var add = await _pnp.AddDriversFromFolderAsync(dir, _root, ct).ConfigureAwait(false);
         // 3010 is the Windows "success, restart required" code, so it counts as success and
         // changes the message.
-        var success = add.ExitCode is 0 or 3010;
+        var success = add.ExitCode is 0 or PnpUtil.RebootRequired;
         await _audit.WriteAsync("service", "backup.restore", backupId,
             success ? "ok" : "failed", add.StdErr, ct).ConfigureAwait(false);
         return success
-            ? OperationResult.Ok(add.ExitCode == 3010
+            ? OperationResult.Ok(add.ExitCode == PnpUtil.RebootRequired
                 ? "Controladores restaurados; reinicia para completar."
                 : "Controladores restaurados desde el respaldo.")
             : OperationResult.Fail($"PnPUtil terminó con código {add.ExitCode}.");
