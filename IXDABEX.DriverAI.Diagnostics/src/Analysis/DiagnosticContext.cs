@@ -5,13 +5,13 @@ using System.Collections.Generic;
 using IXDABEX.DriverAI.Core.Models;
 
 /// <summary>
-/// Contexto de observación para el análisis (RF-02.1): dispositivos, eventos del sistema,
+/// Contexto de observación para el análisis: dispositivos, eventos del sistema,
 /// servicios relevantes y volcados.
 ///
 /// <para>
 /// <b>Los flags <see cref="DevicesKnown"/> y <see cref="EventsKnown"/> están ahí por honestidad.</b>
 /// Si la detección no se comprobó, el motor no concluye "Unknown" de forma silenciosa como si
-/// hubiera observado el no-caso (RF-05.1).
+/// hubiera observado el no-caso.
 /// </para>
 /// </summary>
 public sealed record DiagnosticContext

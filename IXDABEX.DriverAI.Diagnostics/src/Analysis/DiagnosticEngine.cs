@@ -20,7 +20,7 @@ public static class DiagnosticEngine
         var findings = new List<DiagnosticFinding>();
         var limits = new List<string>();
         // Claridad ante permisos insuficientes: si no hay inventario ni
-        // eventos, el informe lo dice explícitamente (MASTER US-3 AC-4).
+        // eventos, el informe lo dice explícitamente.
         if (!ctx.DevicesKnown) limits.Add("No se pudo leer el inventario de dispositivos.");
         // These context limits are added before the topic runs, so they always come ahead of any
         // limits the topic appends, such as the minidump notes from BlueScreen.

@@ -7,7 +7,7 @@ using IXDABEX.DriverAI.Diagnostics.Analysis;
 
 namespace IXDABEX.DriverAI.Diagnostics.Analysis;
 
-/// <summary>Recolecta eventos del Visor reciente filtrados por proveedor y severidad (FR-021..024).</summary>
+/// <summary>Recolecta eventos del Visor reciente filtrados por proveedor y severidad.</summary>
 public sealed class EventLogCollector
 {
     // Proveedores relevantes para diagnóstico de drivers.
@@ -75,7 +75,7 @@ public sealed class EventLogCollector
         return result;
     }
 
-    /// <summary>Minidumps recientes en C:\Windows\Minidump (FR-054..058): nombre, fecha, tamaño.</summary>
+    /// <summary>Minidumps recientes en C:\Windows\Minidump: nombre, fecha, tamaño.</summary>
     public static IReadOnlyList<(string Name, DateTime Created, long Length)> ListMinidumps()
     {
         // On other platforms the result is empty instead of throwing.

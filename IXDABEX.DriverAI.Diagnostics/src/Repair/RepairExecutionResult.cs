@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// Resultado de aplicar un <see cref="RepairProcedure"/>.
 ///
 /// <para>
-/// RF-02.3: "Verificar post-reparación y vincular la reparación aplicada con el caso y la
+/// "Verificar post-reparación y vincular la reparación aplicada con el caso y la
 /// evidencia." — <see cref="Verified"/> es null cuando la comprobación posterior no se hizo.
 /// </para>
 /// </summary>

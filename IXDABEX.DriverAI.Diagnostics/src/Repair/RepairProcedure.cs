@@ -16,17 +16,17 @@ using IXDABEX.DriverAI.Core.Models;
 ///   amarilla, la app recibe una lista de <see cref="RepairOperation"/> tipadas — p. ej.
 ///   <c>InstallDriverFromOems(loggi*.inf)</c>, <c>AddPdbeProperty(0x303,1)</c>, <c>ReactivateService
 ///   (TpkService)</c>. Nunca recibe una cadena que después ejecutar como script. La capa de
-///   <see cref="IRepairExecutor"/> sabe ejecutar cada tipo conocido y rechaza (fallo cerrado) las
+///   <see cref="RepairExecutor"/> sabe ejecutar cada tipo conocido y rechaza (fallo cerrado) las
 ///   variantes aún no verificadas. Ese es el blindaje: el catálogo no puede ampliarse por la
 ///   puerta de atrás.</description></item>
 ///   <item><description><b>PDBE por firma del fabricante.</b> Cada procedimiento declara (y valida)
 ///   el sustrato PDBE al que aplica. El motor aplica el procedimiento que casa con la variante
 ///   <i>medida</i>, no asume una universal.</description></item>
 ///   <item><description><b>Reversible y verificable.</b> Cada procedimiento lleva la operación
-///   inversa (cuando existe) y la comprobación posterior (RF-02.3).</description></item>
+///   inversa (cuando existe) y la comprobación posterior.</description></item>
 ///   <item><description><b>Los defectos del instalador quedan FUERA.</b> Su "reparación" es el
 ///   procedimiento EMPAQUETADO de este mismo catálogo, no un registro en tiempo de ejecución. Eso
-///   queda como <see cref="RepairCategory.Update"/> (RF-02.4).</description></item>
+///   queda como <see cref="RepairCategory.Update"/>.</description></item>
 /// </list>
 /// </summary>
 public sealed record RepairProcedure
@@ -34,7 +34,7 @@ public sealed record RepairProcedure
     /// <summary>Identificador estable (p. ej. "sonar-install-v3157-c6").</summary>
     public required string Id { get; init; }
 
-    /// <summary>Categoría (catálogo cerrado ).</summary>
+    /// <summary>Categoría (catálogo cerrado).</summary>
     public required RepairCategory Category { get; init; }
 
     /// <summary>Título para el operador.</summary>

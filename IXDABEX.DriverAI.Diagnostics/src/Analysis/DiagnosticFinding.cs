@@ -44,7 +44,7 @@ public sealed record DiagnosticFinding
     public string? PostCheck { get; init; }
 }
 
-/// <summary>Informe de un diagnóstico completo (p. ej. <see cref="DiagnosticTopic.NoSound"/>).</summary>
+/// <summary>Informe de un diagnóstico completo (p. ej. <see cref="DiagnosticTopic.Audio"/>).</summary>
 public sealed record DiagnosticReport(
     DiagnosticTopic Topic,
     DateTimeOffset CreatedAt,
