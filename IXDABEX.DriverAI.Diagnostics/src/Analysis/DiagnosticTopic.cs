@@ -1,10 +1,3 @@
-using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using IXDABEX.DriverAI.Core.Abstractions;
-using IXDABEX.DriverAI.Diagnostics.Analysis;
-using IXDABEX.DriverAI.Hardware;
-using IXDABEX.DriverAI.Security;
-
 namespace IXDABEX.DriverAI.Diagnostics.Analysis;
 
 /// <summary>

@@ -1,9 +1,5 @@
 using System.Diagnostics.Eventing.Reader;
 using System.Runtime.Versioning;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using IXDABEX.DriverAI.Core.Abstractions;
-using IXDABEX.DriverAI.Diagnostics.Analysis;
 
 namespace IXDABEX.DriverAI.Diagnostics.Analysis;
 

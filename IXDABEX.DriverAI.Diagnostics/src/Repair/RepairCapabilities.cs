@@ -1,7 +1,3 @@
-using System.Runtime.Versioning;
-using IXDABEX.DriverAI.Hardware;
-using IXDABEX.DriverAI.Security;
-
 namespace IXDABEX.DriverAI.Diagnostics.Repair;
 
 /// <summary>Operaciones de host que requieren el backend (restore point, respaldo masivo).</summary>

@@ -11,5 +11,5 @@ public sealed record RepairOperation(RepairOpKind Kind, string? Argument = null)
     /// en el proceso de UI, no en el servicio con SYSTEM, para que la página se abra
     /// en la sesión visible.
     /// </summary>
-    public bool RunsInUserContext => this.Kind is RepairOpKind.OpenSettings or RepairOpKind.GuidanceOnly;
-};
+    public bool RunsInUserContext => Kind is RepairOpKind.OpenSettings or RepairOpKind.GuidanceOnly;
+}
