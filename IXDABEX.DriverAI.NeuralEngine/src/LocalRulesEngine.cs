@@ -141,7 +141,7 @@ public sealed class LocalRulesEngine
         var sb = new StringBuilder();
         foreach (var f in r.Findings)
         {
-            // Any kind that is not ConfirmedProblem or Warning is shown as a hypothesis.
+            // Any kind that is not Confirmed or Warning is shown as a hypothesis.
             var label = f.Kind switch { FindingKind.Confirmed => "PROBLEMA CONFIRMADO", FindingKind.Warning => "ADVERTENCIA", _ => "HIPÓTESIS" };
             sb.AppendLine($"[{label}] {f.Problem}");
             if (f.ProbableCause is not null) sb.AppendLine($"  Causa probable: {f.ProbableCause}");
