@@ -139,15 +139,14 @@ public sealed class NeuralToolDispatcher
         // stored.
         var unknown = ids.Where(i => RepairCatalog.Find(i) is null).ToList();
         if (unknown.Count > 0) return new { error = "Procedimientos inexistentes: " + string.Join(", ", unknown) };
-        // Propose always returns a ProposedPlan, so this cast cannot fail.
-        var plan = (ProposedPlan)Propose("repair", ids, args["instance_id"]?.GetValue<string>(), args["rationale"]!.GetValue<string>())!;
+        var plan = Propose("repair", ids, args["instance_id"]?.GetValue<string>(), args["rationale"]!.GetValue<string>());
         return new
         {
             plan_id = plan.PlanId,
             procedures = ids.Select(i => RepairCatalog.Find(i)!).Select(p => new { id = p.Id, title = p.Title, risk = p.Risk.ToString(), risks = p.Risks, verification = p.Verification, admin = p.RequiresAdmin, restart = p.RequiresRestart })
         };
     }
-    private object? Propose(string kind, IReadOnlyList<string> ids, string? instance, string rationale)
+    private ProposedPlan Propose(string kind, IReadOnlyList<string> ids, string? instance, string rationale)
     {
         // The id is "plan-" plus the first 8 of the GUID's 32 hex digits, for example "plan-" + 8
         // hex characters = 13 characters.

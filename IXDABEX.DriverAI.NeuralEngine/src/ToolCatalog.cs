@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -70,7 +69,7 @@ public static class ToolCatalog
 
     /// <summary>Definición de herramienta; null si el nombre no existe en el catálogo.</summary>
     public static ToolDefinition? Find(string name)
-        => System.Linq.Enumerable.FirstOrDefault(All, t => t.Name == name);
+        => All.FirstOrDefault(t => t.Name == name);
 
     /// <summary>Valida una llamada contra el schema estricto de la herramienta. Null = válida.</summary>
     public static string? ValidateArguments(ToolDefinition tool, string json)
