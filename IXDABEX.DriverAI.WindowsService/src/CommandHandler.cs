@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
@@ -18,23 +17,23 @@ namespace IXDABEX.DriverAI.WindowsService;
 /// <summary>Recibe y valida comandos del proceso de interfaz/CLI.</summary>
 public sealed class CommandHandler : IRepairHostActions
 {
-    private OperationQueue _queue = null!;
-    private DriverBackupService _backups = null!;
-    private RestorePointService _restorePoints = null!;
-    private PnpUtil _pnp = null!;
-    private SafeProcessRunner _runner = null!;
-    private IAuditLog _audit = null!;
-    private InstallJobRepository _jobs = null!;
-    private BackupRepository _backupRepo = null!;
-    private ServicePaths _paths = null!;
-    private Microsoft.Extensions.Logging.ILogger<CommandHandler> _log = null!;
+    private readonly OperationQueue _queue;
+    private readonly DriverBackupService _backups;
+    private readonly RestorePointService _restorePoints;
+    private readonly PnpUtil _pnp;
+    private readonly SafeProcessRunner _runner;
+    private readonly IAuditLog _audit;
+    private readonly InstallJobRepository _jobs;
+    private readonly BackupRepository _backupRepo;
+    private readonly ServicePaths _paths;
+    private readonly ILogger<CommandHandler> _log;
     private readonly WmiHardwareInventory _inventory = new();
 
     private static readonly System.Net.Http.HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
     public CommandHandler(OperationQueue queue, DriverBackupService backups, RestorePointService restorePoints,
         PnpUtil pnp, SafeProcessRunner runner, IAuditLog audit, InstallJobRepository jobs, BackupRepository backupRepo,
-        ServicePaths paths, Microsoft.Extensions.Logging.ILogger<CommandHandler> log)
+        ServicePaths paths, ILogger<CommandHandler> log)
     {
         _queue = queue;
         _backups = backups;

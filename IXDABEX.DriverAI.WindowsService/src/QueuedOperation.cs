@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Threading.Channels;
-using Microsoft.Extensions.Logging;
-
 namespace IXDABEX.DriverAI.WindowsService;
 
 /// <summary>Operación registrada en la cola serial del servicio.</summary>
