@@ -101,9 +101,9 @@ public sealed class CommandHandler : IRepairHostActions
                     var iid = p["instanceId"]?.GetValue<string>();
                     if (!InputValidation.IsDeviceInstanceId(iid)) return Fail(req, "Device Instance ID no válido.");
                     var r = await _pnp.RestartDeviceAsync(iid, ct);
-                    await _audit.WriteAsync(actor, "device.restart", iid, r.ExitCode == 0 || r.ExitCode == 3010 ? "ok" : "failed", r.StdOut, ct);
-                    return new PipeResponse(req.Id, r.ExitCode == 0 || r.ExitCode == 3010,
-                        r.ExitCode == 3010 ? "Reiniciado; Windows requiere reinicio." : $"PnPUtil código {r.ExitCode}");
+                    await _audit.WriteAsync(actor, "device.restart", iid, r.ExitCode == 0 || r.ExitCode == PnpUtil.RebootRequired ? "ok" : "failed", r.StdOut, ct);
+                    return new PipeResponse(req.Id, r.ExitCode == 0 || r.ExitCode == PnpUtil.RebootRequired,
+                        r.ExitCode == PnpUtil.RebootRequired ? "Reiniciado; Windows requiere reinicio." : $"PnPUtil código {r.ExitCode}");
                 }
                 case "device.scan":
                 {
