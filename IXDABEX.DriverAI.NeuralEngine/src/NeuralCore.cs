@@ -1,8 +1,6 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.Core.Text;
-using IXDABEX.DriverAI.Hardware;
 
 namespace IXDABEX.DriverAI.NeuralEngine;
 
