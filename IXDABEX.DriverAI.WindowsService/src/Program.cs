@@ -1,5 +1,4 @@
 using IXDABEX.DriverAI.Core.Data;
-using IXDABEX.DriverAI.Core.Models;
 using IXDABEX.DriverAI.DriverEngine;
 using IXDABEX.DriverAI.Recovery;
 using IXDABEX.DriverAI.Security;
