@@ -22,7 +22,7 @@ public sealed record DiagnosticContext
     /// <summary>Eventos recientes del sistema (cuando se consultaron).</summary>
     public IReadOnlyList<SystemEvent> Events { get; init; } = Array.Empty<SystemEvent>();
 
-    /// <summary>Servicios relevantes y su estado, claveados por nombre (p. ej., "TpkService" → "running").</summary>
+    /// <summary>Servicios relevantes y su estado, claveados por nombre (p. ej., "Audiosrv" → "Running").</summary>
     public IReadOnlyDictionary<string, string> Services { get; init; } = new Dictionary<string, string>();
 
     /// <summary>Número de volcados encontrados. Null cuando no se observó.</summary>

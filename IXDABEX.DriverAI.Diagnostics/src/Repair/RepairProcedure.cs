@@ -31,7 +31,7 @@ using IXDABEX.DriverAI.Core.Models;
 /// </summary>
 public sealed record RepairProcedure
 {
-    /// <summary>Identificador estable (p. ej. "sonar-install-v3157-c6").</summary>
+    /// <summary>Identificador estable (p. ej. "audio-restart-services").</summary>
     public required string Id { get; init; }
 
     /// <summary>Categoría (catálogo cerrado).</summary>
