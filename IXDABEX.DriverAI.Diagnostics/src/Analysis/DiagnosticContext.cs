@@ -5,13 +5,13 @@ using System.Collections.Generic;
 using IXDABEX.DriverAI.Core.Models;
 
 /// <summary>
-/// Contexto de observación para el análisis (RF-02.1): dispositivos, eventos del sistema,
+/// Contexto de observación para el análisis: dispositivos, eventos del sistema,
 /// servicios relevantes y volcados.
 ///
 /// <para>
 /// <b>Los flags <see cref="DevicesKnown"/> y <see cref="EventsKnown"/> están ahí por honestidad.</b>
 /// Si la detección no se comprobó, el motor no concluye "Unknown" de forma silenciosa como si
-/// hubiera observado el no-caso (RF-05.1).
+/// hubiera observado el no-caso.
 /// </para>
 /// </summary>
 public sealed record DiagnosticContext
@@ -22,7 +22,7 @@ public sealed record DiagnosticContext
     /// <summary>Eventos recientes del sistema (cuando se consultaron).</summary>
     public IReadOnlyList<SystemEvent> Events { get; init; } = Array.Empty<SystemEvent>();
 
-    /// <summary>Servicios relevantes y su estado, claveados por nombre (p. ej., "TpkService" → "running").</summary>
+    /// <summary>Servicios relevantes y su estado, claveados por nombre (p. ej., "Audiosrv" → "Running").</summary>
     public IReadOnlyDictionary<string, string> Services { get; init; } = new Dictionary<string, string>();
 
     /// <summary>Número de volcados encontrados. Null cuando no se observó.</summary>
