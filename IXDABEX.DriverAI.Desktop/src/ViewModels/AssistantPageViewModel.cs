@@ -30,12 +30,12 @@ public sealed class AssistantPageViewModel : PageViewModel
 
     /// <summary>
     /// The list is cleared first so each visit shows the latest 30 saved sessions instead of
-    /// appending duplicates; each entry shows the local time in short format and the agent.
+    /// appending duplicates; each entry shows the local time in short format and the title.
     /// </summary>
     public override void OnNavigatedTo(object? parameter)
     {
         Sessions.Clear();
-        foreach (var (id, at, agent) in _sessions.ListSessions(30))
-            Sessions.Add($"{at.LocalDateTime:g} · {agent}");
+        foreach (var (id, at, title) in _sessions.ListSessions(30))
+            Sessions.Add($"{at.LocalDateTime:g} · {title}");
     }
 }
