@@ -4,7 +4,7 @@ using IXDABEX.DriverAI.Core.Models;
 namespace IXDABEX.DriverAI.Security;
 
 /// <summary>
-/// Evaluidor DETERMINISTA de compatibilidad. La tabla del alcance se implementa de forma explícita:
+/// Evaluador DETERMINISTA de compatibilidad. La tabla del alcance se implementa de forma explícita:
 /// hardware, arquitectura, SO, fabricante/OEM, versión y rango de build, firma, hash, dependencias,
 /// problemas conocidos y recuperación. La IA solo puede RESTRINGIR, nunca autorizar una instalación.
 /// </summary>
